@@ -1,0 +1,7 @@
+namespace Cyvobex.Core.Rename;
+
+public sealed record RenameRequest(string Path, string NewName);
+
+public sealed record BatchRenameResult(
+    IReadOnlyList<FileOpsUi.PathMove> Done,
+    IReadOnlyList<FileOps.FileOpFailure> Failed);

@@ -1,0 +1,3 @@
+namespace Cyvobex.Core.Scanning;
+
+public sealed record FolderScanError(FolderScanErrorKind Kind, string Message);
