@@ -91,7 +91,7 @@ public partial class App : Application
 
     private void ReceiveFromSecondInstance(string message)
     {
-        var request = ExternalRequest.TryParse(message) ?? new ExternalRequest(ExternalMode.ReadOnly, Array.Empty<string>());
+        var request = ExternalRequest.TryParse(message) ?? new ExternalRequest(ExternalMode.Open, Array.Empty<string>());
         AppLog.Write("external", $"received from second instance: mode={request.Mode} paths={request.Paths.Count}");
         Dispatcher.BeginInvoke(() => (MainWindow as MainWindow)?.OpenExternal(request));
     }

@@ -4,7 +4,6 @@ using Cyvobex.App.Services;
 using Cyvobex.App.Shell;
 using Cyvobex.App.ViewModels;
 using Cyvobex.Core.Localization;
-using Cyvobex.Core.Serialization;
 using Cyvobex.Core.Settings;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;

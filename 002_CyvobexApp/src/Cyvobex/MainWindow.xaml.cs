@@ -70,7 +70,7 @@ public partial class MainWindow : Window
         UpdateTitle();
 
         /* 恢复的主题是 Modern 时，先套上外壳，再让窗口显示（Showing 那一刻）。 */
-        if (Cyvobex.App.Services.ThemeService.ActiveKind != ThemeKind.Standard)
+        if (Cyvobex.App.Services.ThemeService.ActiveKind != ThemeKind.Classic)
         {
             Shell.ModernShell.Apply(this, Cyvobex.App.Services.ThemeService.ActiveKind);
         }
@@ -170,6 +170,7 @@ public partial class MainWindow : Window
         foreach (var c in new[] { CoreCommands.Back, CoreCommands.Forward, CoreCommands.Up, CoreCommands.Refresh })
         {
             NavButtons.Children.Add(CommandRegistry.CreateButton(c, null, false)!);
+            AppHost.Commands.AddKeys(c);
         }
     }
 
@@ -201,6 +202,7 @@ public partial class MainWindow : Window
             };
             foreach (var child in cmd.Children!())
             {
+                if (child is { IsShown: false }) continue;
                 menu.Items.Add(child is null ? new Separator() : CommandRegistry.CreateMenuItem(child));
             }
             menu.IsOpen = true;
@@ -216,6 +218,8 @@ public partial class MainWindow : Window
         SearchPlaceholder.Visibility = string.IsNullOrEmpty(SearchBox.Text)
             ? Visibility.Visible : Visibility.Collapsed;
     }
+
+    private void SearchBox_TextChanged(object sender, TextChangedEventArgs e) => UpdateSearchPlaceholder();
 
     private void SearchBox_KeyDown(object sender, KeyEventArgs e)
     {

@@ -166,7 +166,7 @@ public sealed class ThemeFeature : IAppFeature
         panel.Children.Add(peekPanel);
         void RefreshPeek()
         {
-            var clayLike = ThemeService.SelectedKind is ThemeKind.Clay or ThemeKind.BoldBrand;
+            var clayLike = ThemeService.SelectedKind is ThemeKind.Clay or ThemeKind.Pop;
             peekPanel.Visibility = clayLike ? Visibility.Visible : Visibility.Collapsed;
         }
         themes.SelectionChanged += (_, _) => RefreshPeek();

@@ -27,6 +27,7 @@ public partial class ContentArea : UserControl
         state.ScrollIntoViewRequested += item => ActiveView.ScrollItemIntoView(item);
         state.PropertyChanged += OnStateChanged;
         SetupColumns();
+        UpdateTileSize();
         UpdateEmptyState();
         UpdateSortIndicator();
         // 扩展的空状态变化时刷新
@@ -77,6 +78,7 @@ public partial class ContentArea : UserControl
                 });
                 break;
             case nameof(BrowserState.ThumbnailSize):
+                UpdateTileSize();
                 GridItems.RefreshRealizedThumbnails();
                 break;
             case nameof(BrowserState.Location) or nameof(BrowserState.IsLoading) or nameof(BrowserState.LoadError)
@@ -144,6 +146,13 @@ public partial class ContentArea : UserControl
             });
         }
         UpdateRowWidth();
+    }
+
+    /// <summary>网格格子随缩略图边长：图在上、两行名字在下。</summary>
+    private void UpdateTileSize()
+    {
+        GridItems.TileWidth = state.ThumbnailSize + 16;
+        GridItems.TileHeight = state.ThumbnailSize + 48;
     }
 
     private void UpdateRowWidth()

@@ -186,7 +186,7 @@ internal static class FileOpsIO
 
     /// <summary>取目标文件名(D7)：保留原名不冲突；"副本"版用作复制粘贴的默认</summary>
     public static string UniquePath(string folder, string name, bool isDirectory,
-        bool copySuffix, ISet<string>? reserved = null)
+        bool copySuffix = false, ISet<string>? reserved = null)
     {
         // 文件夹不按扩展名拆：带点的文件夹名不会在点上被截开 (#296)
         string ext = isDirectory ? "" : Path.GetExtension(name);

@@ -19,7 +19,7 @@ public sealed class DatabaseRecoveryResult
     public required string Reason { get; init; }
     public bool NotADatabase { get; init; }
     public required string DamagedFilePath { get; init; }
-    public required IReadOnlyList<(string Kind, string Path)> PreservedFiles { get; init; }
+    public required IReadOnlyList<(string OriginalPath, string NewPath)> PreservedFiles { get; init; }
     public IReadOnlyList<TableSalvage> Tables { get; internal set; } = [];
     public string? SalvageError { get; internal set; }
 

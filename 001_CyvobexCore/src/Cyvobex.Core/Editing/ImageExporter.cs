@@ -174,7 +174,7 @@ public static class ImageExporter
                 throw new EditingException(Loc.L("当前系统不支持输出此格式"));
         }
 
-        var keepAlpha = options.Format is (ImageOutputFormat.Png or ImageOutputFormat.Tiff or ImageOutputFormat.Gif) && image.HasTransparency();
+        var keepAlpha = options.Format is (ImageOutputFormat.Png or ImageOutputFormat.Tiff or ImageOutputFormat.Gif) && SkiaBitmaps.HasTransparency(image);
         var source = ToBitmapSource(image, keepAlpha);
         var encoder = CreateWicEncoder(options);
 

@@ -132,5 +132,5 @@ public static class FileOperations
     /// 剪贴板粘贴用的目标名，在 folder 里不重名。
     /// </summary>
     public static string SuggestCopyName(string folder, string name, bool isDirectory)
-        => Path.GetFileName(FileOpsIO.UniquePath(folder, name, isDirectory, reserveForCopy: true));
+        => Path.GetFileName(FileOpsIO.UniquePath(folder, name, isDirectory, copySuffix: true));
 }

@@ -55,7 +55,7 @@ internal sealed class TransferAction : IUndoableAction
             var paths = copies.Select(c => c.Destination).ToList();
             // UI 确认之后在线程池上下文里续接。
             var failed = paths.Select(env.RecycleBin.CheckCanRecycle).OfType<FileOpFailure>().ToList();
-            var reason = move ? RecycleConfirmReason.Undo : RecycleConfirmReason.UndoCopy;
+            var reason = move ? RecycleConfirmReason.UndoMove : RecycleConfirmReason.UndoCopy;
             if (!await service.Prompts.ConfirmRecycleAsync(
                     new RecycleConfirmRequest(paths, reason, failed), ct).ConfigureAwait(false))
                 return UndoStepResult.Cancelled(this, move ? Loc.L("已取消撤销移动，可再按 Ctrl+Z 撤销")

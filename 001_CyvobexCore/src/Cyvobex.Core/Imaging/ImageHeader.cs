@@ -2,7 +2,7 @@ namespace Cyvobex.Core.Imaging;
 
 /// <summary>What the pixel data says about itself, with no conclusion drawn. <see cref="Orientation"/>
 /// is the raw EXIF value and is <i>not</i> applied; see <see cref="ExifOrientation"/>.</summary>
-public sealed record ImageHeader(int PixelWidth, int PixelHeight, int Orientation, ImageContainer Container, string CodecName)
+public sealed record ImageHeader(int PixelWidth, int PixelHeight, int Orientation, ImageContainer Container, string? CodecName)
 {
     /// <summary>The size the image will have once oriented. Does not decode anything.</summary>
     public int OrientedWidth => ExifOrientation.OrientedSize(PixelWidth, PixelHeight, Orientation).Width;

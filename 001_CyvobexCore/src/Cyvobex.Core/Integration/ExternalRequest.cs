@@ -56,7 +56,7 @@ public sealed record ExternalRequest(ExternalMode Mode, IReadOnlyList<string> Pa
                     ? ExternalMode.Convert
                     : null;
 
-    private static string Resolve(string path, string currentDirectory)
+    private static string? Resolve(string path, string currentDirectory)
     {
         // Surrounding whitespace and quotes are cosmetics, not content.
         // The relative → full step stays mandatory (a second instance's cwd is unrelated).
@@ -95,7 +95,7 @@ public sealed record ExternalRequest(ExternalMode Mode, IReadOnlyList<string> Pa
     /// mode, a missing path array or malformed JSON returns null. Null and empty path
     /// entries are skipped.
     /// </summary>
-    public static ExternalRequest TryParse(string line)
+    public static ExternalRequest? TryParse(string line)
     {
         if (string.IsNullOrWhiteSpace(line))
         {

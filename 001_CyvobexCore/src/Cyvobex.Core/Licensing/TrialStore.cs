@@ -32,7 +32,7 @@ public sealed class TrialStore
     public bool ProTrialCorrupt { get; private set; }
 
     /// <summary>Last read/write failure for diagnostics; null when the last write succeeded.</summary>
-    public string LastError { get; private set; }
+    public string? LastError { get; private set; }
 
     public void SetMapOpenFreeUses(int value)
     {
@@ -64,7 +64,7 @@ public sealed class TrialStore
 
     private void Load()
     {
-        JsonObject root;
+        JsonObject? root;
         try
         {
             if (!File.Exists(filePath))
@@ -111,9 +111,9 @@ public sealed class TrialStore
         }
     }
 
-    private static System.DateTimeOffset? ParseTime(JsonNode node)
+    private static System.DateTimeOffset? ParseTime(JsonNode? node)
     {
-        if (node is not JsonValue value || !value.TryGetValue(out string text) ||
+        if (node is not JsonValue value || !value.TryGetValue(out string? text) ||
             !System.DateTimeOffset.TryParse(text, System.Globalization.CultureInfo.InvariantCulture,
                 System.Globalization.DateTimeStyles.RoundtripKind, out var t))
         {

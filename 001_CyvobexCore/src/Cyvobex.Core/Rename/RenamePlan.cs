@@ -255,7 +255,7 @@ public static class RenamePlanner
             {
                 items[index] = item with
                 {
-                    Status = RenameStatus.Duplicate,
+                    Status = RenameStatus.ConflictInBatch,
                     Message = Localization.Loc.Lf("这一批里有 {0} 项会改成同一个名字", count),
                 };
             }
@@ -282,7 +282,7 @@ public static class RenamePlanner
                 {
                     items[i] = item with
                     {
-                        Status = RenameStatus.Exists,
+                        Status = RenameStatus.ConflictOnDisk,
                         Message = Localization.Loc.Lf("已存在同名项目“{0}”", item.NewName),
                     };
                     changed = true;

@@ -64,7 +64,7 @@ public static class VideoProbe
 			throw new VideoException(Loc.L("找不到这个视频文件。"), file);
 
 		var result = await FfmpegProcess
-			.RunAsync(paths.FfprobeExe, Arguments(file), ct: ct, timeout: Timeout)
+			.RunAsync(paths.FfprobeExe, Arguments(file), cancellationToken: ct, timeout: Timeout)
 			;
 		if (result.WasCancelled) throw new OperationCanceledException(ct);
 		if (result.TimedOut)

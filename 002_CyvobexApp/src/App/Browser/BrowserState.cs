@@ -45,6 +45,18 @@ public sealed partial class BrowserState : LocalizedObservable, IDisposable
     /// state per tab, all loading in parallel.</summary>
     private int loadGeneration;
 
+    /// <summary>Wires the state to the settings store that keeps its view options
+    /// (view mode, sizes, sort, last folder, column and pane widths), marks items as
+    /// the selection changes and lists folders through the folder source; other
+    /// sources (albums) come in through <see cref="RegisterSource"/>.</summary>
+    public BrowserState(UiStateStore ui)
+    {
+        this.ui = ui;
+        LoadViewOptions();
+        Selection.Changed += OnSelectionChanged;
+        sources.Add(new FolderSource());
+    }
+
     [ObservableProperty] public partial BrowseLocation? Location { get; set; }
 
     /// <summary>The folder currently displayed, or null at the list / in search
@@ -106,7 +118,7 @@ public sealed partial class BrowserState : LocalizedObservable, IDisposable
     /// </summary>
     public BulkObservableCollection<BrowserItem> Items { get; } = new();
 
-    public SelectionModel<BrowserItem> Selection { get; } = new();
+    public SelectionModel<BrowserItem> Selection { get; } = new((item, selected) => item.IsSelected = selected);
 
     /// <summary>True after a load that found nothing and didn't fail.</summary>
     public bool IsEmpty => !IsLoading && LoadError == null && rawFolders.Count == 0 && rawFiles.Count == 0;
@@ -419,7 +431,7 @@ public sealed partial class BrowserState : LocalizedObservable, IDisposable
     // ——— History, navigation and code paths ————————————————————————
 
     private readonly NavigationHistory<BrowseLocation> history = new(
-        LocationComparer.Instance, initialCapacity: 256);
+        256, LocationComparer.Instance);
 
     public bool CanGoBack => history.CanGoBack;
     public bool CanGoForward => history.CanGoForward;

@@ -53,12 +53,12 @@ public static class LicenseService
         // Computed lazily.
         var deviceHash = new Lazy<string>(() => DeviceHash.Compute(AppPaths.DeviceIdFile));
 
-        var client = new LicenseCheckClient(http.Value, "https://YOUR_PROJECT_ID.supabase.co", null);
+        var client = new LicenseCheckClient(http.Value, LicenseServerUrl, null);
 
         manager = new LicenseManager(
             AppPaths.LicenseFile,
             (code, ct) => client.CheckAsync(code, deviceHash.Value, ct),
-            onLog: m => AppLog.Write("license", m),
+            log: m => AppLog.Write("license", m),
             trial: new ProTrial(Trials));
 
         if (manager.LastError is { } saveError) AppLog.Warn("license", AppPaths.LicenseFile + ": " + saveError);
@@ -119,7 +119,7 @@ public static class LicenseService
         if (m is null || !m.IsCheckDue()) return;
 
         await Task.Delay(CheckDelay).ConfigureAwait(false);
-        try { await m.RunCheckAsync().ConfigureAwait(false); }
+        try { await m.RunCheckAsync(CancellationToken.None).ConfigureAwait(false); }
         catch (Exception ex) { AppLog.Warn("license", "background check crashed: " + ex); }  // never surface
     }
 
@@ -178,6 +178,14 @@ public static class LicenseService
     }
 
     private static readonly TimeSpan CheckDelay = TimeSpan.FromSeconds(30);
+
+    // CYVOBEX_LICENSE_URL points a Debug build's check at this machine (stubs/licence_backend.py);
+    // a Release build always asks the licence backend.
+    private static string LicenseServerUrl =>
+#if DEBUG
+        Environment.GetEnvironmentVariable("CYVOBEX_LICENSE_URL") is { Length: > 0 } url ? url :
+#endif
+        LicenseCheckClient.SupabaseUrl;
 
     private static readonly Lazy<System.Net.Http.HttpClient> http = new(() =>
     {

@@ -233,7 +233,7 @@ public static class AlbumActions
             Browser.Flash(Loc.Lf("清理失败：{0}", ex.Message));
             return;
         }
-        Browser.ClearAlbumStatus(resetComputed: true);
+        Browser.ClearAlbumStatus(keepOffline: true);
         if (removed.Count == 0) return;
         AppHost.Undo.Push(new AlbumRowsAction(AlbumRowsAction.Kind.Clean, album.Name, removed));
         Browser.Flash(Loc.Lf("已从“{0}”去掉 {1} 项找不到的照片，Ctrl+Z 撤销", album.Name, removed.Count));

@@ -137,7 +137,7 @@ public sealed class ClayFolderPeek : Canvas
         {
             List<FileEntry> entries = await Task.Run(
                 () =>
-                    FolderScanner.Scan(folder, token: token).Files
+                    FolderScanner.Scan(folder, cancellationToken: token).Files
                         .Where(f => f.Kind == MediaKind.Image && !f.IsCloudOnly)
                         .OrderByDescending(f => f.ModifiedUtc)
                         .Take(3)
@@ -148,7 +148,7 @@ public sealed class ClayFolderPeek : Canvas
             {
                 ThumbnailResult image = await AppHost.Thumbnails.Service.GetAsync(entry, ThumbnailSize, token);
                 BitmapSource? bitmap = image.Image;
-                if (bitmap is not null && image.Source != ThumbnailSource.Placeholder)
+                if (bitmap is not null && image.Source != ThumbnailSource.SystemIcon)
                 {
                     list.Add(bitmap);
                 }

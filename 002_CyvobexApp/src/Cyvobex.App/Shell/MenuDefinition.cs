@@ -23,7 +23,7 @@ public static class MenuIds
 }
 
 /// <summary>Binding context captured when a menu is built or opened.</summary>
-public sealed record MenuContext(ContextTarget Target, IReadOnlyList<BrowserItem> Items, string FolderPath)
+public sealed record MenuContext(ContextTarget Target, IReadOnlyList<BrowserItem> Items, string? FolderPath)
 {
     public object? Source { get; init; }
 

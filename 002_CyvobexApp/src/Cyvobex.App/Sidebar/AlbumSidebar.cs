@@ -40,11 +40,11 @@ public sealed class AlbumSidebar
         foreach (var album in albums)
         {
             var a = album;
-            var node = new SidebarNode(SidebarNodeKind.Custom, () => a.Name) { GroupId = GroupId, Activate = () => open(a) };
+            var node = new SidebarNode(SidebarNodeKind.Custom, () => a.Name) { GroupId = GroupId, Activate = () => open(a),
+                IsCurrentFor = location => location is AlbumLocation albumLocation && albumLocation.Id == a.Id,
+                CustomDragOver = DragOverAlbum,
+                CustomDrop = e => DropOnAlbum(a, e) };
             node.Icon = AlbumIcon;
-            node.IsCurrentFor = location => location is AlbumLocation albumLocation && albumLocation.Id == a.Id;
-            node.CustomDragOver = DragOverAlbum;
-            node.CustomDrop = e => DropOnAlbum(a, e);
             albumsByNode[node] = a;
             group.Children.Add(node);
         }

@@ -154,7 +154,7 @@ public partial class SidebarView : UserControl
 
     private void ShowMenu(SidebarNode node, PlacementMode placement)
     {
-        var target = node.Kind == SidebarNodeKind.Custom ? ContextTarget.Extension : ContextTarget.Folder;
+        var target = node.Kind == SidebarNodeKind.Custom ? ContextTarget.SidebarCustom : ContextTarget.Folder;
         var menu = AppHost.Commands.BuildContextMenu(new MenuContext(target, [], node.Kind == SidebarNodeKind.Custom ? null : node.Path) { Source = node });
         if (menu is null) return;
         menu.PlacementTarget = Tree;

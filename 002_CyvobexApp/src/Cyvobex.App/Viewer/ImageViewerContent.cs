@@ -156,7 +156,7 @@ public sealed class ImageViewerContent : Grid, IViewerContentView
         currentError = error ?? ImageDecodeError.Simple(ImageDecodeErrorKind.Unknown, ImageContainer.Unknown, "unknown");
         view.Clear();
         errorText.Text = currentError.Describe();
-        var needsCodec = currentError.Kind == ImageDecodeErrorKind.MissingCodec;
+        var needsCodec = currentError.Kind == ImageDecodeErrorKind.MissingExtension;
         errorHint.Text = needsCodec ? Loc.L("安装后重新启动 Cyvobex 就能打开。") : "";
         errorHint.Visibility = needsCodec ? Visibility.Visible : Visibility.Collapsed;
         storeButton.Content = Loc.L("在微软商店中搜索");
@@ -179,8 +179,8 @@ public sealed class ImageViewerContent : Grid, IViewerContentView
         var product = extension switch
         {
             StoreExtension.Heif => "HEIF Image Extensions",
-            StoreExtension.HevcVideo => "HEVC Video Extensions",
-            StoreExtension.Av1Video => "AV1 Video Extension",
+            StoreExtension.Hevc => "HEVC Video Extensions",
+            StoreExtension.Av1 => "AV1 Video Extension",
             StoreExtension.Webp => "Webp Image Extensions",
             _ => "Raw Image Extension",
         };

@@ -98,6 +98,7 @@ public sealed partial class ViewerState : LocalizedObservable
 
     internal void ContentShown()
     {
+        System.Windows.Input.CommandManager.InvalidateRequerySuggested();   // toolbar: the image is there now
         if (pendingMode is { } id)
         {
             pendingMode = null;

@@ -67,7 +67,7 @@ public static class AppMigrations
 
     };
 
-    internal static void Exec(SqliteConnection c, SqliteTransaction t, string sql)
+    internal static void Exec(SqliteConnection c, SqliteTransaction? t, string sql)
     {
         using var cmd = c.CreateCommand();
         cmd.Transaction = t;

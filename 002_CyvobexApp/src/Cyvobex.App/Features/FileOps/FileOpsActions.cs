@@ -11,6 +11,7 @@ using Cyvobex.App.Services;
 using Cyvobex.App.Shell;
 using Cyvobex.App.Viewer;
 using Cyvobex.App.Views.FileOps;
+using Cyvobex.Core.ClipboardImages;
 using Cyvobex.Core.FileOps;
 using Cyvobex.Core.FileOpsUi;
 using Cyvobex.Core.Localization;
@@ -187,7 +188,7 @@ public static class FileOpsActions
             FileOpDialog.Glyph.Warning);
         return dlg.ShowModal() switch
         {
-            "BackupToLocal" => NoRecycleDeleteChoice.BackupToLocal,
+            "BackupToLocal" => NoRecycleDeleteChoice.BackupToLocalRecycle,
             "DeletePermanently" => NoRecycleDeleteChoice.DeletePermanently,
             _ => null,
         };
@@ -216,6 +217,8 @@ public static class FileOpsActions
             B.Flash(Loc.L("剪贴板正被别的程序占用，请稍后再试"), 5);
             return;
         }
+        ClipboardHasFiles = true;
+        B.SetCutPaths(cut ? paths : []);
         B.Flash(cut
             ? Loc.Lf("已剪切 {0} 项，到目标文件夹按 Ctrl+V 移动过去", paths.Count)
             : Loc.Lf("已复制 {0} 项，到目标文件夹按 Ctrl+V 粘贴", paths.Count), 5);
@@ -229,7 +232,22 @@ public static class FileOpsActions
     public static bool ClipboardHasFiles { get; internal set; }
 
     /// <summary>Whether the clipboard can be pasted into <paramref name="folder"/>.</summary>
-    public static bool CanPasteInto(string? folder) => folder != null && ClipboardHasFiles && !transferring;
+    public static bool CanPasteInto(string? folder) => folder != null && (ClipboardHasFiles || ClipboardHasImage) && !transferring;
+
+    /// <summary>Whether the clipboard holds an image (and no files), as last recorded.</summary>
+    public static bool ClipboardHasImage { get; private set; }
+
+    /// <summary>
+    /// Where paste is offered: record what the clipboard holds now, drop the cut marks once it
+    /// no longer holds files, and say whether it can be pasted into <paramref name="folder"/>.
+    /// </summary>
+    public static bool PasteOffered(string? folder)
+    {
+        ClipboardHasFiles = ProbeClipboardHasFiles();
+        ClipboardHasImage = !ClipboardHasFiles && ProbeClipboardHasImage();
+        if (!ClipboardHasFiles) B.SetCutPaths([]);
+        return CanPasteInto(folder) && !V.IsOpen;
+    }
 
 
     /// <summary>Paste the clipboard into <paramref name="folder"/> (defaults to
@@ -249,7 +267,7 @@ public static class FileOpsActions
         var content = ReadClipboard();
         if (content == null)
         {
-            B.Flash(Loc.L("剪贴板里没有文件"), 5);
+            if (!await PasteImageAsync(folder)) B.Flash(Loc.L("剪贴板里没有文件"), 5);
             return;
         }
 
@@ -263,10 +281,41 @@ public static class FileOpsActions
                 && again.Paths.Zip(content.Paths).All(p =>
                     string.Equals(p.First, p.Second, System.StringComparison.OrdinalIgnoreCase)))
             {
-                try { Clipboard.Clear(); }
+                try { Clipboard.Clear(); ClipboardHasFiles = false; B.SetCutPaths([]); }
                 catch (System.Exception e) { AppLog.Warn("fileops", "clear clipboard: " + e.Message); }
             }
         }
+    }
+
+
+    /// <summary>
+    /// Save an image copied to the clipboard (a screenshot, say) as a PNG in <paramref name="folder"/>,
+    /// so it comes back into the grid selected. False when the clipboard holds no image.
+    /// </summary>
+    static async Task<bool> PasteImageAsync(string folder)
+    {
+        IReadOnlyList<ClipboardImageData> candidates;
+        try { candidates = Clipboard.GetDataObject() is { } data ? ClipboardImage.Extract(data) : []; }
+        catch (System.Exception e) when (e is COMException or ExternalException)
+        {
+            AppLog.Warn("fileops", "read clipboard image: " + e.Message);
+            return false;
+        }
+        if (candidates.Count == 0) return false;
+
+        var path = await Task.Run(() =>
+        {
+            using var image = ClipboardImage.Decode(candidates);
+            return image == null ? null : ClipboardImage.SaveAsPng(image, folder, System.DateTime.Now);
+        });
+        if (path == null)
+        {
+            B.Flash(Loc.L("剪贴板里的图片无法读取"), 5);
+            return true;
+        }
+        AppLog.Write("fileops", "pasted clipboard image as " + path);
+        Apply(new FileChanges { Created = [path] }, Loc.Lf("已粘贴图片“{0}”", FileOpPrompts.Name(path)));
+        return true;
     }
 
 
@@ -460,11 +509,11 @@ public static class FileOpsActions
                 FileOpDialog.Glyph.Warning);
             if (dlg.ShowModal() != "Change") return;
 
-            (outcome, changes) = await Tracker.RenameAsync(path, newName, extensionConfirmed: true);
+            (outcome, changes) = await Tracker.RenameAsync(path, newName, extensionChangeConfirmed: true);
             extensionConfirmed = true;
         }
 
-        if (outcome.Failure is { Kind: FileOpErrorKind.UnsafeTarget } unsafePath)
+        if (outcome.Failure is { Kind: FileOpErrorKind.InUse } unsafePath)
         {
             // Offer to try the same name again.
             var failed = new List<FileOpFailure> { unsafePath };
@@ -710,7 +759,7 @@ public static class FileOpsActions
 
         // Offer a retry only for the failures a retry can fix.
         var retryable = canRetry
-            ? failures.Where(f => f.Kind == FileOpErrorKind.UnsafeTarget).ToList()
+            ? failures.Where(f => f.Kind == FileOpErrorKind.InUse).ToList()
             : new List<FileOpFailure>();
         var dlg = new FileOpDialog(title, heading, footer,
                 new[]
@@ -798,6 +847,17 @@ public static class FileOpsActions
         {
             AppLog.Warn("fileops", "probe clipboard: " + e.Message);
             return ClipboardHasFiles;
+        }
+    }
+
+    /// <summary>Whether the clipboard holds an image flavour <see cref="ClipboardImage"/> can read.</summary>
+    static bool ProbeClipboardHasImage()
+    {
+        try { return Clipboard.GetDataObject() is { } data && ClipboardImage.Candidates(data.GetFormats(false)).Count > 0; }
+        catch (System.Exception e)
+        {
+            AppLog.Warn("fileops", "probe clipboard image: " + e.Message);
+            return ClipboardHasImage;
         }
     }
 }

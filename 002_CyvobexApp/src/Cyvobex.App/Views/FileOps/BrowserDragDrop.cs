@@ -10,6 +10,7 @@ using Cyvobex.App.Browser;
 using Cyvobex.App.Features;
 using Cyvobex.App.Services;
 using Cyvobex.App.Shell;
+using Cyvobex.Core.FileOps;
 
 namespace Cyvobex.App.Views.FileOps;
 
@@ -29,7 +30,7 @@ public sealed class BrowserDragDrop : IBrowserDragDrop
 
         var data = new DataObject();
         data.SetData(DataFormats.FileDrop, paths);
-        data.SetData("Preferred DropEffect", new MemoryStream(BitConverter.GetBytes((int)DragDropEffects.Copy)));
+        data.SetData(FileClipboard.PreferredDropEffectFormat, new MemoryStream(BitConverter.GetBytes((int)DragDropEffects.Copy)));
         data.SetData(InternalFormat, "1");
 
         var feedback = new GiveFeedbackEventHandler(OnGiveFeedback);

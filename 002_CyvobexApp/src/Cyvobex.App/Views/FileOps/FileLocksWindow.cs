@@ -143,7 +143,7 @@ public sealed class FileLocksWindow : Window
         for (var i = 0; i < targets.Count; i++)
         {
             FileLockQueryResult result = results[targets[i]];
-            if (result.Status == FileLockQueryStatus.Blocked) blocked++;
+            if (result.Status == FileLockQueryStatus.Found) blocked++;
             AppLog.Write("fileops",
                 $"file locks: {targets[i]} -> {result.Status} {string.Join(", ", result.Holders.Select(h => $"{h.ProcessName}/{h.AppName}#{h.ProcessId}"))} {result.Error}");
 
@@ -163,7 +163,7 @@ public sealed class FileLocksWindow : Window
                 TextWrapping = TextWrapping.Wrap,
                 Margin = new Thickness(14, 0, 0, 0)
             };
-            if (result.Status != FileLockQueryStatus.Blocked)
+            if (result.Status != FileLockQueryStatus.Found)
             {
                 answer.SetResourceReference(TextBlock.ForegroundProperty, "Cyvobex.TextSecondary");
             }
@@ -180,9 +180,9 @@ public sealed class FileLocksWindow : Window
 
     private static string Describe(FileLockQueryResult r) => r.Status switch
     {
-        FileLockQueryStatus.Blocked => string.Join("\n", r.Holders.Select(Holder)),
-        FileLockQueryStatus.Free => Loc.L("没有程序在使用"),
-        FileLockQueryStatus.Unsupported => Loc.L("文件夹无法查询（只能查文件）"),
+        FileLockQueryStatus.Found => string.Join("\n", r.Holders.Select(Holder)),
+        FileLockQueryStatus.NoneFound => Loc.L("没有程序在使用"),
+        FileLockQueryStatus.Folder => Loc.L("文件夹无法查询（只能查文件）"),
         FileLockQueryStatus.TimedOut => Loc.L("查询超时，可以点「刷新」再试"),
         FileLockQueryStatus.Cancelled => Loc.L("已取消"),
         _ => Loc.Lf("查不到：{0}", r.Error ?? "")

@@ -179,12 +179,12 @@ public sealed class FileOpDialog : Window
 
     // Returns the clicked button's Id, or the cancel button's id when the
     // dialog is closed by other means.
-    public string ShowModal()
+    public string ShowModal(Window? owner = null)
     {
-        // Owned by the active window when there is one; otherwise by the
+        // Owned by the given window, else the active window when there is one; otherwise by the
         // main window, or centred on screen when neither is loaded.
         var active = Application.Current?.Windows.OfType<Window>().FirstOrDefault(w => w.IsActive && w is not FileOpDialog);
-        if ((active ?? AppHost.MainWindow) is { IsLoaded: true } parent && parent != this) Owner = parent;
+        if ((owner ?? active ?? AppHost.MainWindow) is { IsLoaded: true } parent && parent != this) Owner = parent;
         else WindowStartupLocation = WindowStartupLocation.CenterScreen;
         ShowDialog();
         return Result ?? cancelId;

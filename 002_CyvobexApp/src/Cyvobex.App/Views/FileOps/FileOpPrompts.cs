@@ -47,7 +47,7 @@ public sealed class FileOpPrompts : IFileOpPrompts
             case RecycleConfirmReason.UndoCreateFolder:
                 notes.Add(Loc.L("撤销新建文件夹：这个文件夹会移到回收站。"));
                 break;
-            case RecycleConfirmReason.Redo:
+            case RecycleConfirmReason.RedoDelete:
                 notes.Add(Loc.L("重做删除：再次把这些项目移到回收站。"));
                 break;
         }
@@ -60,8 +60,8 @@ public sealed class FileOpPrompts : IFileOpPrompts
         var other = request.CannotRecycle.Where(f => !NoRecycleBinMoves.IsNoRecycleBinFailure(f)).ToList();
         var dialog = new FileOpDialog(Title(request.Reason), lead, string.Join("\n\n", notes),
             [
-                new FileOpDialog.Button("Recycle", Loc.L("移到回收站"), Default: true),
-                new FileOpDialog.Button("Cancel", Loc.L("取消"), Cancel: true)
+                new FileOpDialog.Button("Recycle", Loc.L("移到回收站"), IsDefault: true),
+                new FileOpDialog.Button("Cancel", Loc.L("取消"), IsCancel: true)
             ],
             FileOpDialog.Glyph.Warning);
         if (noRecycle.Count > 0)
@@ -89,7 +89,7 @@ public sealed class FileOpPrompts : IFileOpPrompts
 
     private static string Title(RecycleConfirmReason reason) => reason switch
     {
-        RecycleConfirmReason.Redo => Loc.L("重做删除"),
+        RecycleConfirmReason.RedoDelete => Loc.L("重做删除"),
         RecycleConfirmReason.UndoCopy => Loc.L("撤销复制"),
         RecycleConfirmReason.UndoMove => Loc.L("撤销移动"),
         RecycleConfirmReason.UndoCreateFolder => Loc.L("撤销新建文件夹"),
@@ -113,10 +113,10 @@ public sealed class FileOpPrompts : IFileOpPrompts
                 Loc.L("保留两者：要放入的项目自动改名为“名称 (2)”。"));
             var dialog = new FileOpDialog(Loc.L("名称冲突"), lead, detail,
                 [
-                    new FileOpDialog.Button("KeepBoth", Loc.L("保留两者"), Default: true),
+                    new FileOpDialog.Button("KeepBoth", Loc.L("保留两者"), IsDefault: true),
                     new FileOpDialog.Button("Skip", Loc.L("跳过")),
                     new FileOpDialog.Button("Replace", Loc.L("替换")),
-                    new FileOpDialog.Button("Cancel", Loc.L("取消"), Cancel: true)
+                    new FileOpDialog.Button("Cancel", Loc.L("取消"), IsCancel: true)
                 ],
                 FileOpDialog.Glyph.Warning).WithCheckBox(Loc.L("之后的同名冲突都这样处理"), false);
             var choice = dialog.ShowModal() switch
@@ -165,8 +165,8 @@ public sealed class FileOpPrompts : IFileOpPrompts
             };
             var dialog = new FileOpDialog(move ? Loc.L("移动") : Loc.L("复制"), text, Loc.L("一次处理的项目较多。完成后可以按 Ctrl+Z 撤销。"),
                 [
-                    new FileOpDialog.Button("Go", move ? Loc.L("移动") : Loc.L("复制"), Default: true),
-                    new FileOpDialog.Button("Cancel", Loc.L("取消"), Cancel: true)
+                    new FileOpDialog.Button("Go", move ? Loc.L("移动") : Loc.L("复制"), IsDefault: true),
+                    new FileOpDialog.Button("Cancel", Loc.L("取消"), IsCancel: true)
                 ],
                 FileOpDialog.Glyph.Question);
             return dialog.ShowModal() == "Go";
@@ -183,15 +183,15 @@ public sealed class FileOpPrompts : IFileOpPrompts
             Loc.L("两种方式都可以按 Ctrl+Z 撤销。这个选择会记住，可以在“设置 › 文件操作”里修改。"));
         var dialog = new FileOpDialog(Loc.L("移动"), lead, detail,
             [
-                new FileOpDialog.Button("Delete", Loc.L("移动，并删除原件"), Default: true),
+                new FileOpDialog.Button("Delete", Loc.L("移动，并删除原件"), IsDefault: true),
                 new FileOpDialog.Button("Backup", Loc.L("移动，原件备份到本机回收站")),
-                new FileOpDialog.Button("Cancel", Loc.L("取消"), Cancel: true)
+                new FileOpDialog.Button("Cancel", Loc.L("取消"), IsCancel: true)
             ],
             FileOpDialog.Glyph.Warning);
         return dialog.ShowModal() switch
         {
-            "Delete" => (NoRecycleMoveMode?)NoRecycleMoveMode.Delete,
-            "Backup" => NoRecycleMoveMode.BackupToRecycleBin,
+            "Delete" => (NoRecycleMoveMode?)NoRecycleMoveMode.DeleteOriginal,
+            "Backup" => NoRecycleMoveMode.BackupToLocalRecycleBin,
             _ => null
         };
     });

@@ -65,8 +65,8 @@ public static class FileOpsSettingsSection
         var options = new (NoRecycleMoveMode? Value, string Label)[]
         {
             (null, Loc.L("下次移动时询问")),
-            (NoRecycleMoveMode.Delete, Loc.L("复制核对无误后，直接从原磁盘删除")),
-            (NoRecycleMoveMode.BackupToRecycleBin, Loc.L("原件先备份到本机回收站，再从原磁盘删除"))
+            (NoRecycleMoveMode.DeleteOriginal, Loc.L("复制核对无误后，直接从原磁盘删除")),
+            (NoRecycleMoveMode.BackupToLocalRecycleBin, Loc.L("原件先备份到本机回收站，再从原磁盘删除"))
         };
         var combo = new ComboBox { HorizontalAlignment = System.Windows.HorizontalAlignment.Left, MinWidth = 320 };
         AutomationProperties.SetAutomationId(combo, "Settings.FileOps.NoRecycleMove");

@@ -13,7 +13,6 @@ using Cyvobex.Core.Diagnostics;
 using Cyvobex.Core.Licensing;
 using Cyvobex.Core.Localization;
 using Cyvobex.Core.Settings;
-using Cyvobex.Core.Themes;
 
 namespace Cyvobex.App.Services;
 

@@ -77,7 +77,7 @@ public sealed class ViewMenuFeature : IAppFeature
         };
 
     /// <summary>排序菜单：各排序键（单选）+ 升序/降序（单选）。</summary>
-    private static IEnumerable<UiCommand> SortChildren()
+    private static IEnumerable<UiCommand?> SortChildren()
     {
         foreach (var key in BrowseSortKeys.All)
         {

@@ -105,7 +105,7 @@ public sealed class CommandRegistry
         Loc.Changed += () => menu.Dispatcher.BeginInvoke(() =>
         {
             foreach (MenuItem top in menu.Items)
-                top.Header = MenuIds.TopLevel.First(t => t.Id == (string)top.Tag).Text();
+                top.Header = MenuIds.TopLevel.First(t => t.Id == (string)top.Tag).Header();
         });
     }
 
@@ -138,7 +138,7 @@ public sealed class CommandRegistry
         int? currentGroup = null;
         foreach (var (group, cmd) in entries)
         {
-            if (cmd == null) continue;
+            if (cmd == null || !cmd.IsShown) continue;
             if (currentGroup is { } g && g != group && target.Count > 0)
                 target.Add(new Separator());
             currentGroup = group;
@@ -174,7 +174,7 @@ public sealed class CommandRegistry
                 foreach (var child in children())
                 {
                     if (child == null) item.Items.Add(new Separator());
-                    else item.Items.Add(CreateMenuItem(child));
+                    else if (child.IsShown) item.Items.Add(CreateMenuItem(child));
                 }
             };
         }
@@ -213,6 +213,15 @@ public sealed class CommandRegistry
         button.ToolTip = cmd.ToolTipText;
         AutomationProperties.SetName(button, cmd.ToolTipText);
         AutomationIdFor(button, $"Cmd.{cmd.Id}");
+
+        if (cmd.IsVisible is { } isVisible)
+        {
+            // A hidden command leaves the bar; shown again when the commands are re-queried.
+            EventHandler update = (_, _) => button.Visibility = isVisible() ? Visibility.Visible : Visibility.Collapsed;
+            update(null, EventArgs.Empty);
+            button.Resources["Cyvobex.VisibilityHandler"] = update;
+            CommandManager.RequerySuggested += update;
+        }
 
         if (cmd.IsChecked is { } isChecked)
         {

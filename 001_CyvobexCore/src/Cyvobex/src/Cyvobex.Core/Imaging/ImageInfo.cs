@@ -201,7 +201,7 @@ public static class ImageInfoReader
             ExposureTimeSeconds = Positive(sub, ExifSubIfdDirectory.TagExposureTime),
             FocalLengthMm = Positive(sub, ExifSubIfdDirectory.TagFocalLength),
             FocalLength35mm = sub is not null
-                && sub.TryGetInt32(ExifSubIfdDirectory.TagFocalLength35, out int f35) && f35 > 0
+                && sub.TryGetInt32(ExifSubIfdDirectory.Tag35MMFilmEquivFocalLength, out int f35) && f35 > 0
                     ? f35
                     : null,
         };

@@ -25,7 +25,7 @@ internal static class DatabaseSalvage {
     /// 别去碰那个文件：留在原地以后什么工具还能捞。部分移动已经发生过就回滚，
     /// 回滚也不行说明那个文件已经改过名，数据没丢，只记一条日志。
     /// </summary>
-    public static bool TrySetAside(string fullPath, DateTime localNow, out List<(string From, string To)> moved, out string? error) {
+    public static bool TrySetAside(string fullPath, DateTime localNow, out List<(string OriginalPath, string NewPath)> moved, out string? error) {
         moved = [];
         error = null;
         string[] suffixes = ["", "-wal", "-shm", "-journal"];
@@ -53,9 +53,9 @@ internal static class DatabaseSalvage {
             error = ex.Message;
             for (int i = moved.Count - 1; i >= 0; i--) {
                 try {
-                    File.Move(moved[i].To, moved[i].From);
+                    File.Move(moved[i].NewPath, moved[i].OriginalPath);
                 } catch (Exception revert) {
-                    Diag.Error(LogArea, $"改名保留失败后改回原名也失败（文件还在新名字下）: {moved[i].To} -> {moved[i].From}: {revert.Message}");
+                    Diag.Error(LogArea, $"改名保留失败后改回原名也失败（文件还在新名字下）: {moved[i].NewPath} -> {moved[i].OriginalPath}: {revert.Message}");
                 }
             }
             moved.Clear();
@@ -81,7 +81,7 @@ internal static class DatabaseSalvage {
             foreach ((string From, string To) in result.PreservedFiles) {
                 string suffix = To[result.DamagedFilePath.Length..];
                 if (suffix is "" or "-wal" or "-journal") {
-                    File.Copy(From, copy + suffix);
+                    File.Copy(To, copy + suffix);
                 }
             }
             using SqliteConnection source = DatabaseOpener.Connect(copy, SqliteOpenMode.ReadWrite, false);

@@ -66,7 +66,7 @@ public static class FileTransfer
             {
                 if (!move)
                 {
-                    var copy = FileOpsIO.UniquePath(folder, name, isDir, keptFirst: true, reserved);
+                    var copy = FileOpsIO.UniquePath(folder, name, isDir, copySuffix: true, reserved);
                     reserved.Add(copy);
                     plan.Items.Add(new TransferPlanItem(source, copy, false));
                 }
@@ -91,7 +91,7 @@ public static class FileTransfer
                         plan.Items.Add(new TransferPlanItem(source, destination, true));
                         continue;
                     default:
-                        var renamed = FileOpsIO.UniquePath(folder, name, isDir, keptFirst: false, reserved);
+                        var renamed = FileOpsIO.UniquePath(folder, name, isDir, copySuffix: false, reserved);
                         reserved.Add(renamed);
                         plan.Items.Add(new TransferPlanItem(source, renamed, false));
                         continue;
@@ -247,7 +247,7 @@ public static class FileTransfer
             {
                 try
                 {
-                    if (mode == NoRecycleMoveMode.Delete)
+                    if (mode == NoRecycleMoveMode.DeleteOriginal)
                     {
                         // 删之前再核对一次副本
                         NoRecycleBinMoves.RemoveVerifiedOriginal(item.Source, item.Destination);

@@ -12,7 +12,6 @@ using Cyvobex.App.Shell;
 using Cyvobex.App.Views.Present;
 using Cyvobex.Core.Imaging;
 using Cyvobex.Core.Localization;
-using Cyvobex.Core.Paths;
 using Cyvobex.Core.Settings;
 
 namespace Cyvobex.App.Features;

@@ -4,7 +4,7 @@ using Cyvobex.Core.Localization;
 
 namespace Cyvobex.App.Features;
 
-/// <summary>全选 / 反选 / 全部不选（编辑菜单）。</summary>
+/// <summary>全选 / 反选 / 全部不选（编辑菜单），以及右栏里选中项的信息。</summary>
 public sealed class SelectionFeature : IAppFeature
 {
     public void Register()
@@ -33,5 +33,8 @@ public sealed class SelectionFeature : IAppFeature
             Execute = () => AppHost.Browser.Selection.InvertSelection(),
             CanExecute = () => AppHost.Browser.Items.Count > 0 && !AppHost.Viewer.IsOpen,
         });
+
+        // 右栏：选中项的文件信息。
+        AppHost.Extensions.AddInfoSection(100, ImageInfoSection.Create);
     }
 }

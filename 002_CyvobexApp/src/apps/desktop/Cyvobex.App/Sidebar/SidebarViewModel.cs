@@ -7,9 +7,11 @@ using Cyvobex.App.Services;
 using Microsoft.Win32;
 using System.Runtime.InteropServices;
 using System.Security.Principal;
-using Localization = Cyvobex.Core.Localization;
 
 namespace Cyvobex.App.Sidebar;
+
+// Inside the namespace: Cyvobex.App.Localization would hide an alias declared outside it.
+using Localization = Cyvobex.Core.Localization;
 
 /// <summary>
 /// Sidebar groups: quick access, cloud roots, this PC's drives and recently opened folders.
@@ -107,7 +109,7 @@ public sealed class SidebarViewModel
         }
 
         // Pinned folders (user-pinned via the card context menu).
-        var pinnedIcon = ShellIcons.Folder();
+        var pinnedIcon = ShellIcons.Folder(32);
         foreach (var pin in AppHost.BrowsingState.PinnedFolders)
         {
             string path = pin.Path;
@@ -162,8 +164,8 @@ public sealed class SidebarViewModel
 
     private static async Task SetIconAsync(SidebarNode node, string path)
     {
-        node.Icon = ShellIcons.Folder(); // instant fallback; replaced once the real icon resolves
-        if (await ShellIcons.ForPathAsync(path) is { } icon)
+        node.Icon = ShellIcons.Folder(32); // instant fallback; replaced once the real icon resolves
+        if (await ShellIcons.ForPathAsync(path, 32) is { } icon)
         {
             node.Icon = icon;
         }
@@ -178,7 +180,7 @@ public sealed class SidebarViewModel
         }
 
         recent.Children.Clear();
-        ImageSource icon = ShellIcons.Folder();
+        ImageSource icon = ShellIcons.Folder(32);
         foreach (string folder in folders)
         {
             string leaf = Path.GetFileName(folder.TrimEnd('\\'));
@@ -233,7 +235,7 @@ public sealed class SidebarViewModel
 
     private static async Task SetDriveIconAsync(SidebarNode node, string root)
     {
-        if (await ShellIcons.ForPathAsync(root) is { } icon)
+        if (await ShellIcons.ForPathAsync(root, 32) is { } icon)
             node.Icon = icon;
     }
 

@@ -4,9 +4,11 @@ using System.Text;
 using System.Windows;
 using System.Windows.Automation;
 using System.Windows.Controls;
+using System.Windows.Input;
 using Microsoft.Win32;
 using Cyvobex.App.Services;
 using Cyvobex.App.Shell;
+using Cyvobex.App.Views;
 using Cyvobex.Core.Localization;
 
 namespace Cyvobex.App.Features;
@@ -31,6 +33,14 @@ public sealed class DefaultViewerFeature : IAppFeature
     public void Register()
     {
         AppHost.Extensions.AddSettingsSection(50, () => Loc.L("默认看图软件"), CreateSettingsSection);
+
+        // 帮助菜单里的「设置」：语言、更新、版本和激活码都在设置窗口里（不只从 Pro 提示进）。
+        AppHost.Commands.AddMenu(MenuIds.Help, 100, 10, new UiCommand
+        {
+            Id = "app.settings", Label = () => Loc.L("设置(_S)…"),
+            Keys = [new KeyChord(Key.OemComma, ModifierKeys.Control)], Scope = KeyScope.Window,
+            Execute = () => SettingsWindow.ShowSingleton(AppHost.MainWindow),
+        });
     }
 
     private static FrameworkElement CreateSettingsSection()
