@@ -229,7 +229,7 @@ public sealed class BatchFeature : IAppFeature
         confirm.Checked += (_, _) => settings.SetConfirmBeforeReplace(true);
         confirm.Unchecked += (_, _) => settings.SetConfirmBeforeReplace(false);
         panel.Children.Add(confirm);
-        panel.Children.Add(BatchUi.Note(Loc.L("批量处理选择“替换原图”时，开始前先确认。原图会先移到回收站，可以放回。"), wrap: false));
+        panel.Children.Add(BatchUi.Note(Loc.L("批量处理选择“替换原图”时，开始前先确认。原图会先移到回收站，可以放回。")));
         return panel;
     }
 }

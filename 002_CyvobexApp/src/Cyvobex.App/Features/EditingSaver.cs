@@ -164,7 +164,7 @@ public static class EditingSaver
         }
 
         // Record the export (best effort).
-        WriteExportRecord(kind, path, result.OutputPath, mode, parameters);
+        WriteExportRecord(path, result.OutputPath, EditKinds.Operation(kind), mode == EditSaveMode.Copy ? "copy" : "overwrite", parameters);
         return result;
 
         string Copy()
@@ -206,8 +206,8 @@ public static class EditingSaver
     /// Indexes the source picture when the database does not know it yet, then records
     /// the export. Failures are only logged.
     /// </summary>
-    private static void WriteExportRecord(EditKind kind, string source, string output,
-        EditSaveMode mode, string parameters)
+    internal static void WriteExportRecord(string source, string output,
+        string operation, string mode, string parameters)
     {
         try
         {
@@ -227,8 +227,7 @@ public static class EditingSaver
                     LastScannedAt = now,
                 });
             }
-            db.InsertExportRecords([new ExportEntry(source, output)], EditKinds.Operation(kind),
-                mode == EditSaveMode.Copy ? "copy" : "overwrite", parameters);
+            db.InsertExportRecords([new ExportEntry(source, output)], operation, mode, parameters);
         }
         catch (Exception ex)
         {
@@ -242,9 +241,9 @@ public static class EditingSaver
         var settings = SettingsService.Load();
         switch (settings.EditSaveBehavior)
         {
-            case EditSaveBehavior.AlwaysCopy:
+            case EditSaveBehavior.SaveCopy:
                 return EditSaveMode.Copy;
-            case EditSaveBehavior.AlwaysOverwrite:
+            case EditSaveBehavior.Overwrite:
                 return EditSaveMode.Overwrite;
             default:
                 var dialog = new EditSaveModeDialog(kind) { Owner = AppHost.MainWindow };
@@ -255,8 +254,8 @@ public static class EditingSaver
                 if (dialog.Remember)
                 {
                     settings.SetEditSaveBehavior(choice == EditSaveMode.Copy
-                        ? EditSaveBehavior.AlwaysCopy
-                        : EditSaveBehavior.AlwaysOverwrite);
+                        ? EditSaveBehavior.SaveCopy
+                        : EditSaveBehavior.Overwrite);
                 }
                 return choice;
         }

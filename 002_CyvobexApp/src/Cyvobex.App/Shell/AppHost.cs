@@ -121,8 +121,7 @@ public static class AppHost
         IsInitialized = false;
         Browser.Dispose();
         UiState.Flush();
-        Thumbnails.CancelAll();
-        Thumbnails.Service.Dispose();
+        Thumbnails.Dispose();
         Database.Dispose();
         AppLog.Write("shell", "shut down");
     }

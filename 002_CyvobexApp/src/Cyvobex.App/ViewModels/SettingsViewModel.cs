@@ -15,7 +15,7 @@ public sealed class SettingsViewModel : LocalizedObservable
     public LicenseViewModel License { get; } = new();
 
     // 单例；暴露给 XAML 做绑定源。
-    public UpdateViewModel Update => UpdateViewModel.Instance;
+    public UpdateViewModel Update => UpdateViewModel.Instance!;
 
     // ---- 语言 ----
 

@@ -7,7 +7,7 @@ namespace Cyvobex.App.Views
 {
     public partial class SettingsWindow : Window
     {
-        private static SettingsWindow open;
+        private static SettingsWindow? open;
 
         public SettingsWindow()
         {
@@ -67,7 +67,7 @@ namespace Cyvobex.App.Views
             }
         }
 
-        public static void ShowSingleton(Window owner)
+        public static void ShowSingleton(Window? owner)
         {
             if (open != null)
             {
@@ -94,7 +94,7 @@ namespace Cyvobex.App.Views
         {
             try
             {
-                string path = await Services.DiagnosticReportService.ExportAsync(this, MainWindow.DescribeState());
+                string? path = await Services.DiagnosticReportService.ExportAsync(this, MainWindow.DescribeState());
                 if (path != null)
                 {
                     Services.Dialogs.Info(Cyvobex.Core.Localization.Loc.Lf("诊断信息已保存到：\n{0}", path), owner: this);

@@ -90,12 +90,12 @@ public sealed class AdjustPanel
         rotateRow.Children.Add(fullCanvas);
         rotateRow.Children.Add(cropToFill);
         var rotate = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
-        rotate.Children.Add(EditingUi.IconButton("\uE80C", Loc.L("向左旋转 90°"), "Adjust.RotateLeft", rotateLeft, isTogglePressed: true));
-        rotate.Children.Add(EditingUi.IconButton("\uE80D", Loc.L("向右旋转 90°"), "Adjust.RotateRight", rotateRight, isTogglePressed: true));
+        rotate.Children.Add(EditingUi.IconButton("\uE80C", Loc.L("向左旋转 90°"), "Adjust.RotateLeft", rotateLeft, iconFont: true));
+        rotate.Children.Add(EditingUi.IconButton("\uE80D", Loc.L("向右旋转 90°"), "Adjust.RotateRight", rotateRight, iconFont: true));
         flipH = EditingUi.IconButton("⇋", Loc.L("水平翻转（左右镜像）"), "Adjust.FlipHorizontal",
-            () => set(get() with { FlipHorizontal = !get().FlipHorizontal }), isTogglePressed: false);
+            () => set(get() with { FlipHorizontal = !get().FlipHorizontal }), iconFont: false);
         flipV = EditingUi.IconButton("⇅", Loc.L("垂直翻转（上下镜像）"), "Adjust.FlipVertical",
-            () => set(get() with { FlipVertical = !get().FlipVertical }), isTogglePressed: false);
+            () => set(get() with { FlipVertical = !get().FlipVertical }), iconFont: false);
         rotate.Children.Add(flipH);
         rotate.Children.Add(flipV);
 

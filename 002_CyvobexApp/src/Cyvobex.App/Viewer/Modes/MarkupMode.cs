@@ -74,14 +74,14 @@ public sealed class MarkupMode : EditingModeBase
 
     /// <summary>Export-time burn-in: annotations are captured now in view pixel dimensions
     /// and burned into the full-resolution pixels, with the parameter JSON.</summary>
-    protected override Func<SKBitmap, (SKBitmap Bitmap, string Parameters)> CreateRenderer()
+    protected override Func<SKBitmap, (SKBitmap Surface, string Parameters)> CreateRenderer()
     {
         overlay?.CommitEditing();
         var annotations = state!.Annotations
             .Where(a => a.Kind != MarkupTool.Text || a.Text.Length > 0).ToList();
-        var w = View.ImagePixelWidth; var h = View.ImagePixelHeight;
+        var w = View!.ImagePixelWidth; var h = View.ImagePixelHeight;
         return Render; // full-res may differ from the view's pixel size — scale the annotations then
-        (SKBitmap Bitmap, string Parameters) Render(SKBitmap full)
+        (SKBitmap Surface, string Parameters) Render(SKBitmap full)
         {
             var scaled = full.Width == w && full.Height == h ? annotations
                 : annotations.Select(a => Scale(a, (float)full.Width / w, (float)full.Height / h)).ToList();

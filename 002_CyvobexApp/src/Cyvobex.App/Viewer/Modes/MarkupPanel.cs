@@ -37,7 +37,7 @@ public sealed class MarkupPanel
                 MarkupTool.Arrow => ("↗", false),
                 MarkupTool.Rectangle => ("▭", false),
                 MarkupTool.Ellipse => ("◯", false),
-                MarkupTool.StepNumber => ("\uE76D", true),  // 数字图标：E76D
+                MarkupTool.Freehand => ("\uE76D", true),    // 画笔图标：E76D
                 _ => ("A", false),                                 // 文字
             };
             var kind = t;

@@ -321,14 +321,14 @@ public sealed class WatermarkEditorWindow : Window
             if (layersChanged || layerList.Items.Count != canvas.Layers.Count)
             {
                 layerList.Items.Clear();
-                foreach (var layer in canvas.Layers)
+                foreach (var listed in canvas.Layers)
                 {
                     var item = new ListBoxItem
                     {
-                        Content = (layer.Kind == WatermarkLayerKind.Text ? "T  " : "▣  ") + layer.DisplayName,
-                        Tag = layer.Id,
+                        Content = (listed.Kind == WatermarkLayerKind.Text ? "T  " : "▣  ") + listed.DisplayName,
+                        Tag = listed.Id,
                     };
-                    AutomationProperties.SetName(item, layer.DisplayName);
+                    AutomationProperties.SetName(item, listed.DisplayName);
                     layerList.Items.Add(item);
                 }
             }
@@ -389,7 +389,7 @@ public sealed class WatermarkEditorWindow : Window
             properties.Children.Add(BatchUi.Row(Loc.L("颜色"),
                 ColorPicker(layer.ColorHex, c => Update(l => l with { ColorHex = c }))));
 
-            var fontSize = BatchUi.SliderRow(Loc.L("字号"), 1, 50, Math.Clamp(layer.SizePercent, 1, 50), 8, BatchUi.Percent,
+            (DockPanel row, Slider slider) fontSize = BatchUi.SliderRow(Loc.L("字号"), 1, 50, Math.Clamp(layer.SizePercent, 1, 50), 8, BatchUi.Percent,
                 v =>
                 {
                     if (!updating) Update(l => l with { SizePercent = v });
@@ -399,7 +399,7 @@ public sealed class WatermarkEditorWindow : Window
         }
         else
         {
-            var logoSize = BatchUi.SliderRow(Loc.L("大小"), 2, 100, Math.Clamp(layer.SizePercent, 2, 100), 20, BatchUi.Percent,
+            (DockPanel row, Slider slider) logoSize = BatchUi.SliderRow(Loc.L("大小"), 2, 100, Math.Clamp(layer.SizePercent, 2, 100), 20, BatchUi.Percent,
                 v =>
                 {
                     if (!updating) Update(l => l with { SizePercent = v });
@@ -408,7 +408,7 @@ public sealed class WatermarkEditorWindow : Window
             size = logoSize.slider;
         }
 
-        var op = BatchUi.SliderRow(Loc.L("透明度"), 0, 100, layer.Opacity, 100, BatchUi.Percent,
+        (DockPanel row, Slider slider) op = BatchUi.SliderRow(Loc.L("透明度"), 0, 100, layer.Opacity, 100, BatchUi.Percent,
             v =>
             {
                 if (!updating) Update(l => l with { Opacity = v });
@@ -416,7 +416,7 @@ public sealed class WatermarkEditorWindow : Window
         properties.Children.Add(op.row);
         opacity = op.slider;
 
-        var rot = BatchUi.SliderRow(Loc.L("旋转"), 0, 360, layer.Rotation, 0, v => $"{Math.Round(v):0}°",
+        (DockPanel row, Slider slider) rot = BatchUi.SliderRow(Loc.L("旋转"), 0, 360, layer.Rotation, 0, v => $"{Math.Round(v):0}°",
             v =>
             {
                 if (!updating) Update(l => l with { Rotation = v });
@@ -573,7 +573,7 @@ public sealed class WatermarkEditorWindow : Window
         var settings = SettingsService.Load();
         switch (settings.EditSaveBehavior)
         {
-            case Core.Settings.EditSaveBehavior.Copy:
+            case Core.Settings.EditSaveBehavior.SaveCopy:
                 return SaveMode.Copy;
             case Core.Settings.EditSaveBehavior.Overwrite:
                 return SaveMode.Overwrite;
@@ -588,14 +588,14 @@ public sealed class WatermarkEditorWindow : Window
         var mode = button switch { 0 => (SaveMode?)SaveMode.Copy, 1 => SaveMode.Overwrite, _ => null };
         if (mode is { } && remember)
             settings.SetEditSaveBehavior(mode == SaveMode.Copy
-                ? Core.Settings.EditSaveBehavior.Copy : Core.Settings.EditSaveBehavior.Overwrite);
+                ? Core.Settings.EditSaveBehavior.SaveCopy : Core.Settings.EditSaveBehavior.Overwrite);
         return mode;
     }
 
     private async Task SaveAsync()
     {
         if (saving || canvas.Layers.Count == 0) return;
-        if (!ProGate.Require(ProFeature.ImageEdit, this)) return;
+        if (!LicenseService.RequirePro(ProFeature.Watermark, this)) return;
         var mode = ChooseSaveMode();
         if (mode is not { } saveMode) return;
 

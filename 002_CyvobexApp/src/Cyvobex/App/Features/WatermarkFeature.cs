@@ -12,7 +12,7 @@ namespace Cyvobex.App.Features;
 /// <summary> 添加水印入口：图像菜单、查看器与浏览区右键 → 添加水印…</summary>
 public sealed class WatermarkFeature : IAppFeature
 {
-    private static BrowserItem Target()
+    private static BrowserItem? Target()
     {
         if (AppHost.Viewer.IsOpen)
         {
@@ -23,12 +23,12 @@ public sealed class WatermarkFeature : IAppFeature
         return st.SelectedItems.Count == 1 && st.SelectedItems[0].IsImage ? st.SelectedItems[0] : null;
     }
 
-    private static bool CanOpen(BrowserItem item) =>
+    private static bool CanOpen(BrowserItem? item) =>
         item is { IsImage: true } && WatermarkEditorWindow.CanWatermark(item.Path);
 
     private static void Open(BrowserItem item)
     {
-        if (!ProGate.Require(ProFeature.Watermark)) return;
+        if (!LicenseService.RequirePro(ProFeature.Watermark, AppHost.MainWindow)) return;
         AppLog.Write("watermark", "open editor: " + item.Path);
         AppHost.Windows.Show(new WatermarkEditorWindow(item.Path));
     }

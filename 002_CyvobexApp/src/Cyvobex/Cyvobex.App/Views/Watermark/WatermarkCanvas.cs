@@ -198,7 +198,7 @@ internal sealed class WatermarkCanvas : FrameworkElement
 
     private (double W, double H) LayerSize(WatermarkLayer layer, int cw, int ch)
     {
-        if (layer.Kind == WatermarkLayerKind.Logo)
+        if (layer.Kind == WatermarkLayerKind.Image)
         {
             var width = Math.Max(cw * layer.SizePercent / 100.0, 1);
             var logo = Logo(layer.ImagePath);
@@ -434,7 +434,7 @@ internal sealed class WatermarkCanvas : FrameworkElement
         var anchor = center + Rotate(new Vector(-rect.Width / 2, -rect.Height / 2), rot);
         var local = Rotate(ToPixel(view) - anchor, -rot); // corner→mouse vector in layer-local space
         var currentW = Math.Max(local.X, cw * 0.005);
-        var max = layer.Kind == WatermarkLayerKind.Logo ? 100.0 : 50;
+        var max = layer.Kind == WatermarkLayerKind.Image ? 100.0 : 50;
         layers[i] = layer with { SizePercent = Math.Clamp(layer.SizePercent * currentW / rect.Width, 1, max) };
     }
 

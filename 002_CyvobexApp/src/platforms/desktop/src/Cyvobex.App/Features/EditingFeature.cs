@@ -56,7 +56,7 @@ public sealed class EditingFeature : IAppFeature
             Label = () => Loc.L("调整…"),
             Icon = "\uE9E9",                                // Adjust
             ToolTip = () => Loc.L("旋转 / 亮度 / 对比度 / 饱和度（A）"),
-            Keys = new KeyChord(Key.A),
+            Keys = [new KeyChord(Key.A)],
             Scope = KeyScope.Viewer,
             Execute = () => Run("adjust"),
             CanExecute = () => CanRun(),
@@ -89,16 +89,16 @@ public sealed class EditingFeature : IAppFeature
         };
 
         // 影院顶部工具栏（图标）
-        commands.AddViewerToolbar(ordinal: 410, crop);
-        commands.AddViewerToolbar(ordinal: 420, adjust);
-        commands.AddViewerToolbar(ordinal: 430, markup);
+        commands.AddViewerToolbar(order: 410, crop);
+        commands.AddViewerToolbar(order: 420, adjust);
+        commands.AddViewerToolbar(order: 430, markup);
 
         // 主菜单「图片」分组 —— 在浏览页或打开图片时可用
-        commands.AddMenu("image", ordinal: 500, subOrder: 10, crop);
-        commands.AddMenu("image", ordinal: 500, subOrder: 20, adjust);
-        commands.AddMenu("image", ordinal: 500, subOrder: 30, markup);
-        commands.AddMenu("image", ordinal: 500, subOrder: 40, flipH);
-        commands.AddMenu("image", ordinal: 500, subOrder: 50, flipV);
+        commands.AddMenu("image", group: 500, order: 10, crop);
+        commands.AddMenu("image", group: 500, order: 20, adjust);
+        commands.AddMenu("image", group: 500, order: 30, markup);
+        commands.AddMenu("image", group: 500, order: 40, flipH);
+        commands.AddMenu("image", group: 500, order: 50, flipV);
 
         // 右键菜单（浏览页 / 影院的选中图片）
         foreach (var target in new[] { ContextTarget.Items, ContextTarget.Viewer })

@@ -1,0 +1,57 @@
+using Cyvobex.Core.Data;
+
+namespace Cyvobex.Tests.Browsing;
+
+public sealed class BrowsingStateStoreTests : IDisposable
+{
+    private readonly string dir = Directory.CreateTempSubdirectory("cyvobex-browsing-").FullName;
+
+    public void Dispose() => Directory.Delete(dir, recursive: true);
+
+    private string File => Path.Combine(dir, "browsing.json");
+
+    private string Folder(string name) => Path.Combine(dir, name);
+
+    [Fact]
+    public void PinsAndRecentsAreKeptAcrossARestart()
+    {
+        var store = new BrowsingStateStore(File);
+        Assert.True(store.Pin(Folder("a")));
+        Assert.True(store.Pin(Folder("b")));
+        store.RecordRecent(Folder("x"));
+
+        var reopened = new BrowsingStateStore(File);
+        Assert.Equal([Folder("a"), Folder("b")], reopened.PinnedFolders.Select(p => p.Path));
+        Assert.Equal([Folder("x")], reopened.RecentFolders);
+        Assert.Null(reopened.LastError);
+    }
+
+    [Fact]
+    public void APinIsOneFolderHoweverItIsSpelled()
+    {
+        var store = new BrowsingStateStore(File);
+        store.Pin(Folder("a"));
+
+        Assert.False(store.Pin(Folder("a") + Path.DirectorySeparatorChar));
+        Assert.True(store.IsPinned(Folder("a") + Path.DirectorySeparatorChar));
+        Assert.True(store.Unpin(Folder("a")));
+        Assert.False(store.Unpin(Folder("a")));
+        Assert.Empty(store.PinnedFolders);
+    }
+
+    [Fact]
+    public void RecentsPutTheLatestFirstOnceAndKeepTen()
+    {
+        var store = new BrowsingStateStore(File);
+        for (int i = 0; i < 12; i++) store.RecordRecent(Folder("f" + i));
+        store.RecordRecent(Folder("f5") + Path.DirectorySeparatorChar);
+
+        Assert.Equal(BrowsingStateStore.MaxRecentFolders, store.RecentFolders.Count);
+        Assert.Equal(Folder("f5"), store.RecentFolders[0]);
+        Assert.Single(store.RecentFolders, Folder("f5"));
+        Assert.DoesNotContain(Folder("f1"), store.RecentFolders);
+
+        Assert.True(store.RemoveRecent(Folder("f5")));
+        Assert.Equal(Folder("f11"), store.RecentFolders[0]);
+    }
+}
