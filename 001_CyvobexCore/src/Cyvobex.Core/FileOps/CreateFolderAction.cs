@@ -27,7 +27,7 @@ internal sealed class CreateFolderAction : IUndoableAction
             return UndoStepResult.Cancelled(this, Loc.L("已取消撤销新建文件夹，可再按 Ctrl+Z 撤销"));
         var (recycled, failure) = service.Environment.RecycleBin.RecycleOne(path);
         if (recycled is null)
-            return new UndoStepResult(null, null, failure?.Message ?? "") { Failures = failure is null ? [] : [failure] };
+            return new UndoStepResult(null, null, failure!.Message) { Failures = new[] { failure } };
         return new UndoStepResult(new CreateFolderAction(service, path, !applied), null,
             Loc.Lf("已撤销新建文件夹“{0}”", name)) { RecycledItems = new[] { recycled } };
     }

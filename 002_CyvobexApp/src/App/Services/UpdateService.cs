@@ -53,7 +53,7 @@ public static class UpdateService
     public static void CancelScheduledInstall()
     {
         scheduled = null;
-        PendingUpdate.Take(PendingFile);
+        File.Delete(PendingFile);
         AppLog.Write("update", "scheduled install cancelled");
     }
 

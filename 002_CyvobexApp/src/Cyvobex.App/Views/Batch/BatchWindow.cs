@@ -7,7 +7,6 @@ using Cyvobex.App.Services;
 using Cyvobex.App.Shell;
 using Cyvobex.App.Views.Watermark;
 using Cyvobex.Core.Batch;
-using Cyvobex.Core.Data;
 using Cyvobex.Core.Editing;
 using Cyvobex.Core.Licensing;
 using Cyvobex.Core.Localization;
@@ -232,7 +231,7 @@ public sealed class BatchWindow : Window
                 status.Text = Loc.Lf("正在处理 {0}/{1}：{2}", p.Done, p.Total, p.FileName);
             });
             var summary = await BatchProcessor.RunAsync(sources, job, env, report, running.Token);
-            Finish(summary, job, env);
+            Finish(summary, job);
         }
         catch (Exception ex)
         {
@@ -250,7 +249,7 @@ public sealed class BatchWindow : Window
     }
 
     /// <summary>结果入列表、写导出日志、替换原图的那几张进撤销栈，再让图库重读。</summary>
-    private void Finish(BatchSummary summary, BatchSettings job, Cyvobex.Core.FileOps.FileOpsEnvironment env)
+    private void Finish(BatchSummary summary, BatchSettings job)
     {
         foreach (var r in summary.Results)
             results.Items.Add(r.Succeeded ? $"✓ {r.FileName} → {Path.GetFileName(r.OutputPath)}" : $"✗ {r.FileName}：{r.Error}");
@@ -258,30 +257,19 @@ public sealed class BatchWindow : Window
         var done = BatchProcessor.SucceededEntries(summary);
         var failed = summary.Results.Count(r => !r.Succeeded);
         AppLog.Write("batch", $"done {done.Count}/{summary.Total}, failed {failed}, cancelled={summary.Cancelled}");
-        try
-        {
-            AppHost.Database.InsertExportRecords(done.Select(d => new ExportEntry(d.Source, d.Output)),
-                job.OperationSummary, job.SaveMode, job.ParametersJson);
-        }
-        catch (Exception ex)
-        {
-            AppLog.Warn("batch", "export records failed: " + ex.Message);
-        }
+        EditOutputs.LogExports(done, job.OperationSummary, job.SaveMode, job.ParametersJson);
 
-        var swaps = summary.Results
-            .Where(r => r.Succeeded && r.RecycledOriginal is not null)
-            .Select(r => new FileSwap(r.OutputPath!, r.SourcePath, r.RecycledOriginal!))
-            .ToList();
+        var replaced = summary.Results.Where(r => r.Succeeded && r.RecycledOriginal is not null).ToList();
+        var swaps = replaced.Select(r => new FileSwap(r.OutputPath!, r.SourcePath, r.RecycledOriginal!)).ToList();
         if (swaps.Count > 0)
-            AppHost.Undo.Push(new FileSwapUndoAction(swaps, () => Loc.L("批处理"), env));
+        {
+            EditOutputs.RaiseMoves(replaced.Select(r => (r.SourcePath, r.OutputPath!)).ToList());
+            EditOutputs.PushReplaceUndo(swaps, () => Loc.L("批处理"));
+        }
 
         status.Text = Loc.Lf("完成 {0} 张，失败 {1} 张", done.Count, failed)
             + (summary.Cancelled ? Loc.L("（已停止）") : "")
             + (swaps.Count > 0 ? Loc.L("。Ctrl+Z 可放回原图") : "");
-        if (done.Count > 0)
-        {
-            AppHost.Browser.Refresh(null);
-            if (swaps.Count > 0) AppHost.Viewer.Reload(swaps.Select(s => s.Remove).ToList());
-        }
+        if (done.Count > 0) EditOutputs.Refresh(done.Select(d => d.Output).ToList());
     }
 }

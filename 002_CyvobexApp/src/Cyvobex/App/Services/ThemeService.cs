@@ -116,7 +116,7 @@ public static class ThemeService
         // 自绘控件插在主题色之后:经典亮色维持平台回归不挂载(规格 §4.4);
         // 暗色叠经典明暗收口样式;主题种子由 ThemedControls 内共享 DynamicResource 复用。
         var themedControls = dark || ActiveKind != ThemeKind.Classic;
-        Replace(merged, 2, themedControls ? new Uri(ThemesDir + "ThemedControls.xaml", UriKind.Relative) : null);
+        Replace(merged, 2, themedControls ? new Uri("Themes/ThemedControls.xaml", UriKind.Relative) : null);
         Replace(merged, 3, ShellStylesUri(ActiveKind));
         foreach (Window w in Application.Current.Windows) ApplyTitleBar(w);
         AppLog.Write("theme", $"appearance {(dark ? "dark" : "light")}");
@@ -128,15 +128,12 @@ public static class ThemeService
     /// <summary>经典默认主题亮色模式:不挂载自绘控件,界面回到 M4 星式平台外观(规格 §4.4)。</summary>
     public static bool UsesThemedControls => IsDark || ActiveKind != ThemeKind.Classic;
 
-    /// <summary>主题字典在程序集里的位置(项目内路径)。</summary>
-    const string ThemesDir = "src/Cyvobex.App/Themes/";
-
     static Uri ColorsUri(ThemeKind kind, bool dark)
-        => new(ThemesDir + Name(kind) + (dark ? ".Dark" : "") + ".xaml", UriKind.Relative);
+        => new("Themes/" + Name(kind) + (dark ? ".Dark" : "") + ".xaml", UriKind.Relative);
 
     /// <summary>经典不挂列表样式(规格 §4.4);主题系构造级结构样式。</summary>
     static Uri? ShellStylesUri(ThemeKind kind)
-        => kind == ThemeKind.Classic ? null : new Uri(ThemesDir + Name(kind) + ".Shell.xaml", UriKind.Relative);
+        => kind == ThemeKind.Classic ? null : new Uri("Themes/" + Name(kind) + ".Shell.xaml", UriKind.Relative);
 
     static string Name(ThemeKind kind) => kind switch
     {
