@@ -43,6 +43,7 @@ public readonly record struct KeyChord(Key Key, ModifierKeys Modifiers = Modifie
                 Key.PageUp => "PageUp",
                 Key.PageDown => "PageDown",
                 Key.Delete => "Del",
+                Key.OemComma => ",",
                 _ => Key.ToString(),
             };
         }

@@ -20,16 +20,17 @@ public static class AppPaths
 
     public static string LicenseFile => Path.Combine(DataDir, "license.key");
 
-    public static string TrialFile => Path.Combine(DataDir, "trial.dat");
+    /// <summary>Always in the real data folder: a test data folder must not start a new trial.</summary>
+    public static string TrialFile => Path.Combine(RealDataDir, "trial.dat");
 
     public static string DeviceIdFile => Path.Combine(DataDir, "device.id");
+
+    private static string RealDataDir => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Cyvobex");
 
     private static string CreateDataDir()
     {
         var test = Environment.GetEnvironmentVariable("CYVOBEX_TEST_DATA_DIR");
-        var dir = string.IsNullOrEmpty(test)
-            ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Cyvobex")
-            : Path.GetFullPath(test);
+        var dir = string.IsNullOrEmpty(test) ? RealDataDir : Path.GetFullPath(test);
         Directory.CreateDirectory(dir);
         return dir;
     }
