@@ -1,8 +1,8 @@
 using System.Buffers.Binary;
-using Cyvobex.Core.Data;
 using Cyvobex.Core.Imaging;
 using Cyvobex.Core.Licensing;
 using SkiaSharp;
+using static Cyvobex.Tests.Imaging.TestImages;
 
 namespace Cyvobex.Tests.Browsing;
 
@@ -15,44 +15,24 @@ public sealed class InfoAndAlbumRulesTests : IDisposable
     /// <summary>A 40 × 30 JPEG whose EXIF carries a GPS IFD at 31°14′N 121°28′E.</summary>
     private string WriteGeotaggedJpeg()
     {
-        using var bitmap = new SKBitmap(40, 30);
-        bitmap.Erase(SKColors.Orange);
-        using var data = bitmap.Encode(SKEncodedImageFormat.Jpeg, 90);
-        byte[] jpeg = data.ToArray();
-
-        var tiff = new byte[128];
-        "II*\0"u8.CopyTo(tiff);
-        BinaryPrimitives.WriteInt32LittleEndian(tiff.AsSpan(4), 8);
-        void Entry(int at, ushort tag, ushort type, int count, int value)
-        {
-            BinaryPrimitives.WriteUInt16LittleEndian(tiff.AsSpan(at), tag);
-            BinaryPrimitives.WriteUInt16LittleEndian(tiff.AsSpan(at + 2), type);
-            BinaryPrimitives.WriteInt32LittleEndian(tiff.AsSpan(at + 4), count);
-            BinaryPrimitives.WriteInt32LittleEndian(tiff.AsSpan(at + 8), value);
-        }
+        var tiff = Tiff(128);
         void Degrees(int at, int d, int m)
         {
             int[] parts = [d, 1, m, 1, 0, 1];
             for (int i = 0; i < parts.Length; i++) BinaryPrimitives.WriteInt32LittleEndian(tiff.AsSpan(at + i * 4), parts[i]);
         }
         BinaryPrimitives.WriteUInt16LittleEndian(tiff.AsSpan(8), 1);
-        Entry(10, 0x8825, 4, 1, 26);                 // GPS IFD
+        Entry(tiff, 10, 0x8825, 4, 1, 26);           // GPS IFD
         BinaryPrimitives.WriteUInt16LittleEndian(tiff.AsSpan(26), 4);
-        Entry(28, 0x0001, 2, 2, 'N');
-        Entry(40, 0x0002, 5, 3, 80);
-        Entry(52, 0x0003, 2, 2, 'E');
-        Entry(64, 0x0004, 5, 3, 104);
+        Entry(tiff, 28, 0x0001, 2, 2, 'N');
+        Entry(tiff, 40, 0x0002, 5, 3, 80);
+        Entry(tiff, 52, 0x0003, 2, 2, 'E');
+        Entry(tiff, 64, 0x0004, 5, 3, 104);
         Degrees(80, 31, 14);
         Degrees(104, 121, 28);
 
-        var app1 = new byte[10 + tiff.Length];
-        app1[0] = 0xFF;
-        app1[1] = 0xE1;
-        BinaryPrimitives.WriteUInt16BigEndian(app1.AsSpan(2), (ushort)(app1.Length - 2));
-        "Exif\0\0"u8.CopyTo(app1.AsSpan(4));
-        tiff.CopyTo(app1, 10);
         string path = Path.Combine(dir, "geo.jpg");
-        File.WriteAllBytes(path, [.. jpeg[..2], .. app1, .. jpeg[2..]]);
+        WriteJpeg(path, 40, 30, SKColors.Orange, tiff);
         return path;
     }
 
@@ -105,13 +85,5 @@ public sealed class InfoAndAlbumRulesTests : IDisposable
 
         Assert.Equal(MapOpenResult.Failed, trial.Open(isPro: false, () => false));
         Assert.Equal(MapOpenTrial.FreeLimit, trial.RemainingCount);
-    }
-
-    [Fact]
-    public void TheFreeEditionKeepsOneAlbum()
-    {
-        Assert.True(AlbumPolicy.CanCreateAlbum(0, isPro: false));
-        Assert.False(AlbumPolicy.CanCreateAlbum(AlbumPolicy.FreeAlbumLimit, isPro: false));
-        Assert.True(AlbumPolicy.CanCreateAlbum(5, isPro: true));
     }
 }

@@ -1,19 +1,13 @@
 using System.Text.Json;
 using Cyvobex.Core.Editing;
 using SkiaSharp;
+using static Cyvobex.Tests.Imaging.TestImages;
 
 namespace Cyvobex.Tests.Editing;
 
 /// <summary>What each viewer edit's save rests on: the renderer as the mode calls it and the export parameters it records.</summary>
 public sealed class EditSaveTests
 {
-    private static SKBitmap Filled(int width, int height, SKColor color)
-    {
-        var bitmap = new SKBitmap(SkiaBitmaps.WorkingInfo(width, height, SKColorSpace.CreateSrgb()));
-        bitmap.Erase(color);
-        return bitmap;
-    }
-
     private static JsonElement Read(string json) => JsonDocument.Parse(json).RootElement;
 
     [Fact]

@@ -1,17 +1,11 @@
 using Cyvobex.Core.Editing;
 using SkiaSharp;
+using static Cyvobex.Tests.Imaging.TestImages;
 
 namespace Cyvobex.Tests.Imaging;
 
 public sealed class AdjustmentRendererTests
 {
-    private static SKBitmap Filled(int width, int height, SKColor color)
-    {
-        var bitmap = new SKBitmap(SkiaBitmaps.WorkingInfo(width, height, SKColorSpace.CreateSrgb()));
-        bitmap.Erase(color);
-        return bitmap;
-    }
-
     [Fact]
     public void OutputSizeFollowsTheCanvasMode()
     {

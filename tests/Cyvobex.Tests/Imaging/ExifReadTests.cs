@@ -5,6 +5,7 @@ using Cyvobex.Core.Rename;
 using MetadataExtractor;
 using MetadataExtractor.Formats.Exif;
 using SkiaSharp;
+using static Cyvobex.Tests.Imaging.TestImages;
 
 namespace Cyvobex.Tests.Imaging;
 
@@ -18,39 +19,18 @@ public sealed class ExifReadTests : IDisposable
     /// (ISO 400, DateTimeOriginal, 35 mm focal length 28).</summary>
     private void WriteJpeg()
     {
-        using var bitmap = new SKBitmap(64, 48);
-        bitmap.Erase(SKColors.Teal);
-        using var data = bitmap.Encode(SKEncodedImageFormat.Jpeg, 90);
-        var jpeg = data.ToArray();
-
-        var tiff = new byte[120];
-        "II*\0"u8.CopyTo(tiff);
-        BinaryPrimitives.WriteInt32LittleEndian(tiff.AsSpan(4), 8);
-        void Entry(int at, ushort tag, ushort type, int count, int value)
-        {
-            BinaryPrimitives.WriteUInt16LittleEndian(tiff.AsSpan(at), tag);
-            BinaryPrimitives.WriteUInt16LittleEndian(tiff.AsSpan(at + 2), type);
-            BinaryPrimitives.WriteInt32LittleEndian(tiff.AsSpan(at + 4), count);
-            BinaryPrimitives.WriteInt32LittleEndian(tiff.AsSpan(at + 8), value);
-        }
+        var tiff = Tiff(120);
         BinaryPrimitives.WriteUInt16LittleEndian(tiff.AsSpan(8), 3);
-        Entry(10, 0x010F, 2, 8, 50);     // Make -> "Cyvocam"
-        Entry(22, 0x0112, 3, 1, 6);      // Orientation
-        Entry(34, 0x8769, 4, 1, 58);     // EXIF IFD
+        Entry(tiff, 10, 0x010F, 2, 8, 50);     // Make -> "Cyvocam"
+        Entry(tiff, 22, 0x0112, 3, 1, 6);      // Orientation
+        Entry(tiff, 34, 0x8769, 4, 1, 58);     // EXIF IFD
         Encoding.ASCII.GetBytes("Cyvocam\0").CopyTo(tiff, 50);
         BinaryPrimitives.WriteUInt16LittleEndian(tiff.AsSpan(58), 3);
-        Entry(60, 0x8827, 3, 1, 400);    // ISO
-        Entry(72, 0x9003, 2, 20, 100);   // DateTimeOriginal
-        Entry(84, 0xA405, 3, 1, 28);     // FocalLengthIn35mmFilm
+        Entry(tiff, 60, 0x8827, 3, 1, 400);    // ISO
+        Entry(tiff, 72, 0x9003, 2, 20, 100);   // DateTimeOriginal
+        Entry(tiff, 84, 0xA405, 3, 1, 28);     // FocalLengthIn35mmFilm
         Encoding.ASCII.GetBytes("2024:05:06 07:08:09\0").CopyTo(tiff, 100);
-
-        var app1 = new byte[4 + 6 + tiff.Length];
-        app1[0] = 0xFF;
-        app1[1] = 0xE1;
-        BinaryPrimitives.WriteUInt16BigEndian(app1.AsSpan(2), (ushort)(app1.Length - 2));
-        "Exif\0\0"u8.CopyTo(app1.AsSpan(4));
-        tiff.CopyTo(app1, 10);
-        File.WriteAllBytes(path, [.. jpeg[..2], .. app1, .. jpeg[2..]]);
+        TestImages.WriteJpeg(path, 64, 48, SKColors.Teal, tiff);
     }
 
     [Fact]

@@ -1,21 +1,15 @@
 using Cyvobex.Core.Editing;
 using SkiaSharp;
+using static Cyvobex.Tests.Imaging.TestImages;
 
 namespace Cyvobex.Tests.Imaging;
 
 public sealed class MarkupAndCropTests
 {
-    private static SKBitmap White(int width, int height)
-    {
-        var bitmap = new SKBitmap(SkiaBitmaps.WorkingInfo(width, height, SKColorSpace.CreateSrgb()));
-        bitmap.Erase(SKColors.White);
-        return bitmap;
-    }
-
     [Fact]
     public void MarkupDrawsAnnotationsInImagePixels()
     {
-        using var source = White(100, 100);
+        using var source = Filled(100, 100, SKColors.White);
         MarkupAnnotation[] annotations =
         [
             new() { Kind = MarkupTool.Rectangle, StartPoint = new SKPoint(20, 20), EndPoint = new SKPoint(80, 80), ColorHex = "#0000FF", LineWidth = 4 },
@@ -31,7 +25,7 @@ public sealed class MarkupAndCropTests
     [Fact]
     public void CropTakesThePixelRect()
     {
-        using var source = White(50, 40);
+        using var source = Filled(50, 40, SKColors.White);
         source.SetPixel(10, 5, SKColors.Red);
 
         using var cropped = ImageCrop.Crop(source, new SKRect(10, 5, 30.4f, 25));

@@ -5,13 +5,6 @@ namespace Cyvobex.Tests.Imaging;
 
 public sealed class WatermarkRendererTests
 {
-    private static SKBitmap Black(int width, int height)
-    {
-        var bitmap = new SKBitmap(SkiaBitmaps.WorkingInfo(width, height, SKColorSpace.CreateSrgb()));
-        bitmap.Erase(SKColors.Black);
-        return bitmap;
-    }
-
     private static bool AnyBright(SKBitmap bitmap, int x0, int y0, int x1, int y1)
     {
         for (var y = y0; y < y1; y++)
@@ -23,7 +16,7 @@ public sealed class WatermarkRendererTests
     [Fact]
     public void ImageLayerIsDrawnAtItsAnchorAndTheLogoIsDisposed()
     {
-        using var source = Black(200, 100);
+        using var source = TestImages.Filled(200, 100, SKColors.Black);
         SKBitmap? logo = null;
         var layer = new WatermarkLayer
         {
@@ -48,7 +41,7 @@ public sealed class WatermarkRendererTests
     [Fact]
     public void TextLayerIsDrawnAtTheBottomRightAnchor()
     {
-        using var source = Black(200, 100);
+        using var source = TestImages.Filled(200, 100, SKColors.Black);
         var layer = new WatermarkLayer
         {
             Kind = WatermarkLayerKind.Text, Text = "WM", ColorHex = "#FFFFFF", Anchor = WatermarkAnchor.BottomRight,

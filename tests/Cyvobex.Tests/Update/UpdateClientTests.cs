@@ -38,7 +38,7 @@ public sealed class UpdateClientTests : IDisposable
         Assert.Equal(new AppVersion(1, 3, 0), check.Feed!.Version);
 
         long reported = 0;
-        var download = await client.DownloadAsync(check.Feed, Path.Combine(dir, "updates"), new SyncProgress(p => reported = p.received), CancellationToken.None);
+        var download = await client.DownloadAsync(check.Feed, Path.Combine(dir, "updates"), new SyncProgress<(long received, long total)>(p => reported = p.received), CancellationToken.None);
 
         Assert.True(download.Succeeded, download.LogDetail);
         Assert.Equal(File.ReadAllBytes(Path.Combine(dir, Installer)), File.ReadAllBytes(download.InstallerPath!));
@@ -56,10 +56,5 @@ public sealed class UpdateClientTests : IDisposable
         Assert.False(download.Succeeded);
         Assert.Equal("file signature mismatch", download.LogDetail);
         Assert.Empty(Directory.GetFiles(Path.Combine(dir, "updates")));
-    }
-
-    private sealed class SyncProgress(Action<(long received, long total)> report) : IProgress<(long received, long total)>
-    {
-        public void Report((long received, long total) value) => report(value);
     }
 }

@@ -1,5 +1,6 @@
 using System.Buffers.Binary;
 using Cyvobex.Core.Video;
+using Cyvobex.Tests.Update;
 
 namespace Cyvobex.Tests.Video;
 
@@ -49,7 +50,7 @@ public sealed class VideoTests(VideoClip clip) : IClassFixture<VideoClip>
         var info = await VideoProbe.ProbeAsync(clip.Paths, clip.Clip);
         var output = VideoOutput.TrimmedPath(clip.Clip, VideoExporter.OutputExtension(info));
         var reports = new List<VideoProgress>();
-        await VideoExporter.ExportAsync(clip.Paths, info, new VideoEditRequest(1, 2), output, new SyncProgress(reports.Add));
+        await VideoExporter.ExportAsync(clip.Paths, info, new VideoEditRequest(1, 2), output, new SyncProgress<VideoProgress>(reports.Add));
 
         var trimmed = await VideoProbe.ProbeAsync(clip.Paths, output);
         Assert.Equal(2, trimmed.DurationSeconds, 0.3);           // a stream copy: audio frames overhang a little
@@ -133,11 +134,5 @@ public sealed class VideoTests(VideoClip clip) : IClassFixture<VideoClip>
         await Assert.ThrowsAsync<VideoException>(() =>
             VideoCompressor.CompressAsync(clip.Paths, clip.Clip, new VideoCompressSettings(), result, output));
         Assert.False(File.Exists(output));
-    }
-
-    /// <summary>Reports on the calling thread, so the list is whole when the export returns.</summary>
-    private sealed class SyncProgress(Action<VideoProgress> report) : IProgress<VideoProgress>
-    {
-        public void Report(VideoProgress value) => report(value);
     }
 }

@@ -26,24 +26,24 @@ public static class OriginalReplacer
     public static ReplaceResult Replace(string source, string outputName, Action<string> writeTemp, FileOpsEnvironment env)
     {
         var folder = Path.GetDirectoryName(Path.GetFullPath(source))!;
-        var temp = TempBeside(Path.Combine(folder, outputName));
+        var target = Path.Combine(folder, outputName);
+        var temp = ImageExporter.TempPathBeside(target, "cyvobex-tmp");
         try
         {
             writeTemp(temp);
         }
         catch (Exception e)
         {
-            TryDelete(temp);
+            ImageExporter.TryDelete(temp);
             return ReplaceResult.Fail(Reason(e));
         }
 
         var (recycled, failure) = NoRecycleBinMoves.RecycleOrBackupToLocal(source, env);
         if (recycled is null)
         {
-            TryDelete(temp);
+            ImageExporter.TryDelete(temp);
             return ReplaceResult.Fail(Loc.Lf("无法把原图移到回收站：{0}", failure?.Message ?? ""));
         }
-        var target = Path.Combine(folder, outputName);
         if (Path.Exists(target))
         {
             // The name is still taken (another file has it): write beside it under the next free name.
@@ -56,7 +56,7 @@ public static class OriginalReplacer
         }
         catch (Exception e)
         {
-            TryDelete(temp);
+            ImageExporter.TryDelete(temp);
             // Put the original back; if even that fails, say so.
             var restore = NoRecycleBinMoves.RestoreFromRecycle(recycled, env);
             return ReplaceResult.Fail(Loc.Lf("写入失败：{0}", e.Message) + (restore is null ? "" : Loc.L("。") + restore.Message));
@@ -83,7 +83,7 @@ public static class OriginalReplacer
     /// <summary>Writes a new file at <paramref name="target"/> through a temp sibling; never overwrites. Throws on failure.</summary>
     public static void WriteNew(string target, Action<string> writer)
     {
-        var temp = TempBeside(target);
+        var temp = ImageExporter.TempPathBeside(Path.GetFullPath(target), "cyvobex-tmp");
         try
         {
             writer(temp);
@@ -91,7 +91,7 @@ public static class OriginalReplacer
         }
         catch
         {
-            TryDelete(temp);
+            ImageExporter.TryDelete(temp);
             throw;
         }
     }
@@ -103,14 +103,4 @@ public static class OriginalReplacer
         FileOpException f => f.Failure.Message,
         _ => Loc.Lf("写入失败：{0}", e.Message),
     };
-
-    private static string TempBeside(string path) =>
-        Path.Combine(Path.GetDirectoryName(Path.GetFullPath(path))!,
-            $".{Path.GetFileNameWithoutExtension(path)}.{Guid.NewGuid():N}.cyvobex-tmp");
-
-    private static void TryDelete(string path)
-    {
-        try { if (File.Exists(path)) File.Delete(path); }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { /* leave the temp behind */ }
-    }
 }

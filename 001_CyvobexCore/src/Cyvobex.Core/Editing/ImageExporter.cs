@@ -146,11 +146,11 @@ public static class ImageExporter
         }
     }
 
-    private static string TempPathBeside(string fullPath, string tag) =>
+    internal static string TempPathBeside(string fullPath, string tag) =>
         Path.Combine(Path.GetDirectoryName(fullPath)!,
             $".{Path.GetFileNameWithoutExtension(fullPath)}.{Guid.NewGuid():N}.{tag}");
 
-    private static void TryDelete(string path)
+    internal static void TryDelete(string path)
     {
         try { if (File.Exists(path)) File.Delete(path); }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { /* leave temp behind */ }

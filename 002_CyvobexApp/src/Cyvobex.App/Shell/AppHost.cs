@@ -119,8 +119,7 @@ public static class AppHost
     {
         if (!IsInitialized) return;
         IsInitialized = false;
-        Browser.Dispose();
-        UiState.Flush();
+        Browser.Dispose(); // flushes UiState too
         Thumbnails.Dispose();
         Database.Dispose();
         AppLog.Write("shell", "shut down");

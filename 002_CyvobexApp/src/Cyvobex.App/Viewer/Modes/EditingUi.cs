@@ -6,7 +6,7 @@ using System.Windows.Media;
 
 namespace Cyvobex.App.Viewer.Modes;
 
-/// <summary>Shared look of the editing panels under the viewer (adjust, crop, markup): captions, sliders, buttons, the frame.</summary>
+/// <summary>Shared look of the editing panels under the viewer (adjust, crop, markup, video trim): captions, sliders, buttons, the frame.</summary>
 public static class EditingUi
 {
     public static TextBlock Caption(string text)

@@ -5,6 +5,7 @@ using System.Windows.Input;
 using Cyvobex.App.Browser;
 using Cyvobex.App.Services;
 using Cyvobex.App.Shell;
+using Cyvobex.App.Viewer.Modes;
 using Cyvobex.Core.Licensing;
 using Cyvobex.Core.Localization;
 using Cyvobex.Core.Video;
@@ -79,10 +80,10 @@ public sealed class VideoTrimMode : IViewerMode
 
     private Border BuildPanel()
     {
-        var setStart = MakeButton(Loc.L("设为起点"), "VideoTrim.Start", () => { start = Math.Min(view!.PositionSeconds, end); ShowRange(); });
-        var setEnd = MakeButton(Loc.L("设为终点"), "VideoTrim.End", () => { end = Math.Max(view!.PositionSeconds, start); ShowRange(); });
-        export = MakeButton(Loc.L("导出"), "VideoTrim.Export", Export);
-        var cancel = MakeButton(Loc.L("取消"), "VideoTrim.Cancel", () =>
+        var setStart = EditingUi.TextButton(Loc.L("设为起点"), "VideoTrim.Start", () => { start = Math.Min(view!.PositionSeconds, end); ShowRange(); });
+        var setEnd = EditingUi.TextButton(Loc.L("设为终点"), "VideoTrim.End", () => { end = Math.Max(view!.PositionSeconds, start); ShowRange(); });
+        export = EditingUi.TextButton(Loc.L("导出"), "VideoTrim.Export", Export);
+        var cancel = EditingUi.TextButton(Loc.L("取消"), "VideoTrim.Cancel", () =>
         {
             if (exporting is not null) exporting.Cancel();
             else context?.Exit();
@@ -128,12 +129,4 @@ public sealed class VideoTrimMode : IViewerMode
     private void ShowRange() =>
         range.Text = Loc.Lf("{0} – {1}（{2}）", VideoPlayerView.Clock(start, true), VideoPlayerView.Clock(end, true),
             VideoPlayerView.Clock(end - start, true));
-
-    private static Button MakeButton(string label, string id, Action click)
-    {
-        var button = new Button { Content = label, Padding = new Thickness(12, 4, 12, 4), Margin = new Thickness(4, 0, 4, 0), Focusable = false };
-        AutomationProperties.SetAutomationId(button, id);
-        button.Click += (_, _) => click();
-        return button;
-    }
 }

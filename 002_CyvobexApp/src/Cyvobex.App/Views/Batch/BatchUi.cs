@@ -94,7 +94,7 @@ internal static class BatchUi
     }
 
     /// <summary>一行：标签 + Slider（双击数值恢复默认）+ 数值显示。返回整行 Panel 和 Slider 本身。</summary>
-    public static (DockPanel, Slider) SliderRow(string label, double min, double max, double value, double defaultValue,
+    public static (DockPanel row, Slider slider) SliderRow(string label, double min, double max, double value, double defaultValue,
                                                 Func<double, string> format, Action<double> changed,
                                                 string? automationId = null, double labelWidth = 72)
     {

@@ -389,7 +389,7 @@ public sealed class WatermarkEditorWindow : Window
             properties.Children.Add(BatchUi.Row(Loc.L("颜色"),
                 ColorPicker(layer.ColorHex, c => Update(l => l with { ColorHex = c }))));
 
-            (DockPanel row, Slider slider) fontSize = BatchUi.SliderRow(Loc.L("字号"), 1, 50, Math.Clamp(layer.SizePercent, 1, 50), 8, BatchUi.Percent,
+            var fontSize = BatchUi.SliderRow(Loc.L("字号"), 1, 50, Math.Clamp(layer.SizePercent, 1, 50), 8, BatchUi.Percent,
                 v =>
                 {
                     if (!updating) Update(l => l with { SizePercent = v });
@@ -399,7 +399,7 @@ public sealed class WatermarkEditorWindow : Window
         }
         else
         {
-            (DockPanel row, Slider slider) logoSize = BatchUi.SliderRow(Loc.L("大小"), 2, 100, Math.Clamp(layer.SizePercent, 2, 100), 20, BatchUi.Percent,
+            var logoSize = BatchUi.SliderRow(Loc.L("大小"), 2, 100, Math.Clamp(layer.SizePercent, 2, 100), 20, BatchUi.Percent,
                 v =>
                 {
                     if (!updating) Update(l => l with { SizePercent = v });
@@ -408,7 +408,7 @@ public sealed class WatermarkEditorWindow : Window
             size = logoSize.slider;
         }
 
-        (DockPanel row, Slider slider) op = BatchUi.SliderRow(Loc.L("透明度"), 0, 100, layer.Opacity, 100, BatchUi.Percent,
+        var op = BatchUi.SliderRow(Loc.L("透明度"), 0, 100, layer.Opacity, 100, BatchUi.Percent,
             v =>
             {
                 if (!updating) Update(l => l with { Opacity = v });
@@ -416,7 +416,7 @@ public sealed class WatermarkEditorWindow : Window
         properties.Children.Add(op.row);
         opacity = op.slider;
 
-        (DockPanel row, Slider slider) rot = BatchUi.SliderRow(Loc.L("旋转"), 0, 360, layer.Rotation, 0, v => $"{Math.Round(v):0}°",
+        var rot = BatchUi.SliderRow(Loc.L("旋转"), 0, 360, layer.Rotation, 0, v => $"{Math.Round(v):0}°",
             v =>
             {
                 if (!updating) Update(l => l with { Rotation = v });
