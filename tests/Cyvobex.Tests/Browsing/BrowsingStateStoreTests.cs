@@ -1,3 +1,4 @@
+using System.Text;
 using Cyvobex.Core.Data;
 
 namespace Cyvobex.Tests.Browsing;
@@ -37,6 +38,44 @@ public sealed class BrowsingStateStoreTests : IDisposable
         Assert.True(store.Unpin(Folder("a")));
         Assert.False(store.Unpin(Folder("a")));
         Assert.Empty(store.PinnedFolders);
+    }
+
+    /// <summary>References are the folder's name; resolving finds it wherever it now is under the test folder.</summary>
+    private sealed class NameResolver(string root) : IFileReferenceResolver
+    {
+        public byte[]? CreateReference(string path) => Encoding.UTF8.GetBytes(Path.GetFileName(path));
+
+        public string? Resolve(byte[] reference) =>
+            Directory.EnumerateDirectories(root, Encoding.UTF8.GetString(reference), SearchOption.AllDirectories).FirstOrDefault();
+    }
+
+    [Fact]
+    public void APinFollowsItsFolderRenamedInCyvobexAndMergesIntoAPinAlreadyThere()
+    {
+        var store = new BrowsingStateStore(File);
+        store.Pin(Folder("a"));
+        store.Pin(Folder("b"));
+
+        Assert.Equal(1, store.UpdatePinnedPath(Folder("a"), Folder("c")));
+        Assert.Equal(1, store.UpdatePinnedPath(Folder("b"), Folder("c")));
+        Assert.Equal([Folder("c")], new BrowsingStateStore(File).PinnedFolders.Select(p => p.Path));
+    }
+
+    [Fact]
+    public void APinnedFolderMovedElsewhereIsFoundByItsReferenceUnlessItWentToTheRecycleBin()
+    {
+        var resolver = new NameResolver(dir);
+        var store = new BrowsingStateStore(File);
+        string a = Directory.CreateDirectory(Folder("a")).FullName;
+        store.Pin(a, resolver.CreateReference(a));
+        string moved = Path.Combine(Directory.CreateDirectory(Folder("elsewhere")).FullName, "a");
+        Directory.Move(a, moved);
+
+        Assert.Equal(new PinnedLookup(PinnedLookupStatus.Moved, moved), store.LocatePinned(a, resolver));
+        Assert.Equal([moved], store.PinnedFolders.Select(p => p.Path));
+
+        Directory.Move(moved, Path.Combine(Directory.CreateDirectory(Folder("$Recycle.Bin")).FullName, "a"));
+        Assert.Equal(PinnedLookupStatus.NotFound, store.LocatePinned(moved, resolver).Status);
     }
 
     [Fact]

@@ -39,6 +39,20 @@ public sealed class WatermarkRendererTests
     }
 
     [Fact]
+    public void TheDefaultLogoLoaderFallsBackToSkiaWhereWicCannotReadAndSkipsAMissingFile()
+    {
+        string path = Path.Combine(Path.GetTempPath(), $"cyvobex-logo-{Guid.NewGuid():N}.png");
+        using (var red = TestImages.Filled(10, 10, SKColors.Red)) File.WriteAllBytes(path, red.Encode(SKEncodedImageFormat.Png, 100).ToArray());
+        try
+        {
+            using var logo = WatermarkRenderer.DefaultLogoLoader(path);   // no WIC on Linux: Skia decodes it
+            Assert.Equal(SKColors.Red, logo!.GetPixel(5, 5));
+            Assert.Null(WatermarkRenderer.DefaultLogoLoader(path + ".gone"));
+        }
+        finally { File.Delete(path); }
+    }
+
+    [Fact]
     public void TextLayerIsDrawnAtTheBottomRightAnchor()
     {
         using var source = TestImages.Filled(200, 100, SKColors.Black);

@@ -67,10 +67,13 @@ public static class WatermarkRenderer
         canvas.Restore();
     }
 
-    /// <summary>Decodes a logo file with SkiaSharp; null when it cannot be read.</summary>
+    /// <summary>Decodes a logo file as the editor's preview does: through <see cref="Batch.BatchImageLoader"/> (WIC, EXIF
+    /// orientation applied) first, else with SkiaSharp; null when it cannot be read.</summary>
     public static SKBitmap? DefaultLogoLoader(string path)
     {
-        try { return File.Exists(path) ? SKBitmap.Decode(path) : null; }
+        try { return File.Exists(path) ? Batch.BatchImageLoader.Load(path) : null; }
+        catch (Exception) { }
+        try { return SKBitmap.Decode(path); }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException) { return null; }
     }
 

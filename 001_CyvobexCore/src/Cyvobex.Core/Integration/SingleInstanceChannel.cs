@@ -101,7 +101,12 @@ public sealed class SingleInstanceChannel : IDisposable
                 {
                     await writer.WriteLineAsync(Environment.ProcessId.ToString(System.Globalization.CultureInfo.InvariantCulture)).ConfigureAwait(false);
                     line = await reader.ReadLineAsync(token).ConfigureAwait(false);
-                    if (line is not null) await writer.WriteLineAsync(Ack).ConfigureAwait(false);
+                    if (line is not null)
+                    {
+                        await writer.WriteLineAsync(Ack).ConfigureAwait(false);
+                        // Disconnecting drops what the client has not read: wait for it to close its end after reading.
+                        await reader.ReadLineAsync(token).ConfigureAwait(false);
+                    }
                 }
             }
             catch (OperationCanceledException) { return; }

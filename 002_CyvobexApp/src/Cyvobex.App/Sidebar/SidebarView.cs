@@ -8,6 +8,8 @@ using Cyvobex.App.Browser;
 using Cyvobex.App.Services;
 using Cyvobex.App.Shell;
 using Cyvobex.App.Views;
+using Cyvobex.Core.Data;
+using Cyvobex.Core.Localization;
 
 namespace Cyvobex.App.Sidebar;
 
@@ -58,11 +60,13 @@ public partial class SidebarView : UserControl
             UpdateActivatePro();
             if (LicenseService.IsInitialized) LicenseService.Manager.Changed += OnLicenseChanged;
             LicenseService.TrialTick += OnLicenseChanged;
+            Loc.Changed += OnLicenseChanged; // the link's text follows the language
         };
         Unloaded += (_, _) =>
         {
             if (LicenseService.IsInitialized) LicenseService.Manager.Changed -= OnLicenseChanged;
             LicenseService.TrialTick -= OnLicenseChanged;
+            Loc.Changed -= OnLicenseChanged;
         };
     }
 
@@ -99,7 +103,15 @@ public partial class SidebarView : UserControl
     {
         if (node.Activate is { } activate) activate();
         else if (node.Kind == SidebarNodeKind.Folder && node.Path is { } path)
-            AppHost.Browser.Navigate(path);
+            AppHost.Browser.Navigate(node.GroupId == "pinned" ? LocatePinned(path) : path);
+    }
+
+    /// <summary>A pinned folder moved outside Cyvobex is found again by its file reference.</summary>
+    private static string LocatePinned(string path)
+    {
+        var found = AppHost.BrowsingState.LocatePinned(path, AppHost.FileReferences);
+        if (found.Status == PinnedLookupStatus.Moved) SidebarViewModel.Current?.BuildQuickAccess();
+        return found.Path;
     }
 
     private void Tree_MouseUp(object sender, System.Windows.Input.MouseButtonEventArgs e)

@@ -176,7 +176,7 @@ public static class ViewerFullscreen
                 case Panel p:
                     foreach (UIElement sibling in p.Children)
                         if (!ReferenceEquals(sibling, target))
-                            Set(sibling, UIElement.VisibilityProperty, Visibility.Hidden);
+                            Set(sibling, UIElement.VisibilityProperty, Visibility.Collapsed);
                     if (p is Grid g && target is UIElement te)
                     {
                         Set(te, Grid.RowProperty, 0);

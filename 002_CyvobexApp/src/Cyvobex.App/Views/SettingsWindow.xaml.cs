@@ -90,20 +90,23 @@ namespace Cyvobex.App.Views
             open.Show();
         }
 
-        private async void ExportDiagnostics_Click(object sender, RoutedEventArgs e)
+        private void ExportDiagnostics_Click(object sender, RoutedEventArgs e) => ExportDiagnostics(this);
+
+        // also Help ▸ 导出诊断信息…
+        public static async void ExportDiagnostics(Window? owner)
         {
             try
             {
-                string? path = await Services.DiagnosticReportService.ExportAsync(this, MainWindow.DescribeState());
+                string? path = await Services.DiagnosticReportService.ExportAsync(owner, MainWindow.DescribeState());
                 if (path != null)
                 {
-                    Services.Dialogs.Info(Cyvobex.Core.Localization.Loc.Lf("诊断信息已保存到：\n{0}", path), owner: this);
+                    Services.Dialogs.Info(Cyvobex.Core.Localization.Loc.Lf("诊断信息已保存到：\n{0}", path), owner: owner);
                 }
             }
             catch (Exception ex)
             {
                 Services.AppLog.Error("diagnostics", "export failed: " + ex);
-                Services.Dialogs.Warn(Cyvobex.Core.Localization.Loc.L("导出诊断信息失败：") + ex.Message, owner: this);
+                Services.Dialogs.Warn(Cyvobex.Core.Localization.Loc.L("导出诊断信息失败：") + ex.Message, owner: owner);
             }
         }
 

@@ -145,6 +145,12 @@ public sealed class FileOpsFeature : IAppFeature
 
         // Right-click on a folder in the sidebar.
         commands.AddContext(ContextTarget.Folder, 100, 10, ctx => PinCommand(ctx.FolderPath));
+        // Pins follow their folder when Cyvobex renames or moves it.
+        AppHost.FileEvents.Moved += moves =>
+        {
+            if (moves.Sum(m => AppHost.BrowsingState.UpdatePinnedPath(m.From, m.To)) > 0)
+                SidebarViewModel.Current?.BuildQuickAccess();
+        };
 
         AppHost.Extensions.AddSettingsSection(150, () => Loc.L("文件操作"), FileOpsSettingsSection.Create);
     }
@@ -160,7 +166,7 @@ public sealed class FileOpsFeature : IAppFeature
             Label = pinned ? () => Loc.L("从侧栏取消固定") : () => Loc.L("固定到侧栏"),
             Execute = () =>
             {
-                if (pinned ? AppHost.BrowsingState.Unpin(path) : AppHost.BrowsingState.Pin(path))
+                if (pinned ? AppHost.BrowsingState.Unpin(path) : AppHost.BrowsingState.Pin(path, AppHost.FileReferences.CreateReference(path)))
                     SidebarViewModel.Current?.BuildQuickAccess();
             },
         };

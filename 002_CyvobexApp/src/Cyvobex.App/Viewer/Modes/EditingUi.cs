@@ -73,7 +73,7 @@ public static class EditingUi
             Margin = new Thickness(12, 6, 12, 12),
             HorizontalAlignment = HorizontalAlignment.Center,
         };
-        frame.SetResourceReference(Border.BackgroundProperty, "Cyvobex.HeaderBackground");
+        frame.SetResourceReference(Border.BackgroundProperty, "Cyvobex.ViewerBackground");
         frame.SetResourceReference(TextElement.ForegroundProperty, "Cyvobex.ViewerText");
         AutomationProperties.SetAutomationId(frame, automationId);
         return frame;

@@ -35,6 +35,7 @@ public sealed class BatchWindow : Window
     private readonly Button startButton;
     private readonly Button closeButton;
     private readonly TextBox outputFolder = new() { IsReadOnly = true, Width = 260 };
+    private readonly ComboBox destination;
 
     public BatchWindow(IReadOnlyList<string> paths, bool watermark, BatchStartSection start)
     {
@@ -119,7 +120,7 @@ public sealed class BatchWindow : Window
 
         // 保存位置
         body.Children.Add(BatchUi.SectionTitle(Loc.L("保存位置")));
-        body.Children.Add(BatchUi.Row(Loc.L("保存到"), BatchUi.Combo(
+        body.Children.Add(BatchUi.Row(Loc.L("保存到"), destination = BatchUi.Combo(
             [(BatchDestination.OriginalFolder, Loc.L("原图所在文件夹")), (BatchDestination.CustomFolder, Loc.L("指定文件夹"))],
             settings.Destination, v => settings = settings with { Destination = v }, automationId: "Batch.Destination")));
         body.Children.Add(BatchUi.Row(Loc.L("原图"), BatchUi.Combo(
@@ -197,6 +198,7 @@ public sealed class BatchWindow : Window
         if (dialog.ShowDialog(this) != true) return;
         outputFolder.Text = dialog.FolderName;
         settings = settings with { OutputFolder = dialog.FolderName };
+        destination.SelectedIndex = 1; // 选了文件夹就存到“指定文件夹”
     }
 
     private async Task RunAsync()

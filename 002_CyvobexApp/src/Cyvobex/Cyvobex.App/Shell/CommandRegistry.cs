@@ -211,6 +211,7 @@ public sealed class CommandRegistry
         }
         button.Content = content;
         button.ToolTip = cmd.ToolTipText;
+        button.ToolTipOpening += (_, _) => button.ToolTip = cmd.ToolTipText; // a ToolTip that changes is read when shown
         AutomationProperties.SetName(button, cmd.ToolTipText);
         AutomationIdFor(button, $"Cmd.{cmd.Id}");
 

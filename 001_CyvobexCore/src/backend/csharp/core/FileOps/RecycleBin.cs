@@ -1,4 +1,5 @@
 using System.Runtime.InteropServices;
+using Cyvobex.Core.Imaging;
 using Cyvobex.Core.Localization;
 using Microsoft.Win32;
 
@@ -36,6 +37,9 @@ public sealed class RecycleBin
 
     [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
     private static extern bool GetVolumeNameForVolumeMountPointW(string lpszVolumeMountPoint, char[] lpszVolumeName, uint cchBufferLength);
+
+    // IFileOperation runs in a single-threaded apartment only: callers from other threads hand it to this one.
+    private static readonly Lazy<StaWorkerPool> ShellThread = new(() => new StaWorkerPool(1, "Cyvobex recycle bin"));
 
     /// <summary>The recycle bin of the volume holding <paramref name="path"/>.</summary>
     public RecycleBinVolumeInfo Query(string path)
@@ -98,6 +102,13 @@ public sealed class RecycleBin
     public (RecycledItem? recycled, FileOpFailure? failure) RecycleOne(string path)
     {
         if (CheckCanRecycle(path) is { } cannot) return (null, cannot);
+        return Thread.CurrentThread.GetApartmentState() == ApartmentState.STA
+            ? ShellDelete(path)
+            : ShellThread.Value.Run(() => ShellDelete(path), CancellationToken.None).GetAwaiter().GetResult();
+    }
+
+    private static (RecycledItem? recycled, FileOpFailure? failure) ShellDelete(string path)
+    {
         string name = FileOpErrors.Name(path);
         var sink = new DeleteSink();
         IFileOperation? operation = null;

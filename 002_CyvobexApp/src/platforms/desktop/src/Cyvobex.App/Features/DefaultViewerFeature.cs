@@ -8,6 +8,7 @@ using System.Windows.Input;
 using Microsoft.Win32;
 using Cyvobex.App.Services;
 using Cyvobex.App.Shell;
+using Cyvobex.App.ViewModels;
 using Cyvobex.App.Views;
 using Cyvobex.Core.Localization;
 
@@ -35,11 +36,19 @@ public sealed class DefaultViewerFeature : IAppFeature
         AppHost.Extensions.AddSettingsSection(50, () => Loc.L("默认看图软件"), CreateSettingsSection);
 
         // 帮助菜单里的「设置」：语言、更新、版本和激活码都在设置窗口里（不只从 Pro 提示进）。
-        AppHost.Commands.AddMenu(MenuIds.Help, 100, 10, new UiCommand
+        var settings = new UiCommand
         {
-            Id = "app.settings", Label = () => Loc.L("设置(_S)…"),
+            Id = "app.settings", Label = () => Loc.L("设置(_S)…"), Icon = "\uE713",
+            ToolTip = () => UpdateViewModel.Instance!.SettingsTooltip, // 启动时查到的新版本在这里提示
             Keys = [new KeyChord(Key.OemComma, ModifierKeys.Control)], Scope = KeyScope.Window,
             Execute = () => SettingsWindow.ShowSingleton(AppHost.MainWindow),
+        };
+        AppHost.Commands.AddMenu(MenuIds.Help, 100, 10, settings);
+        AppHost.Commands.AddCommandBar(1400, settings);
+        AppHost.Commands.AddMenu(MenuIds.Help, 100, 20, new UiCommand
+        {
+            Id = "app.exportDiagnostics", Label = () => Loc.L("导出诊断信息(_D)…"),
+            Execute = () => SettingsWindow.ExportDiagnostics(AppHost.MainWindow),
         });
     }
 
