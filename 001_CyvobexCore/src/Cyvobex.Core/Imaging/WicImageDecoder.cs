@@ -83,6 +83,7 @@ public static class WicImageDecoder
                 var scaled = new TransformedBitmap(frame, new ScaleTransform(ratio, ratio));
                 source = scaled;
             }
+            // 流关闭前由 ExifOrientation.Apply 把像素载入内存并冻结（BitmapCacheOption.None 只管到这里）。
             return new ImageDecodeResult(ExifOrientation.Apply(source, orientation), header, null);
         }
         catch (OperationCanceledException) { throw; }
@@ -121,6 +122,7 @@ public static class WicImageDecoder
                 var scaled = new TransformedBitmap(thumbnail, new ScaleTransform(ratio, ratio));
                 result = scaled;
             }
+            // 同上：返回前已载入内存并冻结，不再读已关闭的流。
             return ExifOrientation.Apply(result, header.Orientation);
         }
         catch (Exception ex) when (ex is not OperationCanceledException)

@@ -245,7 +245,7 @@ public class BrowserItemsView : ListView, ITilePanelHost
 
             pressedItem = item;
             pressedWasSelected = item.IsSelected;
-            if (!pressedWasSelected || ctrl || shift)
+            if (!pressedWasSelected)
             {
                 State.Selection.Click(item, ctrl, shift);
             }
