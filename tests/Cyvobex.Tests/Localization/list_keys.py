@@ -15,7 +15,7 @@ import xml.etree.ElementTree as ET
 
 ROOT = os.path.abspath(os.path.join(os.path.dirname(__file__), '..', '..', '..'))
 SOURCES = ['001_CyvobexCore', '002_CyvobexApp']
-RESX_DIR = os.path.join(ROOT, '001_CyvobexCore', 'src', 'DesktopTools', 'Cyvobex.Core', 'Localization')
+RESX_DIR = os.path.join(ROOT, '001_CyvobexCore', 'src', 'Cyvobex.Core', 'Localization')
 LANGS = ['en', 'zh-Hant']
 SIMPLE = {'n': '\n', 't': '\t', 'r': '\r', '0': '\0', 'a': '\a', 'b': '\b', 'f': '\f', 'v': '\v',
           '"': '"', "'": "'", '\\': '\\', 'e': '\x1b'}
