@@ -19,7 +19,7 @@ public sealed class FileOpsEnvironment
             "Cyvobex", "RecycleStaging"),
     };
 }
-// 符号链接/挂载点不支持复制——整件失败（C5）
+// 符号链接/挂载点不支持复制——整件失败
 internal sealed class LinkNotSupportedException : IOException
 {
     public LinkNotSupportedException(string path) : base(path) => LinkPath = path;
@@ -100,7 +100,7 @@ internal static class FileOpsIO
         return sum;
     }
 
-    // 递归复制前先摸一遍（链接抛 LinkNotSupportedException），免得复制一半才发现做不了 (C5)
+    // 递归复制前先摸一遍（链接抛 LinkNotSupportedException），免得复制一半才发现做不了
     public static long PrepareCopy(string source)
     {
         FileSystemInfo info = Info(source);
@@ -123,7 +123,7 @@ internal static class FileOpsIO
     public static void CopyItem(string source, string destination,
         Action<long>? bytesCopied, CancellationToken ct)
     {
-        // 先整体扫一遍、把链接一次拒掉，免得干一半才发现做不了 (C5)
+        // 先整体扫一遍、把链接一次拒掉，免得干一半才发现做不了
         PrepareCopy(source);
         long done = 0;                                                 // 本次已复制完的字节数
         CopyRecursive(source, destination, bytesCopied, ref done, ct);
@@ -148,19 +148,19 @@ internal static class FileOpsIO
         Win32Files.CreateDirectoryNoReplace(destination);
         foreach (FileSystemInfo entry in new DirectoryInfo(source).EnumerateFileSystemInfos())
         {
-            if (IsLink(entry)) throw new LinkNotSupportedException(entry.FullName);     // D17
+            if (IsLink(entry)) throw new LinkNotSupportedException(entry.FullName);
             CopyRecursive(entry.FullName, Path.Combine(destination, entry.Name),
                 bytesCopied, ref done, ct);
         }
 
-        // 文件夹属性放到最后才赋上：内容复制需要对它的写权限 (D10)
+        // 文件夹属性放到最后才赋上：内容复制需要对它的写权限
         FileAttributes attrs = File.GetAttributes(source)
             & (FileAttributes.ReadOnly | FileAttributes.Hidden | FileAttributes.System | FileAttributes.Archive);
         if (attrs != 0)
             File.SetAttributes(destination, File.GetAttributes(destination) | attrs);
     }
 
-    /// <summary>校验副本(D8)：结构一致（已存在的项目种类与大小一致，或同为重解析点）</summary>
+    /// <summary>校验副本：结构一致（已存在的项目种类与大小一致，或同为重解析点）</summary>
     public static bool CopyMatches(string original, string copy)
     {
         try
@@ -184,17 +184,17 @@ internal static class FileOpsIO
         catch (UnauthorizedAccessException) { return false; }
     }
 
-    /// <summary>取目标文件名(D7)：保留原名不冲突；"副本"版用作复制粘贴的默认</summary>
+    /// <summary>取目标文件名：保留原名不冲突；"副本"版用作复制粘贴的默认</summary>
     public static string UniquePath(string folder, string name, bool isDirectory,
         bool copySuffix = false, ISet<string>? reserved = null)
     {
-        // 文件夹不按扩展名拆：带点的文件夹名不会在点上被截开 (#296)
+        // 文件夹不按扩展名拆：带点的文件夹名不会在点上被截开
         string ext = isDirectory ? "" : Path.GetExtension(name);
         string Make(string stem) => Path.Combine(folder, stem + ext);
         bool Taken(string p) => Path.Exists(p) || (reserved?.Contains(p) ?? false);
 
         string stem = isDirectory ? name : Path.GetFileNameWithoutExtension(name);
-        if (stem.Length == 0) { stem = name; ext = ""; }        // 整个名字就是 .png 之类——整个当作名字 (#296)
+        if (stem.Length == 0) { stem = name; ext = ""; }        // 整个名字就是 .png 之类——整个当作名字
         string first = copySuffix ? Make(Cyvobex.Core.Localization.Loc.Lf("{0} - 副本", stem)) : Make(stem);
         if (!Taken(first)) return first;
 

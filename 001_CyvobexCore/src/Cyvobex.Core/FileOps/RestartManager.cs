@@ -84,7 +84,7 @@ public static class RestartManager
         if (first != work) Diag.Warn("FileLocks", $"query {miss}: {distinct.Count} path(s), {done.Count} done");
 
         foreach (string p in distinct)
-            result[p] = done.TryGetValue(p, out FileLockQueryResult? d) ? (FileLockQueryResult)d : FileLockQueryResult.Of(miss);
+            result[p] = done.TryGetValue(p, out FileLockQueryResult? d) ? d : FileLockQueryResult.Of(miss);
         return result;
     }
 

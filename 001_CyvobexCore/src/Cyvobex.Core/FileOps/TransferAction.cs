@@ -93,9 +93,9 @@ internal sealed class TransferAction : IUndoableAction
         var direct = items.Where(i => i.MovedDirectly).ToList();
         if (direct.Count > 0)
         {
-            var back2 = FileTransfer.MoveBack(direct);
-            failures.AddRange(back2.Failed);
-            puttingBack.AddRange(back2.Restored);
+            var movedBack = FileTransfer.MoveBack(direct);
+            failures.AddRange(movedBack.Failed);
+            puttingBack.AddRange(movedBack.Restored);
         }
 
         var recycled = new List<RecycledItem>();

@@ -2,7 +2,7 @@ namespace Cyvobex.Core.FileOps;
 
 public sealed record ConflictResolution(ConflictChoice Choice, bool ApplyToAll = false);
 
-/// <summary>落地时的一个冲突项（I1）：目标已存在，等 UI 决定</summary>
+/// <summary>落地时的一个冲突项：目标已存在，等 UI 决定</summary>
 public sealed record TransferConflict(string Source, string ExistingPath, bool Move)
 {
     // 无人应答时的默认：保留两者
@@ -11,7 +11,7 @@ public sealed record TransferConflict(string Source, string ExistingPath, bool M
 
 public sealed record TransferPlanItem(string Source, string Destination, bool ReplaceExisting);
 
-/// <summary>复制/移动的落地方案(A7)：目标名已按冲突处理定好，落地时不再读 UI 状态</summary>
+/// <summary>复制/移动的落地方案：目标名已按冲突处理定好，落地时不再读 UI 状态</summary>
 public sealed class TransferPlan
 {
     public required string Folder { get; init; }
@@ -34,13 +34,13 @@ public sealed class TransferPlan
 
 public sealed record TransferredItem(string Source, string Destination, bool MovedDirectly)
 {
-    // 挪走模式下源文件去了废纸篓 (I1)
+    // 挪走模式下源文件去了废纸篓
     public RecycledItem? SourceInRecycleBin { get; init; }
 
-    // 废纸篓不可用时源文件被直接删除 (I1)
+    // 废纸篓不可用时源文件被直接删除
     public bool SourceDeleted { get; init; }
 
-    // 落地时被顶掉并进废纸篓的同名文件 (D7)
+    // 落地时被顶掉并进废纸篓的同名文件
     public RecycledItem? Replaced { get; init; }
 
     public bool SourceGone => MovedDirectly || SourceInRecycleBin is not null || SourceDeleted;

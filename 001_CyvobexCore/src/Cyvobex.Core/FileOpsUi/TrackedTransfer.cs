@@ -22,10 +22,10 @@ internal sealed class TrackedTransfer(FileOpsTracker owner, TransferAction inner
         var kept = FileOpsTracker.PathSet(r.Failures
             .Where(f => f.Kind == FileOpErrorKind.CopyKept)
             .Select(f => f.Path));
-        var restored = FileOpsTracker.PathSet(r.RecycledItems.Select(x => x.OriginalPath));
+        var recycled = FileOpsTracker.PathSet(r.RecycledItems.Select(x => x.OriginalPath));
         var moved = new List<PathMove>();
-        var move_removed = new List<string>();
-        var move_restored = new List<string>();
+        var removed = new List<string>();
+        var restored = new List<string>();
         for (var k = 0; k < items.Count; k++)
         {
             var it = items[k];
@@ -35,19 +35,19 @@ internal sealed class TrackedTransfer(FileOpsTracker owner, TransferAction inner
                 if (!occupied[k] && !failed.Contains(it.Source) && System.IO.Path.Exists(it.Source))
                     moved.Add(new PathMove(it.Destination, it.Source));
             }
-            else if (restored.Contains(it.Destination))
+            else if (recycled.Contains(it.Destination))
             {
                 // 复制进来的项被这一步送回了回收站
-                move_removed.Add(it.Destination);
+                removed.Add(it.Destination);
             }
 
             // 被替换掉的那份目标原件回来了
-            if (it.Replaced is { } r2 && !kept.Contains(it.Destination)
-                                      && !failed.Contains(r2.OriginalPath) && System.IO.Path.Exists(r2.OriginalPath))
-                move_restored.Add(r2.OriginalPath);
+            if (it.Replaced is { } replaced && !kept.Contains(it.Destination)
+                                      && !failed.Contains(replaced.OriginalPath) && System.IO.Path.Exists(replaced.OriginalPath))
+                restored.Add(replaced.OriginalPath);
         }
 
-        owner.Report(new FileChanges { Removed = move_removed, Moved = moved, Restored = move_restored });
+        owner.Report(new FileChanges { Removed = removed, Moved = moved, Restored = restored });
         return FileOpsTracker.Rewrap(r, inner, this, Wrap);
     }
 
