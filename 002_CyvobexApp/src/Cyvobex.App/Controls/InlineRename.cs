@@ -273,8 +273,7 @@ public static class InlineRename
         void Reattach()
         {
             if (ended) { reattaching = false; return; }
-            var lib = AppHost.Browser;
-            var current = lib.FindItem(item.Path);
+            var current = AppHost.Browser.FindItem(item.Path);
             TextBlock? newLabel = null;
             if (current != null && view.IsVisible
                 && view.ItemContainerGenerator.ContainerFromItem(current) is FrameworkElement c)

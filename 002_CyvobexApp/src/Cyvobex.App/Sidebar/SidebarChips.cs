@@ -10,7 +10,7 @@ public static class SidebarChips
     public static SidebarChip ChipOf(SidebarNode node) => node.Chip ?? (node.Kind == SidebarNodeKind.Custom ? SidebarChip.Album : SidebarChip.Folder);
 
     /// <summary>图标字体私用区里的字模。</summary>
-    public static string GlyphOf(SidebarChip chip) => ((char)(chip switch
+    public static string GlyphOf(SidebarChip chip) => (chip switch
     {
         SidebarChip.Home => '\uE80F',
         SidebarChip.Desktop => '\uE7F4',
@@ -26,7 +26,7 @@ public static class SidebarChips
         SidebarChip.Album => '\uE8B9',
         SidebarChip.Add => '\uE710',
         _ => '\uE8B7',
-    })).ToString();
+    }).ToString();
 
     private static Brush Gradient(string top, string bottom)
     {

@@ -30,7 +30,7 @@ public static class FileOpsSettingsSection
         thresholdRow.Children.Add(new TextBlock { Text = Loc.L("项时先确认"), VerticalAlignment = VerticalAlignment.Center });
         stack.Children.Add(thresholdRow);
         stack.Children.Add(Note(Loc.Lf("复制、移动（含粘贴和拖放）的项目数超过这个数量时，开始前先确认。范围 1–10000，默认 {0}。",
-            50)));
+            AppSettingsStore.DefaultBulkConfirmThreshold)));
         void Save()
         {
             if (int.TryParse(count.Text.Trim(), System.Globalization.NumberStyles.Integer,
