@@ -94,8 +94,8 @@ public sealed record ImageAdjustments
 
         // sin(k·90°) computes as ~1.2e-16 instead of exactly 0 — treat that float dust as zero so
         // 180° and the quarter turns keep an exact canvas (180° must produce Width x Height exactly).
-        if (cos < 1e-12) cos = 0;
-        if (sin < 1e-12) sin = 0;
+        if (cos < eps) cos = 0;
+        if (sin < eps) sin = 0;
 
         // Exact quarter turns keep an exact canvas in both modes (no rounding).
         if (cos == 0) return (height, width);

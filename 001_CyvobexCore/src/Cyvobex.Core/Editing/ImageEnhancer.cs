@@ -22,9 +22,9 @@ public static class ImageEnhancer
     /// <summary>Average of the first three channels over all pixels of the working-format copy.</summary>
     public static (double R, double G, double B) AverageColor(SKBitmap image)
     {
-        using var bgra = SkiaBitmaps.ToWorkingFormat(image);
-        var pixels = bgra.GetPixelSpan();
-        var count = bgra.Width * bgra.Height;
+        using var working = SkiaBitmaps.ToWorkingFormat(image);
+        var pixels = working.GetPixelSpan();
+        var count = working.Width * working.Height;
         if (count == 0) return (0, 0, 0);
         long sr = 0, sg = 0, sb = 0;
         for (var i = 0; i < pixels.Length; i += 4)

@@ -181,9 +181,9 @@ public static class ImageExporter
         // Metadata / colour-context transfer: rebuild the source's EXIF and ICC
         // on the output frame. Any failure on the transfer path (WIC rejecting inline metadata
         // or tags) degrades to a plain save rather than failing the whole export.
-        var source0 = options.MetadataSourcePath is null ? null : ExifMetadata.Read(options.MetadataSourcePath);
-        var frameMetadata = source0 is null ? null : ExifMetadata.BuildFor(options.Format, source0.Entries, image.Width, image.Height);
-        var colorContexts = image.ColorSpace is { IsSrgb: false } && source0?.ColorContexts is { Count: > 0 } contexts ? contexts : null;
+        var sourceMetadata = options.MetadataSourcePath is null ? null : ExifMetadata.Read(options.MetadataSourcePath);
+        var frameMetadata = sourceMetadata is null ? null : ExifMetadata.BuildFor(options.Format, sourceMetadata.Entries, image.Width, image.Height);
+        var colorContexts = image.ColorSpace is { IsSrgb: false } && sourceMetadata?.ColorContexts is { Count: > 0 } contexts ? contexts : null;
 
         using var stream = new FileStream(path, FileMode.CreateNew, FileAccess.Write, FileShare.None);
         try { SaveFrame(encoder, source, frameMetadata, colorContexts, stream); }

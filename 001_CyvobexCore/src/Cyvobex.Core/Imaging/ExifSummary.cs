@@ -3,8 +3,8 @@ using System.Globalization;
 namespace Cyvobex.Core.Imaging;
 
 /// <summary>
-/// 预览页右栏「EXIF 常用几项」结果：机型 / 镜头 / ISO / 光圈 / 快门 / 焦距（PLAN.md
-/// §5 右栏信息列）。纯数据 record（无平台依赖），缺失字段为 null ——
+/// 预览页右栏「EXIF 常用几项」结果：机型 / 镜头 / ISO / 光圈 / 快门 / 焦距。
+/// 纯数据 record（无平台依赖），缺失字段为 null ——
 /// 全缺时右栏隐藏 EXIF 区块，禁止凭空造数。
 /// 字段语义：值均取原始数值，格式化由本类的静态方法提供。
 /// </summary>
@@ -55,7 +55,7 @@ public sealed record ExifSummary
         }
     }
 
-    /// <summary>全字段均缺（非拍摄照片 / 非 EXIF 容器如 BMP）时右栏 EXIF 区块整体隐藏（PLAN.md §5）。</summary>
+    /// <summary>全字段均缺（非拍摄照片 / 非 EXIF 容器如 BMP）时右栏 EXIF 区块整体隐藏。</summary>
     public bool IsEmpty => CameraMake is null && CameraModel is null && LensModel is null
         && Iso is null && FNumber is null && ExposureTimeSeconds is null && FocalLengthMm is null && FocalLength35mm is null;
 

@@ -80,8 +80,7 @@ public static class WicImageDecoder
             BitmapSource source = frame;
             if (ratio < 1)
             {
-                var scaled = new TransformedBitmap(frame, new ScaleTransform(ratio, ratio));
-                source = scaled;
+                source = new TransformedBitmap(frame, new ScaleTransform(ratio, ratio));
             }
             // 流关闭前由 ExifOrientation.Apply 把像素载入内存并冻结（BitmapCacheOption.None 只管到这里）。
             return new ImageDecodeResult(ExifOrientation.Apply(source, orientation), header, null);
@@ -119,8 +118,7 @@ public static class WicImageDecoder
             BitmapSource result = thumbnail;
             if (ratio < 1)
             {
-                var scaled = new TransformedBitmap(thumbnail, new ScaleTransform(ratio, ratio));
-                result = scaled;
+                result = new TransformedBitmap(thumbnail, new ScaleTransform(ratio, ratio));
             }
             // 同上：返回前已载入内存并冻结，不再读已关闭的流。
             return ExifOrientation.Apply(result, header.Orientation);
