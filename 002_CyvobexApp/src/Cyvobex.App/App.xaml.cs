@@ -35,12 +35,12 @@ public partial class App : Application
         // window that is already running.
         var request = ExternalRequest.FromArgs(e.Args, Environment.CurrentDirectory);
         var files = request.Paths;
-        var port = SingleInstanceChannel.TestScopedBaseName(SingleInstanceChannel.DefaultBaseName(), TestInstanceKey());
-        AppLog.Write("app", "single instance: " + port);
-        singleInstance = SingleInstanceChannel.TryBecomePrimary(port);
+        var channelName = SingleInstanceChannel.TestScopedBaseName(SingleInstanceChannel.DefaultBaseName(), TestInstanceKey());
+        AppLog.Write("app", "single instance: " + channelName);
+        singleInstance = SingleInstanceChannel.TryBecomePrimary(channelName);
         if (singleInstance == null)
         {
-            var result = SingleInstanceChannel.TryForward(port, request.Serialize(), TimeSpan.FromSeconds(10),
+            var result = SingleInstanceChannel.TryForward(channelName, request.Serialize(), TimeSpan.FromSeconds(10),
                 // Lets the primary's process bring its window to the foreground.
                 pid => { if (pid > 0) AllowSetForegroundWindow(pid); });
             AppLog.Write("app", $"second instance: forwarded mode={request.Mode} paths={files.Count} delivered={result.Delivered} serverPid={result.ServerProcessId} error={result.Error ?? "-"}");

@@ -94,14 +94,14 @@ public partial class MainWindow : Window
     private bool RestoreAfterThemeRelaunch()
     {
         var state = AppHost.UiState;
-        var viewer = state.GetString("shell.relaunch.viewer");
-        var selection = state.GetString("shell.relaunch.selection");
+        var viewer = state.GetString(ThemeService.RelaunchViewerKey);
+        var selection = state.GetString(ThemeService.RelaunchSelectionKey);
         if (viewer is null && selection is null)
         {
             return false;
         }
-        state.Set("shell.relaunch.viewer", (string?)null);
-        state.Set("shell.relaunch.selection", (string?)null);
+        state.Set(ThemeService.RelaunchViewerKey, (string?)null);
+        state.Set(ThemeService.RelaunchSelectionKey, (string?)null);
 
         /* 查看器优先重新点开那张——它一直就开着，只是控件重来了。 */
         if (!string.IsNullOrEmpty(viewer) && File.Exists(viewer))

@@ -18,7 +18,7 @@ public sealed partial class BrowserItem(FileEntry entry) : ObservableObject
     public bool IsImage => !IsFolder && Entry.Kind == MediaKind.Image;
     public bool IsVideo => !IsFolder && Entry.Kind == MediaKind.Video;
 
-    /// <summary>DESIGN.md §6.4: opens in the viewer rather than with the system.</summary>
+    /// <summary>Opens in the viewer rather than with the system.</summary>
     public bool IsViewable => IsImage || IsVideo;
 
     /// <summary>The details view's columns.</summary>

@@ -15,8 +15,8 @@ using Cyvobex.Core.Scanning;
 namespace Cyvobex.App.Browser;
 
 /// <summary>
-/// The shared state behind the main browser and its companion folder pane
-/// (DESIGN.md §3.1, §3.2, §5.1): the current folder, its entries and the single
+/// The shared state behind the main browser and its companion folder pane:
+/// the current folder, its entries and the single
 /// selection. The browser UI writes to this and reads from it; nothing else
 /// touches the file system for listing purposes.
 /// </summary>
@@ -40,7 +40,7 @@ public sealed partial class BrowserState : LocalizedObservable, IDisposable
     private string? pendingFocus;
     private Action? pendingAfterLoad;
 
-    /// <summary>Stale-completion guard (CONVERSATION_RULES §9): a load that
+    /// <summary>Stale-completion guard: a load that
     /// finishes after a newer one must not win — and middle-click spawns a
     /// state per tab, all loading in parallel.</summary>
     private int loadGeneration;
@@ -60,7 +60,7 @@ public sealed partial class BrowserState : LocalizedObservable, IDisposable
     [ObservableProperty] public partial BrowseLocation? Location { get; set; }
 
     /// <summary>The folder currently displayed, or null at the list / in search
-    /// results / drives (everything that used <c>PicList.IsFolder</c>).</summary>
+    /// results / drives.</summary>
     public string? CurrentFolder => (Location as FolderLocation)?.Path;
 
     [ObservableProperty] public partial bool IsLoading { get; set; }
@@ -70,11 +70,11 @@ public sealed partial class BrowserState : LocalizedObservable, IDisposable
     [ObservableProperty] public partial string? LoadError { get; set; }
 
     /// <summary>
-    /// The album state the UI renders from ("Three-state" in the album spec):
+    /// The album state the UI renders from:
     /// the location is always <i>shown</i> — from the cached snapshot when
     /// there is one — while a refresh runs; <see cref="IsLoading"/> is the
     /// distinct "refreshing" state, a retained snapshot the "retained" one.
-    /// This presenter places no presentation policy (the spec excludes that);
+    /// This presenter places no presentation policy;
     /// it publishes the load's counts for whatever surface offers them, and
     /// never gates the show.
     /// </summary>
@@ -111,8 +111,8 @@ public sealed partial class BrowserState : LocalizedObservable, IDisposable
     public AlbumLocation? CurrentAlbum => Location as AlbumLocation;
 
     /// <summary>
-    /// The listed items, owned by the state and updated in place (DESIGN.md
-    /// §8.1) — the grid and the window pane, at every level, bind to *this
+    /// The listed items, owned by the state and updated in place — the grid
+    /// and the window pane, at every level, bind to *this
     /// collection*, never to a file-system scan. A refresh rearranges only the
     /// difference; an unchanged entry keeps its corner and its selection.
     /// </summary>
@@ -132,7 +132,7 @@ public sealed partial class BrowserState : LocalizedObservable, IDisposable
         get
         {
             if (IsLoading || !IsFiltering) return false;
-            return Items.All(i => i.IsFolder) && rawFiles.Count > 0; // folders always show (DESIGN.md §5.2)
+            return Items.All(i => i.IsFolder) && rawFiles.Count > 0; // folders always show
         }
     }
 
@@ -152,24 +152,23 @@ public sealed partial class BrowserState : LocalizedObservable, IDisposable
 
     /// <summary>Puts a source ahead of the defaults — the host's custom image
     /// grid (album root, tag root, topic/time cell list) rides this seam so
-    /// breadcrumb back lands on it too (album route spec §5).</summary>
+    /// breadcrumb back lands on it too.</summary>
     public void RegisterSource(IBrowseSource source) => sources.Insert(0, source);
 
     public IReadOnlyList<BrowserItem> SelectedItems => Selection.SelectedInOrder();
     public IReadOnlyList<string> SelectedPaths => SelectedItems.Select(i => i.Path).ToList();
     public BrowserItem? FocusedItem => Selection.Focused;
 
-    /// <summary>DESIGN.md §6.4: items that open in the viewer, in display order.</summary>
+    /// <summary>Items that open in the viewer, in display order.</summary>
     public IReadOnlyList<BrowserItem> ViewableItems => Items.Where(i => i.IsViewable).ToList();
 
     /// <summary>Still the contract of the viewer's Previous/Next and the
-    /// grid's resize zoom (media spec §3.3 — video arrows are deferred
-    /// work): the still-frame subset of the navigable set. Only images carry
+    /// grid's resize zoom: the still-frame subset of the navigable set. Only images carry
     /// an exact frame from the fast path, and arrow/zoom math over heterogeneous
     /// items would animate the wrong thing.</summary>
     public IReadOnlyList<BrowserItem> ImageItems => Items.Where(i => i.IsImage).ToList();
 
-    private BrowserItem? lastFocused; // O(1) marker move, not an O(n) sweep (DESIGN.md §2.7)
+    private BrowserItem? lastFocused; // O(1) marker move, not an O(n) sweep
     private void OnSelectionChanged()
     {
         if (lastFocused != Selection.Focused)
@@ -211,7 +210,7 @@ public sealed partial class BrowserState : LocalizedObservable, IDisposable
     }
 
     /// <summary>Brings <paramref name="item"/> into view without selecting it —
-    /// keyboard focus also selects (DESIGN.md §2.5).</summary>
+    /// keyboard focus also selects.</summary>
     public void RequestScrollIntoView(BrowserItem item) => ScrollIntoViewRequested?.Invoke(item);
 
     /// <summary>The resident item at <paramref name="path"/>, or null.</summary>
@@ -264,7 +263,7 @@ public sealed partial class BrowserState : LocalizedObservable, IDisposable
         }
 
         Stopwatch sw = Stopwatch.StartNew();
-        if (isNewLocation) AppHostThumbnails?.BeginMeasure();  // first-paint band (decode.md §4)
+        if (isNewLocation) AppHostThumbnails?.BeginMeasure();  // first-paint band
         Task.Run(() =>
         {
             try { return source?.Load(target, cts.Token) ?? BrowseListing.Failed(Loc.L("不支持这个位置。")); }
@@ -287,7 +286,7 @@ public sealed partial class BrowserState : LocalizedObservable, IDisposable
         Shell.AppHost.IsInitialized ? Shell.AppHost.Thumbnails : null;
 
          /// <summary>
-    /// DESIGN.md §8.1: a refresh rearranges only the difference — an unchanged
+    /// A refresh rearranges only the difference — an unchanged
     /// entry keeps its item (corner, selection, the thumbnail poll), a changed
     /// one is rebuilt, a vanished one leaves. The previous listing is about to
     /// be discarded for the new one either way.
@@ -328,7 +327,7 @@ public sealed partial class BrowserState : LocalizedObservable, IDisposable
         pendingFocus = null;
         Action? after = pendingAfterLoad; pendingAfterLoad = null; after?.Invoke();
 
-        StartWatching();   // DESIGN.md §8.7 — keep the listing live
+        StartWatching();   // keep the listing live
     }
 
     /// <summary>Re-applies search + sort onto the items already loaded.</summary>
@@ -337,7 +336,7 @@ public sealed partial class BrowserState : LocalizedObservable, IDisposable
     /// in-place filter/sort rearrangement apart — under virtualization a
     /// parameterless "replaced" reads as `ResetScroll`, and `ResetScroll` is
     /// available to the grid only as the *maximal* visible-state change, so a
-    /// filter keystroke scrolled the list home (album follow-up, item 3).</remarks>
+    /// filter keystroke scrolled the list home.</remarks>
     private void Rearrange(bool isNewLocation = false)
     {         
         var arranged = BrowseSort.Arrange(rawFolders, rawFiles, SortKey, SortAscending, SearchText)
@@ -352,7 +351,7 @@ public sealed partial class BrowserState : LocalizedObservable, IDisposable
         SelectionChanged?.Invoke();
     }
 
-    /// <summary>The status-bar line (DESIGN.md §3.2 area G): item and selection counts.</summary>
+    /// <summary>The status-bar line: item and selection counts.</summary>
     public string StatusText
     {
         get
@@ -375,7 +374,7 @@ public sealed partial class BrowserState : LocalizedObservable, IDisposable
         }
     }
 
-    /// <summary>操作结果 / 错误提示：状态栏 + 窗口栏双槽共用的瞬时消息（WINDOW_ARCHITECTURE.md §3.4.4）。</summary>
+    /// <summary>操作结果 / 错误提示：状态栏 + 窗口栏双槽共用的瞬时消息。</summary>
     [ObservableProperty] public partial string? FlashMessage { get; set; }
 
     private DispatcherTimer? flashTimer;
@@ -406,7 +405,7 @@ public sealed partial class BrowserState : LocalizedObservable, IDisposable
         ui.Flush();
     }
 
-    // ——— The last Cut set (DESIGN.md §8.6) ————————————————————————
+    // ——— The last Cut set ————————————————————————
 
     private HashSet<string> cutPaths = [];
     private bool cutHooked;
@@ -455,7 +454,7 @@ public sealed partial class BrowserState : LocalizedObservable, IDisposable
     }
 
     /// <summary>Opens a browseable location (a folder path or another
-    /// <see cref="BrowseLocation"/>, e.g. a musetag). Pass <paramref name="selectPaths"/>
+    /// <see cref="BrowseLocation"/>, e.g. an album). Pass <paramref name="selectPaths"/>
     /// to land with items selected once the listing arrives.</summary>
     public void Navigate(string folder, IEnumerable<string>? selectPaths = null)
         => Navigate(new FolderLocation(TypedPath.TrimTrailingSeparator(folder)), selectPaths);
@@ -488,7 +487,7 @@ public sealed partial class BrowserState : LocalizedObservable, IDisposable
     public void GoUp()
     {
         if (CurrentFolder is not { } cur || Breadcrumbs.Parent(cur) is not { } parent) return;
-        // DESIGN.md §4.1 — 上级目录: land in the parent, the folder we came from selected.
+        // 上级目录: land in the parent, the folder we came from selected.
         Navigate(parent, [cur]);
     }
 
@@ -561,21 +560,21 @@ public sealed partial class BrowserState : LocalizedObservable, IDisposable
         }
     }
 
-    /// <summary>Double-click or Enter on an item (DESIGN.md §6.2–§6.4).</summary>
+    /// <summary>Double-click or Enter on an item.</summary>
     public void Open(BrowserItem item)
     {
         if (item.IsFolder) { Navigate(item.Path); return; }
         Selection.Focus(item);
         if (item.IsViewable)
         {
-            Shell.AppHost.Viewer.Open(item);          // DESIGN.md §6.3: full screen over the browser
+            Shell.AppHost.Viewer.Open(item);          // full screen over the browser
             return;
         }
-        OpenWithSystem(item.Path);   // DESIGN.md §6.4: not an image → system association
+        OpenWithSystem(item.Path);   // not an image → system association
     }
 
     /// <summary>
-    /// The paths a Files-mode open names (<c>--open</c>), landed on (web spec §4.10):
+    /// The paths a Files-mode open names (<c>--open</c>), landed on:
     /// none that exist → a "not found" message; the first existing one a
     /// <b>directory</b> → that directory opens; otherwise the first file's folder
     /// opens with the named files in it selected, and the file itself opens in
@@ -595,7 +594,7 @@ public sealed partial class BrowserState : LocalizedObservable, IDisposable
             Navigate(first);
             return;
         }
-        // `--open` is "go to these files" (web spec 4.10): the folder opens
+        // `--open` is "go to these files": the folder opens
         // with the file selected AND the file itself opens in the viewer when
         // it is viewable media.
         string folder = Path.GetDirectoryName(first)!;
@@ -612,7 +611,7 @@ public sealed partial class BrowserState : LocalizedObservable, IDisposable
     }
 
     /// <summary>Hands a non-image straight to the OS — one definition for every
-    /// open surface (Enter, the grid, restore, command line: web spec §4.10 —
+    /// open surface (Enter, the grid, restore, command line —
     /// one primitive, many invokers).</summary>
     public void OpenWithSystem(string path)
     {
@@ -696,7 +695,7 @@ public sealed partial class BrowserState : LocalizedObservable, IDisposable
         }
     }
 
-    /// <summary>DESIGN.md §9: clicking a column header sorts by it.</summary>
+    /// <summary>Clicking a column header sorts by it.</summary>
     public void SortByColumn(BrowseSortKey key)
     {
         if (sortKey == key) { SortAscending = !sortAscending; return; }
@@ -708,7 +707,7 @@ public sealed partial class BrowserState : LocalizedObservable, IDisposable
         Rearrange();
     }
 
-    /// <summary>The search box text (DESIGN.md §5.2) — a live filter over names.</summary>
+    /// <summary>The search box text — a live filter over names.</summary>
     public string SearchText
     {
         get => searchText;
@@ -744,13 +743,12 @@ public sealed partial class BrowserState : LocalizedObservable, IDisposable
         ui.Set("browser.column." + column, Math.Round(width, 1));
     }
 
-    /// <summary>The folder the browser opens at — the persisted last one (DESIGN.md
-    /// §4.4 / §12.1 "restore last position"); callers fall back to
-    /// <see cref="FolderPane"/>'s configured startup/home folder when it's gone.</summary>
+    /// <summary>The folder the browser opens at — the persisted last one; callers fall back to
+    /// the Pictures folder when it's gone.</summary>
     public string? LastFolder => ui.GetString("browser.lastFolder");
 
-    /// <summary>The remembered width of a pane ("browser"/"folders" — DESIGN.md
-    /// §3.1: 必须能左右拖拽调整大小), clamped to a usable range.</summary>
+    /// <summary>The remembered width of a pane ("sidebar"/"info": 必须能左右拖拽调整大小),
+    /// clamped to a usable range.</summary>
     public double GetPaneWidth(string pane, double fallback)
         => Math.Clamp(ui.GetDouble("browser.pane." + pane) ?? fallback, 120, 800);
 
@@ -759,7 +757,7 @@ public sealed partial class BrowserState : LocalizedObservable, IDisposable
         if (double.IsFinite(width) && width > 0)
             ui.Set("browser.pane." + pane, Math.Round(width));
     }
-    // ——— Live updates (DESIGN.md §8.7) ————————————————————————————
+    // ——— Live updates ————————————————————————————
 
     private FileSystemWatcher? watcher;
     private string? watchedFolder;
@@ -776,7 +774,7 @@ public sealed partial class BrowserState : LocalizedObservable, IDisposable
         // installs its ReadDirectoryChangesW overlapped I/O on the CREATING
         // thread and completes on that thread's APC queue — as a UI-thread
         // member it serviced the message pump (a re-created watcher then
-        // reconnects a BROKEN network path, windows/SMB.txt concern 12).
+        // reconnects a BROKEN network path).
         Dispatcher dispatcher = Dispatcher.CurrentDispatcher;
         Task.Run(() =>
         {

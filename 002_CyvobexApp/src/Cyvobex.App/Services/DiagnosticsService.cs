@@ -99,8 +99,7 @@ public static class DiagnosticsService
 
     public static void Exit(int exitCode)
     {
-        const string c = "app";
-        Diag.Info(c, $"exit code={exitCode} uptime={(DateTime.Now - ProcessStartedAt).TotalMinutes:0.0} min");
+        Diag.Info("app", $"exit code={exitCode} uptime={(DateTime.Now - ProcessStartedAt).TotalMinutes:0.0} min");
         watchdog?.Dispose();
         if (sessionStarted) SessionMarker.End(AppPaths.LogDir);
         Flush();

@@ -18,7 +18,7 @@ namespace Cyvobex.App.Services;
 /// <summary>
 /// 启动时把选中的主题(颜色/字体/圆角令牌 + 紧凑控件部件)合并进应用。
 /// 主题与控件部件成对换,所以按键引用的结构不变。
-/// 另管标题栏暗色(DWM)与原生控件的明暗跟随(见 docs/天空界面升级规格.md)。
+/// 另管标题栏暗色(DWM)与原生控件的明暗跟随。
 /// </summary>
 public static class ThemeService
 {
@@ -32,7 +32,7 @@ public static class ThemeService
     static bool initialized;
     static bool applied;
 
-    /// <summary>当前生效的主题变体(启动时读一次;改设置靠重开生效,规格 §2)。</summary>
+    /// <summary>当前生效的主题变体(启动时读一次;改设置靠重开生效)。</summary>
     public static ThemeKind ActiveKind { get; private set; } = ThemeKind.Classic;
 
     public static IReadOnlyList<ThemeKind> AllKinds { get; } = [
@@ -41,7 +41,7 @@ public static class ThemeService
     /// <summary>当前是否暗色(系统模式下跟随 Windows「应用用深色模式」)。</summary>
     public static bool IsDark { get; private set; }
 
-    /// <summary>明暗真正改变时触发(已在拥有窗口创建前注册;规格 §6)。</summary>
+    /// <summary>明暗真正改变时触发(已在拥有窗口创建前注册)。</summary>
     public static event Action? AppearanceChanged;
 
     /// <summary>主题 → 设置里保存的键。</summary>
@@ -63,7 +63,7 @@ public static class ThemeService
         _ => null,
     };
 
-    /// <summary>主题 → 本地化展示名(构造处切换,无 ICU,W5)。</summary>
+    /// <summary>主题 → 本地化展示名(构造处切换,无 ICU)。</summary>
     public static string DisplayName(ThemeKind kind) => kind switch
     {
         ThemeKind.Aurora => Loc.L("悬浮玻璃"),
@@ -92,7 +92,7 @@ public static class ThemeService
                 titleBarSet.Add(w, new object());               // 弱键:窗口死亡即摘
                 ApplyTitleBar(w);
             }));
-        // Windows 明暗切换:系统模式下热切换(规格 §6 可寻址原则之外,外部事件)
+        // Windows 明暗切换:系统模式下热切换(外部事件)
         SystemEvents.UserPreferenceChanged += OnUserPreferenceChanged;
         ApplyAppearance();
         AppLog.Write("theme", $"active={Key(ActiveKind)} appearance={AppearanceModes.Key(SettingsService.Load().Appearance)} dark={IsDark}");
@@ -113,7 +113,7 @@ public static class ThemeService
         applied = true;
         var merged = Application.Current.Resources.MergedDictionaries;
         Replace(merged, 0, ColorsUri(ActiveKind, dark));
-        // 自绘控件插在主题色之后:经典亮色维持平台回归不挂载(规格 §4.4);
+        // 自绘控件插在主题色之后:经典亮色维持平台回归不挂载;
         // 暗色叠经典明暗收口样式;主题种子由 ThemedControls 内共享 DynamicResource 复用。
         var themedControls = dark || ActiveKind != ThemeKind.Classic;
         Replace(merged, 2, themedControls ? new Uri("Themes/ThemedControls.xaml", UriKind.Relative) : null);
@@ -125,13 +125,13 @@ public static class ThemeService
 
     static readonly System.Runtime.CompilerServices.ConditionalWeakTable<Window, object> titleBarSet = new();
 
-    /// <summary>经典默认主题亮色模式:不挂载自绘控件,界面回到 M4 星式平台外观(规格 §4.4)。</summary>
+    /// <summary>经典默认主题亮色模式:不挂载自绘控件,界面回到平台外观。</summary>
     public static bool UsesThemedControls => IsDark || ActiveKind != ThemeKind.Classic;
 
     static Uri ColorsUri(ThemeKind kind, bool dark)
         => new("Themes/" + Name(kind) + (dark ? ".Dark" : "") + ".xaml", UriKind.Relative);
 
-    /// <summary>经典不挂列表样式(规格 §4.4);主题系构造级结构样式。</summary>
+    /// <summary>经典不挂列表样式;主题系构造级结构样式。</summary>
     static Uri? ShellStylesUri(ThemeKind kind)
         => kind == ThemeKind.Classic ? null : new Uri("Themes/" + Name(kind) + ".Shell.xaml", UriKind.Relative);
 
@@ -144,7 +144,7 @@ public static class ThemeService
     };
 
     /// <summary>槽位级替换:空位占位后写入(挂载/卸载均返回/先清无关段再插新段),
-    /// 避免先插后移造成交叉顺序错乱;重挂每次拿新实例,DynamicResource 重绑(规格 §6)。</summary>
+    /// 避免先插后移造成交叉顺序错乱;重挂每次拿新实例,DynamicResource 重绑。</summary>
     static void Replace(Collection<ResourceDictionary> merged, int index, Uri? source)
     {
         var next = source is null ? new ResourceDictionary() : new ResourceDictionary { Source = source };
@@ -153,7 +153,7 @@ public static class ThemeService
         merged[index] = next;
     }
 
-    /// <summary>热切换时挂载对应主题字典(运行时层;规格 §8)。</summary>
+    /// <summary>热切换时挂载对应主题字典(运行时层)。</summary>
     public static void Apply(Uri colors, Uri? controls = null)
     {
         var merged = Application.Current.Resources.MergedDictionaries;
@@ -171,14 +171,14 @@ public static class ThemeService
                 @"Software\Microsoft\Windows\CurrentVersion\Themes\Personalize");
             return key?.GetValue("AppsUseLightTheme") is int v && v == 0;
         }
-        catch (Exception e)  // 注册表不可读即亮色(规格 §6)
+        catch (Exception e)  // 注册表不可读即亮色
         {
             AppLog.Warn("theme", "read system theme failed: " + e.Message);
             return false;
         }
     }
 
-    /// <summary>系统切换明暗时的刷新(系统模式下才响应;规格 §6)。</summary>
+    /// <summary>系统切换明暗时的刷新(系统模式下才响应)。</summary>
     static void OnUserPreferenceChanged(object? sender, UserPreferenceChangedEventArgs e)
     {
         if (e.Category is not (UserPreferenceCategory.General or UserPreferenceCategory.Color
@@ -189,7 +189,7 @@ public static class ThemeService
         });
     }
 
-    /// <summary>标题栏暗色(DWM 属性 20/19;旧版 Windows 静默降级;规格 §5.1)。</summary>
+    /// <summary>标题栏暗色(DWM 属性 20/19;旧版 Windows 静默降级)。</summary>
     public static void ApplyTitleBar(Window window)
     {
         var hwnd = new WindowInteropHelper(window).Handle;
@@ -203,13 +203,13 @@ public static class ThemeService
     private static extern int DwmSetWindowAttribute(nint hwnd, int attribute, ref int value, int size);
 
     /// <summary>DWM 暗色标题栏属性 ID:文档属性 DWMWA_USE_IMMERSIVE_DARK_MODE 为 20;19 为旧版并尝试的兼容标识
-    /// (不确定是否为旧版 SDK 值,下一行即降级尝试)(规格 §5.1)。</summary>
+    /// (不确定是否为旧版 SDK 值,下一行即降级尝试)。</summary>
     const int DWMWA_USE_IMMERSIVE_DARK_MODE = 20, DWMWA_USE_IMMERSIVE_DARK_MODE_OLD = 19;
 
     const uint SWP_NOSIZE = 0x0001, SWP_NOMOVE = 0x0002, SWP_NOZORDER = 0x0004,
         SWP_NOACTIVATE = 0x0010, SWP_FRAMECHANGED = 0x0020;
 
-    /// <summary>设暗色标题栏(新版 20;旧版 19)。redraw 为否时不触发 SWP_FRAMECHANGED 重绘(规格 §5.1)。</summary>
+    /// <summary>设暗色标题栏(新版 20;旧版 19)。redraw 为否时不触发 SWP_FRAMECHANGED 重绘。</summary>
     private static int? SetDarkAttribute(nint hwnd, bool redraw = true)
     {
         var value = IsDark ? 1 : 0;
@@ -224,7 +224,7 @@ public static class ThemeService
         }
         catch (Exception e) when (e is DllNotFoundException or EntryPointNotFoundException)
         {
-            AppLog.Warn("theme", "dark title bar unavailable: " + e.Message);  // 旧版 Windows 静默降级(规格 §5.1)
+            AppLog.Warn("theme", "dark title bar unavailable: " + e.Message);  // 旧版 Windows 静默降级
             return null;
         }
     }
@@ -232,7 +232,7 @@ public static class ThemeService
     [DllImport("user32.dll")]
     private static extern bool SetWindowPos(nint hwnd, nint after, int x, int y, int cx, int cy, uint flags);
 
-    /// <summary>切换主题:有未保存修改或任务在跑则拒绝(规格 §2 约束,策略 W6)。</summary>
+    /// <summary>切换主题:有未保存修改或任务在跑则拒绝。</summary>
     public static string? RelaunchBlocker()
     {
         if (AppHost.IsInitialized && AppHost.Viewer.ActiveMode is not null)
@@ -262,12 +262,11 @@ public static class ThemeService
         if (string.IsNullOrEmpty(exe)) return false;
         if (AppHost.IsInitialized)  // 新实例原样恢复(位置/尺寸由窗口自己)
         {
-            var browser = AppHost.Browser;
             var ui = AppHost.UiState;
             ui.Set(RelaunchViewerKey, AppHost.Viewer.Current?.Path ?? "");
-            ui.Set(RelaunchSelectionKey, string.Join("\n", browser.SelectedPaths));  // 也恢复网格的多选(批处理需要)
+            ui.Set(RelaunchSelectionKey, string.Join("\n", AppHost.Browser.SelectedPaths));  // 也恢复网格的多选(批处理需要)
         }
-        var pid = Environment.ProcessId;  // 新实例带旧实例的 pid(规格 §6 重启约定)
+        var pid = Environment.ProcessId;  // 新实例带旧实例的 pid
         ExitEventHandler onExit = (_, _) =>
         {
             try

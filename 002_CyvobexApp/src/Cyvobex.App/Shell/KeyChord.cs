@@ -32,7 +32,7 @@ public readonly record struct KeyChord(Key Key, ModifierKeys Modifiers = Modifie
             if (Modifiers.HasFlag(ModifierKeys.Windows)) text += "Win+";
             return text + Key switch
             {
-                >= Key.D0 and <= Key.D9 => ((int)(Key - Key.D0)).ToString(),
+                >= Key.D0 and <= Key.D9 => (Key - Key.D0).ToString(),
                 Key.OemPlus => "+",
                 Key.OemMinus => "-",
                 Key.Add => "Num +",

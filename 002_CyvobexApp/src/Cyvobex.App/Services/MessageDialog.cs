@@ -54,8 +54,7 @@ internal sealed class MessageDialog : System.Windows.Window
 
         // Body.
         var body = new DockPanel { Margin = new Thickness(20, 20, 24, 20) };
-        var iconSpec = Glyph(image);
-        if (iconSpec is { } spec)
+        if (Glyph(image) is { } spec)
         {
             var icon = new TextBlock { Text = spec.Glyph, FontSize = 30, Margin = new Thickness(0, 0, 16, 0), VerticalAlignment = VerticalAlignment.Top, Foreground = spec.Fill! };
             icon.SetResourceReference(TextBlock.FontFamilyProperty, "Cyvobex.IconFont");
