@@ -10,7 +10,7 @@ using Cyvobex.Core.Localization;
 namespace Cyvobex.App.Features;
 
 /// <summary>
-/// Delete inside an album: ask whether to remove from the album or move the files (spec 16).
+/// Delete inside an album: ask whether to remove from the album or move the files.
 /// </summary>
 /// <remarks>
 /// Removing from the album leaves the files where they are; moving them to the recycle bin takes

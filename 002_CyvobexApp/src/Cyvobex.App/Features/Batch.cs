@@ -14,7 +14,7 @@ using Cyvobex.Core.Settings;
 
 namespace Cyvobex.App.Features;
 
-/// <summary>The batch-processing window plus its settings section and the shell context (spec 19).</summary>
+/// <summary>The batch-processing window plus its settings section and the shell context.</summary>
 public sealed class BatchFeature : IAppFeature
 {
     private static System.Windows.Threading.DispatcherTimer? externalTimer;
@@ -177,7 +177,7 @@ public sealed class BatchFeature : IAppFeature
         commands.AddMenu("file", 300, 20, watermark);
         commands.AddCommandBar(500, open);
 
-        // Grid and surfer both: right-click the selection and transform it without losing your place.
+        // Grid and viewer both: right-click the selection and transform it without losing your place.
         foreach (ContextTarget target in new[] { ContextTarget.Items, ContextTarget.Viewer })
         {
             commands.AddContext(target, 650, 10, ctx =>

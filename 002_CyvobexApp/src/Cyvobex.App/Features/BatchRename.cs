@@ -10,7 +10,7 @@ using Cyvobex.Core.Localization;
 
 namespace Cyvobex.App.Features;
 
-/// <summary>Opens the batch rename window over the selection, or every file when nothing is selected (spec 18).</summary>
+/// <summary>Opens the batch rename window over the selection, or every file when nothing is selected.</summary>
 public sealed class BatchRenameFeature : IAppFeature
 {
     public int Order => -1;

@@ -9,7 +9,7 @@ using Cyvobex.Core.Localization;
 
 namespace Cyvobex.App.Features;
 
-/// <summary>Compare two selected images (spec 19) in a side-by-side window.</summary>
+/// <summary>Compare two selected images in a side-by-side window.</summary>
 /// <remarks>
 /// Left is <b>A</b> — the first of the two selected. One selected image is not a comparison, so
 /// the command needs exactly two images.
@@ -29,8 +29,7 @@ public sealed class CompareFeature : IAppFeature
             return null;
         }
 
-        IReadOnlyList<string> paths = [selected[0].Path, selected[1].Path];
-        return paths;
+        return [selected[0].Path, selected[1].Path];
     }
 
     private static void Open(IReadOnlyList<string> pair)

@@ -310,7 +310,7 @@ public static class EditingImages
         try
         {
             // 用 IntPtr 重载直接写进 SKBitmap 的像素缓冲区; 格式转换已由 FormatConvertedBitmap 完成。
-            bgra.CopyPixels(System.Windows.Int32Rect.Empty, dst.GetPixels(), (int)dst.ByteCount, dst.RowBytes);
+            bgra.CopyPixels(System.Windows.Int32Rect.Empty, dst.GetPixels(), dst.ByteCount, dst.RowBytes);
             return dst;
         }
         catch

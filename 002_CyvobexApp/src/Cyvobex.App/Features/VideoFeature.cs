@@ -175,7 +175,7 @@ public sealed class VideoFeature : IAppFeature
     private static List<string> BatchTargets()
     {
         var browser = AppHost.Browser;
-        var items = browser.SelectedItems.Count > 0 ? browser.SelectedItems : (IReadOnlyList<BrowserItem>)browser.Items;
+        var items = browser.SelectedItems.Count > 0 ? browser.SelectedItems : browser.Items;
         return items.Where(i => i.IsVideo).Select(i => i.Path).ToList();
     }
 }

@@ -37,14 +37,14 @@ public sealed class ViewMenuFeature : IAppFeature
             Id = "view.thumbBigger", Label = () => Loc.L("放大缩略图"),
             Keys = new[] { new KeyChord(Key.OemPlus, ModifierKeys.Control), new KeyChord(Key.Add, ModifierKeys.Control) },
             Execute = () => B.ThumbnailSize += 20,
-            CanExecute = () => B.ViewMode == BrowserViewMode.Grid && B.ThumbnailSize < 240,
+            CanExecute = () => B.ViewMode == BrowserViewMode.Grid && B.ThumbnailSize < BrowserState.MaxThumbnailSize,
         };
         var zoomOut = new UiCommand
         {
             Id = "view.thumbSmaller", Label = () => Loc.L("缩小缩略图"),
             Keys = new[] { new KeyChord(Key.OemMinus, ModifierKeys.Control), new KeyChord(Key.Subtract, ModifierKeys.Control) },
             Execute = () => B.ThumbnailSize -= 20,
-            CanExecute = () => B.ViewMode == BrowserViewMode.Grid && B.ThumbnailSize > 90,
+            CanExecute = () => B.ViewMode == BrowserViewMode.Grid && B.ThumbnailSize > BrowserState.MinThumbnailSize,
         };
         cmds.AddMenu("view", 200, 20, zoomIn);
         cmds.AddMenu("view", 200, 30, zoomOut);

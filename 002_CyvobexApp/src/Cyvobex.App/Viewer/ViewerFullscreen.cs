@@ -9,7 +9,7 @@ using Cyvobex.App.Shell;
 namespace Cyvobex.App.Viewer;
 
 /// <summary>
-/// Fullscreen (P5-6): borderless cover of the CURRENT monitor plus remembering a chrome
+/// Fullscreen: borderless cover of the CURRENT monitor plus remembering a chrome
 /// mode (<see cref="ViewerFullscreenMode"/>). Window state is reversible: WindowState is stored,
 /// style/resize/topmost/bounds are saved and restored on exit (a minimized window comes back
 /// as normal). In immersive mode the chrome is reduced by clearing padding, borders and margins,

@@ -7,7 +7,7 @@ using Cyvobex.App.Services;
 namespace Cyvobex.App.Viewer;
 
 /// <summary>
-/// The single image viewer (P5): navigation through the current viewable list of BrowserState,
+/// The single image viewer: navigation through the current viewable list of BrowserState,
 /// content-source selection (register-based; the bitmap provider is built in, further providers
 /// are registered without touching this class), and entry/exit point for viewer modes.
 /// </summary>
@@ -31,7 +31,7 @@ public sealed partial class ViewerState : LocalizedObservable
     public IViewerMode? ActiveMode { get; private set; }
 
     /// <summary>
-    /// The visible view of the current content (ImageViewerView for images; other content types
+    /// The visible view of the current content (ImageViewerContent for images; other content types
     /// provide their own view on the same interface). Set by the host; the content source uses it
     /// to show and reset content.
     /// </summary>
@@ -40,7 +40,7 @@ public sealed partial class ViewerState : LocalizedObservable
     /// <summary>The image view of <see cref="ContentView"/> (null for non-image content) - the target of the zoom and mode commands.</summary>
     public ZoomImageView? ImageView => ContentView?.ImageView;
 
-    /// <summary>"3 / 12" - the index within the current Gallery list (= the viewable items, L6); empty if the file is not displayed in it.</summary>
+    /// <summary>"3 / 12" - the index within the current Gallery list (= the viewable items); empty if the file is not displayed in it.</summary>
     public string PositionText
     {
         get
@@ -167,7 +167,7 @@ public sealed partial class ViewerState : LocalizedObservable
         return -1;
     }
 
-    /// <summary>Restore re-binds Current to the replacement instance (L17) so selection/enabled states stay in sync.</summary>
+    /// <summary>Restore re-binds Current to the replacement instance so selection/enabled states stay in sync.</summary>
     private void OnItemsReplaced()
     {
         if (Current is null)

@@ -513,10 +513,10 @@ public static class FileOpsActions
             extensionConfirmed = true;
         }
 
-        if (outcome.Failure is { Kind: FileOpErrorKind.InUse } unsafePath)
+        if (outcome.Failure is { Kind: FileOpErrorKind.InUse } inUse)
         {
             // Offer to try the same name again.
-            var failed = new List<FileOpFailure> { unsafePath };
+            var failed = new List<FileOpFailure> { inUse };
             var unresolved = await ShowFailuresAsync(
                 Loc.Lf("“{0}”没有改名", FileOpPrompts.Name(path)), failed, null,
                 canRetry: true, title: Loc.L("重命名"));
@@ -653,7 +653,7 @@ public static class FileOpsActions
 
         // Reload the same location, selecting what appeared here and keeping the
         // selection on what still exists.
-        var gone1 = new HashSet<string>(changes.Removed.Concat(changes.Moved.Select(m => m.From)),
+        var goneOrMoved = new HashSet<string>(changes.Removed.Concat(changes.Moved.Select(m => m.From)),
             System.StringComparer.OrdinalIgnoreCase);
         var select = changes.Appeared.Where(IsInCurrentFolder).ToList();
 
@@ -674,11 +674,11 @@ public static class FileOpsActions
             }
             // The picture shown is gone, so move to whatever followed it, or
             // close the viewer when nothing is left.
-            else if (gone1.Contains(shown.Path))
+            else if (goneOrMoved.Contains(shown.Path))
             {
                 var visible = B.ViewableItems;
                 var at = System.Math.Max(0, IndexOf(visible, shown.Path));
-                var fallback = visible.Where(i => !gone1.Contains(i.Path)).ToList();
+                var fallback = visible.Where(i => !goneOrMoved.Contains(i.Path)).ToList();
                 if (fallback.Count == 0)
                     V.Close();
                 else
@@ -690,12 +690,12 @@ public static class FileOpsActions
                 }
             }
         }
-        else if (select.Count == 0 && B.SelectedItems.Any(i => gone1.Contains(i.Path)))
+        else if (select.Count == 0 && B.SelectedItems.Any(i => goneOrMoved.Contains(i.Path)))
         {
             // Nothing to re-select: keep the tile where the deleted one was.
             var was = B.Items.ToList();
-            var at = System.Math.Max(0, was.FindIndex(i => gone1.Contains(i.Path)));
-            var next = was.Where(i => !gone1.Contains(i.Path)).ToList();
+            var at = System.Math.Max(0, was.FindIndex(i => goneOrMoved.Contains(i.Path)));
+            var next = was.Where(i => !goneOrMoved.Contains(i.Path)).ToList();
             if (next.Count > 0) select.Add(next[System.Math.Min(at, next.Count - 1)].Path);
         }
 

@@ -40,10 +40,9 @@ public sealed class MarkupPanel
                 MarkupTool.Freehand => ("\uE76D", true),    // 画笔图标：E76D
                 _ => ("A", false),                                 // 文字
             };
-            var kind = t;
             var b = EditingUi.IconButton(glyph, MarkupTools.Title(t), "Markup.Tool." + t, () =>
             {
-                state.Tool = kind;
+                state.Tool = t;
                 state.NotifyChanged();
             }, segoe);
             if (t == MarkupTool.Text && b.Content is TextBlock tb) tb.FontWeight = FontWeights.Bold;
@@ -57,7 +56,6 @@ public sealed class MarkupPanel
         {
             var c = (Color)ColorConverter.ConvertFromString(hex);
             var dot = new Ellipse { Width = 18, Height = 18, Fill = new SolidColorBrush(c), StrokeThickness = 1 };
-            var h = hex;
             var swatch = new Button
             {
                 Content = dot, Focusable = false, ToolTip = hex,
@@ -68,7 +66,7 @@ public sealed class MarkupPanel
             swatch.MinHeight = 0;
             System.Windows.Automation.AutomationProperties.SetAutomationId(swatch, "Markup.Color." + hex.TrimStart('#'));
             System.Windows.Automation.AutomationProperties.SetName(swatch, hex);
-            swatch.Click += (_, _) => { state.ColorHex = h; state.NotifyChanged(); };
+            swatch.Click += (_, _) => { state.ColorHex = hex; state.NotifyChanged(); };
             swatches.Add((hex, dot));
             colorRow.Children.Add(swatch);
         }

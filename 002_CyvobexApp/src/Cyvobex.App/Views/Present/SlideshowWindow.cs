@@ -182,7 +182,7 @@ public sealed class SlideshowWindow : Window
         AppLog.Write("slideshow", $"finish index={index}");
         if (IsVisible) Close();
         image.Source = null;
-        if (AppHost.MainWindow is { IsLoaded: true } main2) main2.Activate();
+        if (AppHost.MainWindow is { IsLoaded: true } loadedMain) loadedMain.Activate();
         try { onFinish(shown); }
         catch (Exception ex) { AppLog.Error("slideshow", "onFinish failed: " + ex); }
     }

@@ -211,7 +211,7 @@ internal sealed class WatermarkCanvas : FrameworkElement
         using var blobText = WatermarkRenderer.MeasureText(layer.Text.Length == 0 ? layer with { Text = " " } : layer, ch);
         var size = blobText == null
             ? (W: Math.Max(ch * layer.SizePercent / 100.0 * 0.5, 1), H: Math.Max(ch * layer.SizePercent / 100.0, 1))
-            : (W: blobText.Bounds.Width, H: (double)blobText.Bounds.Height);
+            : (W: blobText.Bounds.Width, H: blobText.Bounds.Height);
         textSizes[layer.Id] = (key, size.W, size.H);
         return size;
     }
