@@ -3,7 +3,7 @@ using System.Linq;
 namespace Cyvobex.Core.Browsing;
 
 /// <summary>
-/// 文件管理器的选择模型（spec 34 ㉒㉓㉛，源自 spec 32.2）。
+/// 文件管理器的选择模型。
 ///
 /// 两个概念彻底分开：
 ///   · Selected：一组项目，Ctrl / Shift / 全选 / 反选 / 框选都只作用于它
@@ -46,8 +46,8 @@ public sealed class SelectionModel<T> where T : class
     }
 
     /// <summary>
-    /// 换装项目集（重扫 / 重排 / 筛选）。选中按内部对象保留（spec 32.3）；焦点若不在集合中则
-    /// 跳到已选里排第一的，再不行才空着（spec 32.2）。
+    /// 换装项目集（重扫 / 重排 / 筛选）。选中按内部对象保留；焦点若不在集合中则
+    /// 跳到已选里排第一的，再不行才空着。
     /// </summary>
     public void SetItems(System.Collections.Generic.IReadOnlyList<T> newItems)
     {
@@ -61,7 +61,7 @@ public sealed class SelectionModel<T> where T : class
 
         System.Collections.Generic.List<T> dropped = selected.Where(s => !indexOf.ContainsKey(s)).ToList();
 
-        // 补丁（spec 57.5）：被剔除的选中项必须经 onChanged 上报（true → false），
+        // 被剔除的选中项必须经 onChanged 上报（true → false），
         // 让上层模型的派生状态（文件夹 stamp、可用操作）随选中变化重算。
         // 时序：先刷新 indexOf/items，再上报剔除项，保证观察者读到的是一致状态。
         foreach (T d in dropped)
@@ -87,7 +87,7 @@ public sealed class SelectionModel<T> where T : class
     }
 
     /// <summary>
-    /// 列表区鼠标点击（spec 32.4）：
+    /// 列表区鼠标点击：
     ///   普通点击 = 单选，Anchor 跟随落点；Ctrl+点击 = 切换单项并移锚；
     ///   Shift+点击 = 锚到落点的连续选择（Ctrl 同按时并入现有选择）。未命中则忽略。
     /// </summary>
@@ -162,7 +162,7 @@ public sealed class SelectionModel<T> where T : class
         Changed?.Invoke();
     }
 
-    /// <summary>空格：光标对应项取反（spec 32.6）。</summary>
+    /// <summary>空格：光标对应项取反。</summary>
     public void ToggleFocused()
     {
         if (Focused == null)
@@ -208,7 +208,7 @@ public sealed class SelectionModel<T> where T : class
     }
 
     /// <summary>
-    /// 限定子集的替换选择（spec 32.5 点项）：选中 exactly = toSelect ∩ items，
+    /// 限定子集的替换选择（点项）：选中 exactly = toSelect ∩ items，
     /// 焦点 = focus（若在项目集中），否则为选中里排第一的；锚 = 焦点；其余全清。
     /// </summary>
     public void Select(System.Collections.Generic.IEnumerable<T> toSelect, T? focus = null)
@@ -225,11 +225,11 @@ public sealed class SelectionModel<T> where T : class
         Changed?.Invoke();
     }
 
-    /// <summary>点缩略图选单项（spec 32.5）：选中 = {item}，焦点 = 锚 = item。</summary>
+    /// <summary>点缩略图选单项：选中 = {item}，焦点 = 锚 = item。</summary>
     public void Focus(T item) => Select(new[] { item }, item);
 
     /// <summary>
-    /// 框选/按键区（spec 32.9 ㉑）：spec 裁定「框选盖基础选择」——本次运动前是什么选中状态
+    /// 框选/按键区：「框选盖基础选择」——本次运动前是什么选中状态
     /// （基础选择）就保留什么，框内项在基础选择上逐项切换，不是清空重选。
     /// Ctrl+拖 = 基础取自当前选中（框内项切换）；普通拖 = 基础为空（等价清空后再选框内）。
     /// 框内最后一项取焦点，锚仅在为空时设定（跨滚动续拖不飘）。

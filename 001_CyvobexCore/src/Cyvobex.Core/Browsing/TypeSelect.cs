@@ -3,12 +3,12 @@ using System.Linq;
 namespace Cyvobex.Core.Browsing;
 
 /// <summary>
-/// 类型查找缓冲（spec 32.2）：键入间隔超时自动清零，从零重来。纯函数，时间由调用方传入，
+/// 类型查找缓冲：键入间隔超时自动清零，从零重来。纯函数，时间由调用方传入，
 /// 便于单元测试不依赖挂钟。
 /// </summary>
 public sealed class TypeSelectBuffer
 {
-    /// <summary>超时窗口（spec 32.2 要求 1 秒）。</summary>
+    /// <summary>超时窗口（1 秒）。</summary>
     public static System.TimeSpan Timeout { get; } = System.TimeSpan.FromSeconds(1);
 
     private string text = "";
@@ -34,9 +34,9 @@ public sealed class TypeSelectBuffer
 public static class TypeSelect
 {
     /// <summary>
-    /// 按名称首字母主匹配（spec 32.2）：单字符连发重复 = 轮换该首字母；
+    /// 按名称首字母主匹配：单字符连发重复 = 轮换该首字母；
     /// 多字符字母串前缀匹配；未命中则保留当前项（返回 -1）。
-    /// 大小写中性：纯大写名称也能被小写缓冲命中（spec 32.2 要求）。
+    /// 大小写中性：纯大写名称也能被小写缓冲命中。
     /// </summary>
     public static int Find(System.Collections.Generic.IReadOnlyList<string> names, int current, string typed)
     {
@@ -49,7 +49,7 @@ public static class TypeSelect
         bool cycle = typed.Length > 1 && typed.All(c => c == first);
         string query = cycle ? first.ToString() : typed;
 
-        // 单字符（含轮换）须跳过当前项，否则会永远停在原地；多字符则首选当前项本身（spec 32.2）。
+        // 单字符（含轮换）须跳过当前项，否则会永远停在原地；多字符则首选当前项本身。
         bool skipCurrent = typed.Length == 1 || cycle;
         int start = current < 0 ? 0 : skipCurrent ? current + 1 : current;
 

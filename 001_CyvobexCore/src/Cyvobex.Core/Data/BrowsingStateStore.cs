@@ -369,7 +369,7 @@ public sealed class BrowsingStateStore
         }
         var rs = new JsonArray();
         foreach (var p in recent) rs.Add(p);
-        var root = new JsonObject { ["version"] = 1, ["pinned"] = pins, ["recent"] = rs };
+        var root = new JsonObject { ["version"] = CurrentVersion, ["pinned"] = pins, ["recent"] = rs };
         try
         {
             Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(filePath))!);
