@@ -1,7 +1,7 @@
 namespace Cyvobex.Core.Batch;
 
 /// <summary>
-/// 批量源图的 skia 解码（spec 33 ②）：经 WicImageDecoder 解码，统一转成 Pbgra32 后整体
+/// 批量源图的 skia 解码：经 WicImageDecoder 解码，统一转成 Pbgra32 后整体
 /// CopyPixels 进 Bgra8888 / Premul 的 SKBitmap，并附上源图嵌入的 ICC 色彩空间。
 /// </summary>
 public static class BatchImageLoader
@@ -88,7 +88,7 @@ public static class BatchImageLoader
     }
 
     /// <summary>
-    /// 按绝对宽高缩放（spec 13⑥ 非比例独立 W×H）：任一边大于原图时用 Mitchell（spec 13.7.13），
+    /// 按绝对宽高缩放（非比例独立 W×H）：任一边大于原图时用 Mitchell，
     /// 其余 Linear+Mipmap。源图先转成工作格式；尺寸不变时直接返回转换结果。
     /// </summary>
     public static SkiaSharp.SKBitmap Resize(SkiaSharp.SKBitmap source, int width, int height)

@@ -34,13 +34,13 @@ public static class BatchRenamer
         var diskComparer = StringComparer.OrdinalIgnoreCase;
 
         // 进 PathMove 的只能是真的改了，不管是路径还是大小写
-        Dictionary<int, string> wayed = new();
+        Dictionary<int, string> movedAside = new();
         for (int i = 0; i < requests.Count; i++)
         {
             RenameRequest r = requests[i];
             string target = Target(r);
             if (diskComparer.Equals(target, r.Path) || !byPath.Contains(target)) continue;
-            try { wayed[i] = FileOperations.Rename(r.Path, TempName(i)); }
+            try { movedAside[i] = FileOperations.Rename(r.Path, TempName(i)); }
             catch (FileOpException e) { failures.Add(e.Failure); Report(r.Path); }
         }
 
@@ -59,12 +59,12 @@ public static class BatchRenamer
             }
         }
 
-        foreach (var (i, way) in wayed.OrderBy(t => t.Key))
+        foreach (var (i, tempPath) in movedAside.OrderBy(t => t.Key))
         {
             RenameRequest r = requests[i];
             try
             {
-                done[i] = new PathMove(r.Path, FileOperations.Rename(way, r.NewName));
+                done[i] = new PathMove(r.Path, FileOperations.Rename(tempPath, r.NewName));
             }
             catch (FileOpException e)
             {
@@ -76,27 +76,25 @@ public static class BatchRenamer
                 // 上已有文件”。要是目标名当时又没列在本轮的源里才会这样。至于原名：
                 // 别人接着占了它的话文件就已经没有这个名字了，原因要按实说，不能说“已
                 // 经放回原位”，那不是真的。
-                string way2 = FileOpErrors.Name(r.Path);
+                string originalName = FileOpErrors.Name(r.Path);
                 try
                 {
-                    FileOperations.Rename(way, way2);
+                    FileOperations.Rename(tempPath, originalName);
                     failures.Add(e.Failure with { Path = r.Path,
-                        Message = Loc.Lf("“{0}”没能改成“{1}”：{2}", way2, r.NewName, e.Failure.Message) });
+                        Message = Loc.Lf("“{0}”没能改成“{1}”：{2}", originalName, r.NewName, e.Failure.Message) });
                 }
                 catch (FileOpException)
                 {
-                    done[i] = new PathMove(r.Path, way);
+                    done[i] = new PathMove(r.Path, tempPath);
                     failures.Add(e.Failure with { Path = r.Path,
                         Message = Loc.Lf("“{0}”没能改成“{1}”，也没能改回原名，现在的名字是“{2}”",
-                            way2, r.NewName, FileOpErrors.Name(way)) });
+                            originalName, r.NewName, FileOpErrors.Name(tempPath)) });
                 }
             }
             Report(r.Path);
         }
 
-        List<PathMove> realized = new();
-        realized.AddRange(done.Where(d => d is not null).Select(d => d!));
-        return new BatchRenameResult(realized, failures);
+        return new BatchRenameResult(done.Where(d => d is not null).Select(d => d!).ToList(), failures);
     }
 
     static string Target(RenameRequest r) => Path.Combine(Path.GetDirectoryName(r.Path) ?? "", r.NewName);
@@ -112,16 +110,12 @@ public static class BatchRenamer
     /// <summary>互逆时还原也是批量改名，补偿目标算对了它自己查冲突、挪位置都不用另外写。</summary>
     internal static IReadOnlyList<RenameRequest> Reverse(IReadOnlyList<PathMove> moves)
     {
-        List<RenameRequest> list = new();
-        list.AddRange(moves.Reverse().Select(m => new RenameRequest(m.To, FileOpErrors.Name(m.From))));
-        return list;
+        return moves.Reverse().Select(m => new RenameRequest(m.To, FileOpErrors.Name(m.From))).ToList();
     }
 
     internal static IReadOnlyList<RenameRequest> Forward(IReadOnlyList<PathMove> moves)
     {
-        List<RenameRequest> list = new();
-        list.AddRange(moves.Select(m => new RenameRequest(m.From, FileOpErrors.Name(m.To))));
-        return list;
+        return moves.Select(m => new RenameRequest(m.From, FileOpErrors.Name(m.To))).ToList();
     }
 
     public static string Summary(BatchRenameResult r) =>

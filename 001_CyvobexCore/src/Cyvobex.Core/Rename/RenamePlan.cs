@@ -321,21 +321,21 @@ public static class RenamePlanner
     private static string Title(string s)
     {
         var sb = new System.Text.StringBuilder(s.Length);
-        bool wordStart = false;
+        bool inWord = false;
         foreach (char c in s)
         {
             if (char.IsLetterOrDigit(c))
             {
-                sb.Append(wordStart
+                sb.Append(inWord
                     ? char.ToLower(c, CultureInfo.CurrentCulture)
                     : char.ToUpper(c, CultureInfo.CurrentCulture));
-                wordStart = true;
+                inWord = true;
             }
             else
             {
                 sb.Append(c);
                 // 撇号（' 和 U+2019）后面不算新单词
-                wordStart &= c is '\'' or '\u2019';
+                inWord &= c is '\'' or '\u2019';
             }
         }
 

@@ -73,9 +73,7 @@ public static class RenameTemplate
     /// </summary>
     private static (string Token, T Value)[] SortByLength<T>((string, T)[] tokens)
     {
-        var sorted = new List<(string, T)>();
-        sorted.AddRange(tokens.OrderByDescending(t => t.Item1.Length));
-        return sorted.ToArray();
+        return tokens.OrderByDescending(t => t.Item1.Length).ToArray();
     }
 
     /// <summary>

@@ -110,11 +110,11 @@ public static class UpdateSignature
         if (!keyAndSignature.AsSpan(2, 8).SequenceEqual(expectedKeyId))
         { reason = "signed with another key (key id mismatch)"; return null; }
 
-        byte[] digest = keyAndSignature[10..];
+        byte[] fileSignature = keyAndSignature[10..];
         string trustedComment = lines[2]["trusted comment: ".Length..];
-        if (!Ed25519Verify(blake2b512, digest, publicKey))
+        if (!Ed25519Verify(blake2b512, fileSignature, publicKey))
         { reason = "file signature mismatch"; return null; }
-        if (!Ed25519Verify(digest.Concat(Encoding.UTF8.GetBytes(trustedComment)).ToArray(), signature, publicKey))
+        if (!Ed25519Verify(fileSignature.Concat(Encoding.UTF8.GetBytes(trustedComment)).ToArray(), signature, publicKey))
         { reason = "trusted comment signature mismatch"; return null; }
         return TrustedFields(trustedComment);
     }

@@ -64,8 +64,7 @@ public static class VideoProbe
 			throw new VideoException(Loc.L("找不到这个视频文件。"), file);
 
 		var result = await FfmpegProcess
-			.RunAsync(paths.FfprobeExe, Arguments(file), cancellationToken: ct, timeout: Timeout)
-			;
+			.RunAsync(paths.FfprobeExe, Arguments(file), cancellationToken: ct, timeout: Timeout);
 		if (result.WasCancelled) throw new OperationCanceledException(ct);
 		if (result.TimedOut)
 			throw new VideoException(Loc.L("读取视频信息超时。"), file);
@@ -75,9 +74,8 @@ public static class VideoProbe
 				Loc.L("读不出这个视频的信息（编码不支持，或扩展名和实际格式不符、文件已损坏）。"),
 				result.StdErrTail());
 
-		var info = Parse(file, result.StdOut)
-		           ?? throw new VideoException(Loc.L("文件里没有视频轨道。"), file);
-		return info;
+		return Parse(file, result.StdOut)
+		       ?? throw new VideoException(Loc.L("文件里没有视频轨道。"), file);
 	}
 
 	/// <summary>Pure parsing — split out, makes the tests cheap.</summary>
