@@ -12,7 +12,7 @@ namespace Cyvobex.Core.FileOps;
 public sealed record FileClipboardContent(IReadOnlyList<string> Paths, bool IsCut);
 
 /// <summary>
-/// 文件剪贴板的系统格式（架构文档 §3.4）：复制 → <c>FileDrop</c> + "Preferred DropEffect" = Copy | Link；
+/// 文件剪贴板的系统格式：复制 → <c>FileDrop</c> + "Preferred DropEffect" = Copy | Link；
 /// 剪切 → FileDrop + DropEffect = Move。读端只认 <see cref="DataFormats.FileDrop"/>。
 /// </summary>
 public static class FileClipboard
@@ -41,7 +41,7 @@ public static class FileClipboard
         return new FileClipboardContent(paths, IsCut(ReadDropEffect(data)));
     }
 
-    /// <summary>架构文档 §3.4："Move 且无 Copy"即剪切；Copy 优先视作复制。</summary>
+    /// <summary>"Move 且无 Copy"即剪切；Copy 优先视作复制。</summary>
     internal static bool IsCut(int? effect) =>
         effect is { } e && (e & DROPEFFECT_MOVE) != 0 && (e & DROPEFFECT_COPY) == 0;
 

@@ -4,7 +4,7 @@ using System.IO;
 namespace Cyvobex.Core.FileOps;
 
 /// <summary>
-/// NTFS 文件身份（架构文档 §5.5）：卷序列号 + 文件 ID。
+/// NTFS 文件身份：卷序列号 + 文件 ID。
 /// 用于在文件被移动/重命名后按 <see cref="FileIdentity"/> 找回当前路径。
 /// 解析（<see cref="TryResolve"/>）同时比对身份，且最终路径不得落在回收站。
 /// </summary>
@@ -51,7 +51,7 @@ public static class FileIdTracker
         return identity is { } id ? TryResolve(id, lastKnownPath) : null;
     }
 
-    // ---------- Clipboard HDROP 不带身份；应用自带的紧凑引用格式（架构文档 §5.5）。 ----------
+    // ---------- Clipboard HDROP 不带身份；应用自带的紧凑引用格式。 ----------
 
     /// <summary>路径 → 24 字节紧凑引用：<c>VolumeSerialNumber(8) + FileId(16)</c>。取不到身份时返回 null。</summary>
     public static byte[]? CreateReference(string path)

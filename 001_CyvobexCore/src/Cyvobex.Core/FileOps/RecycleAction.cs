@@ -6,7 +6,7 @@ using Cyvobex.Core.Localization;
 
 namespace Cyvobex.Core.FileOps;
 
-/// <summary>"移到回收站"的反向动作：Undo 放回原处（架构文档 §5.4）。Redo 回到"移到回收站"确认语义，捕获新 RecycledItem 后留下再次可 Undo 的历史。</summary>
+/// <summary>"移到回收站"的反向动作：Undo 放回原处。Redo 回到"移到回收站"确认语义，捕获新 RecycledItem 后留下再次可 Undo 的历史。</summary>
 internal sealed class RecycleAction : IUndoableAction
 {
     private readonly FileOperationService service;

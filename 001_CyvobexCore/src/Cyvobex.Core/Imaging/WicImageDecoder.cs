@@ -9,7 +9,7 @@ using Cyvobex.Core.Scanning;
 namespace Cyvobex.Core.Imaging;
 
 /// <summary>
-/// 图片加载器（架构文档 §3.5）。一次打开流解码，返回表头 + 解码后的位图：
+/// 图片加载器。一次打开流解码，返回表头 + 解码后的位图：
 /// 取首帧，按目标尺寸等比缩放。
 /// 解码失败不抛（见 <see cref="ImageDecodeResult.Fail"/>）；取消用 OperationCanceledException。
 /// </summary>

@@ -12,7 +12,7 @@ namespace Cyvobex.Core.Video;
 
 /// <summary>Metadata for a video — taken with bundled FFmpeg's <c>ffprobe</c>.</summary>
 /// <remarks>
-///   <para><see cref="RotationClockwise"/> uses the same convention as <see cref="ImageInfo.ExifOrientation"/> — on disk the picture sits rotated by this many degrees *clockwise*. The player uses it to physically rotate the frame, the renderer passes it on as the <c>rotate</c> video filter, so video and photo rotation agree.</para>
+///   <para><see cref="RotationClockwise"/> uses the same convention as <see cref="Cyvobex.Core.Imaging.ExifOrientation"/> — on disk the picture sits rotated by this many degrees *clockwise*. The player uses it to physically rotate the frame, the renderer passes it on as the <c>rotate</c> video filter, so video and photo rotation agree.</para>
 ///   <para><see cref="AudioCodecs"/> is the list of audio streams (one entry per stream) — used only for notifications: AVFoundation on macOS can't open formats like WMV, and we tell the user about it instead of doing nothing silently.</para>
 /// </remarks>
 public sealed record VideoInfo(
@@ -20,7 +20,7 @@ public sealed record VideoInfo(
 	double DurationSeconds,        // 0 means unknown
 	int Width,                     // pixels per the codec header — not the same as displayed after rotation
 	int Height,
-	int RotationClockwise,         // 0/90/180/270, clockwise, matching PicItem.Rotation
+	int RotationClockwise,         // 0/90/180/270, clockwise
 	string VideoCodec,             // "h264" / "hevc" / "av1" ...
 	long VideoBitRate,             // 0 means unknown
 	double SampleAspectRatio,      // 1.0 = square pixels; DVDs use 8/9 etc
@@ -55,7 +55,7 @@ public static class VideoProbe
 		file,
 	];
 
-	/// <summary>Same idea as FfmpegJob.Timeout — reading metadata on a normal video takes tens of ms; 30 s is already well into "stuck".</summary>
+	/// <summary>Reading metadata on a normal video takes tens of ms; 30 s is already well into "stuck".</summary>
 	public static readonly System.TimeSpan Timeout = System.TimeSpan.FromSeconds(30);
 
 	public static async Task<VideoInfo> ProbeAsync(FfmpegPaths paths, string file, CancellationToken ct = default)

@@ -4,17 +4,17 @@ using Cyvobex.App.Controls;
 namespace Cyvobex.App.Viewer;
 
 /// <summary>
-/// The content-source contract of the viewer container (architecture spec §3.2).
+/// The content-source contract of the viewer container.
 /// The container works through this contract and never inspects the concrete
 /// type of the content it mounts.
 /// </summary>
 public interface IViewerContentView
 {
-    /// <summary>Show an item. ALWAYS async (§5.1.5): a previous item's content or
+    /// <summary>Show an item. ALWAYS async: a previous item's content or
     /// its playing media must never remain visible while the new one loads.</summary>
     void Show(BrowserItem item);
 
-    /// <summary>Drop all content; used on delete/abort (§3.3, §5.1.8) — the
+    /// <summary>Drop all content; used on delete/abort — the
     /// "not this item" state, no stale image. Stops any running decode.</summary>
     void Clear();
 
@@ -26,7 +26,7 @@ public interface IViewerContentView
     void Reload(BrowserItem item) => Show(item);
 
     /// <summary>
-    /// Content-local key handling (§3.2). Returns true when the key was consumed.
+    /// Content-local key handling. Returns true when the key was consumed.
     /// </summary>
     bool HandleKey(System.Windows.Input.KeyEventArgs e);
 

@@ -197,7 +197,7 @@ public sealed class ImageViewerContent : Grid, IViewerContentView
     /// <summary>
     /// Replaces preview pixels with a full-resolution decode once the user has
     /// zoomed — off the UI thread, and only kept if the same image is still
-    /// current (a fast NEXT must never paint the previous photo, §5.1.5).
+    /// current (a fast NEXT must never paint the previous photo).
     /// </summary>
     private void LoadFullResolution()
     {

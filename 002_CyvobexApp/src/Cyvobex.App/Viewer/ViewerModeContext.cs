@@ -10,8 +10,8 @@ using Cyvobex.Core.Localization;
 namespace Cyvobex.App.Viewer;
 
 /// <summary>
-/// Read-only facts about the item ViewerMode currently presents, handed to the
-/// keyboard dispatcher's context (§5.11). ImageView is present only while the
+/// Read-only facts about the item the viewer currently presents, handed to the
+/// keyboard dispatcher's context. ImageView is present only while the
 /// content renders an image.
 /// </summary>
 public sealed class ViewerModeContext
@@ -29,6 +29,6 @@ public sealed class ViewerModeContext
     public IViewerContentView Content { get; }
     public ZoomImageView? ImageView => Content.ImageView;
 
-    /// <summary>Container exit (§5.4).</summary>
+    /// <summary>Container exit.</summary>
     public void Exit() => exit();
 }
