@@ -29,7 +29,7 @@ public sealed class FileSwapUndoAction : IUndoableAction
         FileOpsEnvironment env,
         Func<int>? confirmAbove = null,
         Func<int, Task<bool>>? confirm = null,
-        Action<IReadOnlyList<(string Content, string Audit)>, bool>? swapped = null)
+        Action<IReadOnlyList<(string Content, string Restored)>, bool>? swapped = null)
         : this(swaps, true, name, env, confirmAbove, confirm, swapped)
     {
     }
@@ -41,7 +41,7 @@ public sealed class FileSwapUndoAction : IUndoableAction
         FileOpsEnvironment env,
         Func<int>? confirmAbove,
         Func<int, Task<bool>>? confirm,
-        Action<IReadOnlyList<(string Content, string Audit)>, bool>? swapped)
+        Action<IReadOnlyList<(string Content, string Restored)>, bool>? swapped)
     {
         this.swaps = swaps;
         this.undoing = undoing;
@@ -54,7 +54,7 @@ public sealed class FileSwapUndoAction : IUndoableAction
 
     private Func<int>? ConfirmAbove { get; }
     private Func<int, Task<bool>>? Confirm { get; }
-    private Action<IReadOnlyList<(string Content, string Audit)>, bool>? Swapped { get; }
+    private Action<IReadOnlyList<(string Content, string Restored)>, bool>? Swapped { get; }
 
     public string Name => name();
     public IReadOnlyList<FileSwap> Swaps => swaps;

@@ -37,6 +37,6 @@ internal static class EditOutputs
     }
 
     /// <summary>After an undo / redo swapped files in place: the viewer re-decodes the picture it shows.</summary>
-    internal static void Swapped(IReadOnlyList<(string Content, string Audit)> pairs, bool undone) =>
+    internal static void Swapped(IReadOnlyList<(string Content, string Restored)> pairs, bool undone) =>
         Application.Current?.Dispatcher.BeginInvoke(() => AppHost.Viewer.Reload(pairs.Select(p => p.Content).ToList()));
 }
