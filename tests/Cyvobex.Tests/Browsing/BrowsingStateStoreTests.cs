@@ -28,6 +28,19 @@ public sealed class BrowsingStateStoreTests : IDisposable
     }
 
     [Fact]
+    public void AFileWithBadEntriesIsKeptAsideBeforeTheNextWrite()
+    {
+        const string text = """{"pinned":[{"path":"a","ref":"not base64!"}],"recent":[]}""";
+        System.IO.File.WriteAllText(File, text);
+
+        var store = new BrowsingStateStore(File);
+        Assert.StartsWith("read:", store.LastError);
+        store.Pin(Folder("b"));
+
+        Assert.Equal(text, System.IO.File.ReadAllText(File + ".corrupt"));
+    }
+
+    [Fact]
     public void APinIsOneFolderHoweverItIsSpelled()
     {
         var store = new BrowsingStateStore(File);

@@ -45,6 +45,13 @@ public sealed class SelectionModelTests
         Assert.Equal("b", Selected);
         Assert.Equal([(items[4], false)], marks);
         Assert.Same(items[1], model.Focused);   // the focus moves to what is still selected
+
+        // the focus alone vanishing is a change too
+        model.Select([items[0]], items[2]);
+        var changes = 0;
+        model.Changed += () => changes++;
+        model.SetItems(items[..2]);
+        Assert.Equal((1, items[0]), (changes, model.Focused));
     }
 
     [Fact]

@@ -1,3 +1,4 @@
+using Cyvobex.Core.Batch;
 using Cyvobex.Core.FileOps;
 
 namespace Cyvobex.Tests.FileOps;
@@ -61,7 +62,7 @@ public sealed class UndoStackTests
     }
 
     [Fact]
-    public async Task AStepPushedDuringAnUndoDropsThatUndosRedo()
+    public async Task AStepPushedDuringAnUndoOrARedoLeavesNothingToRedo()
     {
         var stack = new UndoStack();
         stack.Push(new Step("a", log, s => { stack.Push(new Step("new", log)); return new UndoStepResult(s, null, ""); }));
@@ -69,5 +70,32 @@ public sealed class UndoStackTests
         await stack.UndoAsync();
 
         Assert.Equal(("new", false), (stack.UndoName, stack.CanRedo));
+
+        // A redo that stops part-way while a step is pushed does not put its rest back to redo.
+        var partial = false;
+        stack.Push(new Step("b", log, s =>
+        {
+            if (partial) stack.Push(new Step("newer", log));
+            return new UndoStepResult(s, partial ? s : null, "");
+        }));
+        await stack.UndoAsync();
+        partial = true;
+        await stack.RedoAsync();
+
+        Assert.Equal(("b", false), (stack.UndoName, stack.CanRedo));
+    }
+
+    [Fact]
+    public async Task ACancelledSwapStepSwapsNothingAndStaysToUndo()
+    {
+        var gone = Path.Combine(Path.GetTempPath(), "cyvobex-swap-gone");
+        var env = new FileOpsEnvironment { RecycleBin = new RecycleBin(), LocalBackupStagingRoot = gone };
+        var stack = new UndoStack();
+        stack.Push(new FileSwapUndoAction([new FileSwap(gone + ".jpg", gone + ".jpg", new RecycledItem(gone + ".jpg", gone))], () => "swap", env));
+
+        var result = await stack.UndoAsync(ct: new CancellationToken(canceled: true));
+
+        Assert.Empty(result!.Failures);
+        Assert.Equal("swap", stack.UndoName);
     }
 }

@@ -44,5 +44,12 @@ public sealed class WatermarkPresetStoreTests : IDisposable
         Assert.Null(store.LastError);
         Assert.Equal("{ not json", File.ReadAllText(FilePath + ".corrupt"));
         Assert.Single(new WatermarkPresetStore(FilePath).Presets);
+
+        // a preset that does not read is kept aside too, not dropped by the next write
+        File.WriteAllText(FilePath, "{\"presets\":[5]}");
+        store = new WatermarkPresetStore(FilePath);
+        Assert.StartsWith("read:", store.LastError);
+        store.Add("Other", new WatermarkSettings());
+        Assert.Equal("{\"presets\":[5]}", File.ReadAllText(FilePath + ".corrupt"));
     }
 }

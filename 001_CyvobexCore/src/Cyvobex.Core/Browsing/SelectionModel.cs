@@ -60,6 +60,7 @@ public sealed class SelectionModel<T> where T : class
         }
 
         System.Collections.Generic.List<T> dropped = selected.Where(s => !indexOf.ContainsKey(s)).ToList();
+        T? focused = Focused, anchor = Anchor;
 
         // 被剔除的选中项必须经 onChanged 上报（true → false），
         // 让上层模型的派生状态（文件夹 stamp、可用操作）随选中变化重算。
@@ -80,7 +81,7 @@ public sealed class SelectionModel<T> where T : class
             Anchor = Focused;
         }
 
-        if (dropped.Count > 0)
+        if (dropped.Count > 0 || Focused != focused || Anchor != anchor)
         {
             Changed?.Invoke();
         }

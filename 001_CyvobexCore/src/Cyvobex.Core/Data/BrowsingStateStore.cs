@@ -352,7 +352,7 @@ public sealed class BrowsingStateStore
                 }
                 catch { skipped++; }
             }
-        if (skipped > 0) LastError = $"read: skipped {skipped} bad entries";
+        if (skipped > 0) { LastError = $"read: skipped {skipped} bad entries"; backupBeforeWrite = true; }
     }
 
     private static string? Str(JsonObject o, string name)

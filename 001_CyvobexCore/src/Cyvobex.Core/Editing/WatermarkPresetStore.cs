@@ -76,7 +76,7 @@ public sealed class WatermarkPresetStore
                 }
                 catch (JsonException) { skipped++; }
             }
-        if (skipped > 0) LastError = $"read: skipped {skipped} bad presets";
+        if (skipped > 0) { LastError = $"read: skipped {skipped} bad presets"; backupBeforeWrite = true; }
     }
 
     private void Save()

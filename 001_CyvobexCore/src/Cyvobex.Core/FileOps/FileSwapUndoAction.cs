@@ -78,6 +78,7 @@ public sealed class FileSwapUndoAction : IUndoableAction
         var i = 0;
         foreach (var swap in swaps)
         {
+            if (ct.IsCancellationRequested) break;
             progress?.Report(new FileOpProgress(i++, swaps.Count, swap.RestoreTo, 0, 0));
 
             var one = SwapOne(swap, isUndo, out var failure);
@@ -98,7 +99,11 @@ public sealed class FileSwapUndoAction : IUndoableAction
                 ? Localization.Loc.Lf("已撤销{0}：{1} 张原图已放回（处理结果在回收站中），Ctrl+Y 重做", Name, done.Count)
                 : Localization.Loc.Lf("已重做{0}：{1} 张（原图在回收站中），Ctrl+Z 撤销", Name, done.Count);
         if (failures.Count > 0) summary += Localization.Loc.L("。") + Localization.Loc.Lf("{0} 张没有处理，保持不动", failures.Count);
-        return new UndoStepResult(flipped, null, summary) { Failures = failures };
+        // 取消时还没换的留作同方向的一步，放回原栈。
+        var rest = i < swaps.Count
+            ? new FileSwapUndoAction(swaps.Skip(i).ToList(), undoing, name, env, ConfirmAbove, Confirm, Swapped)
+            : null;
+        return new UndoStepResult(flipped, rest, summary) { Failures = failures };
     }
 
     // 返回 null = 这一对没换上，失败原因放进 failure。
@@ -129,8 +134,9 @@ public sealed class FileSwapUndoAction : IUndoableAction
         var restore = NoRecycleBinMoves.RestoreFromRecycle(swap.RestoreFrom, env);
         if (restore is not null)
         {
-            NoRecycleBinMoves.RestoreFromRecycle(recycled, env); // 原图放不回去就把已放进回收站的处理结果也拿回来
-            failure = Fail(swap.RestoreTo, Localization.Loc.Lf("“{0}”放不回原处（{1}）", shortName, restore.Message));
+            var rollback = NoRecycleBinMoves.RestoreFromRecycle(recycled, env); // 原图放不回去就把已放进回收站的处理结果也拿回来
+            failure = Fail(swap.RestoreTo, Localization.Loc.Lf("“{0}”放不回原处（{1}）", shortName, restore.Message)
+                + (rollback is null ? "" : Localization.Loc.L("。") + rollback.Message)); // 处理结果也没拿回来时一并说明
             return null;
         }
 

@@ -92,9 +92,10 @@ public sealed class UndoStack
             lock (gate)
             {
                 busy = false;
-                if (result?.Remaining is { } rest) from.AddFirst(rest);
-                bool stale = generation != startGeneration && to == redo;
-                if (result?.Opposite is { } opp && !stale)
+                // 运行期间压入新步骤（或清空）后，重做栈上的旧步骤都已作废：既不放回，也不生成。
+                bool changed = generation != startGeneration;
+                if (result?.Remaining is { } rest && !(changed && from == redo)) from.AddFirst(rest);
+                if (result?.Opposite is { } opp && !(changed && to == redo))
                 {
                     to.AddFirst(opp);
                     while (to.Count > capacity) to.RemoveLast();

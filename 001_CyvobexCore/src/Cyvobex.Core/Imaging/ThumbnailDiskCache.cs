@@ -39,7 +39,7 @@ public sealed class ThumbnailDiskCache
             return frame;
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or NotSupportedException
-                                       or ArgumentException or InvalidOperationException
+                                       or ArgumentException or InvalidOperationException or FormatException
                                        or System.Runtime.InteropServices.COMException)
         {
             return null;

@@ -133,7 +133,7 @@ public static class Loc
         }
         // A translation's placeholders no longer line up with its arguments:
         // format the source key instead of crashing.
-        catch (FormatException) when (!ReferenceEquals(format, key)) { return string.Format(CultureInfo.CurrentCulture, key, args); }
+        catch (FormatException) when (!ReferenceEquals(format, key)) { return string.Format(CultureInfo.CurrentCulture, ChoosePlurals(key, args), args); }
     }
 
     /// <summary>

@@ -111,22 +111,23 @@ public sealed class UiStateStore
     /// <summary>立即写盘。失败写入日志并记录 LastError,进程不受影响。</summary>
     public void Flush()
     {
-        string json;
-        lock (gate)
-        {
-            // 按键排序写出,便于人工查看与编辑;"version" 由写出方自己维护。
-            var root = new JsonObject { ["version"] = 1 };
-            foreach (var pair in values.OrderBy(p => p.Key, StringComparer.Ordinal))
-            {
-                if (pair.Key != "version")
-                    root[pair.Key] = pair.Value?.DeepClone();
-            }
-
-            json = root.ToJsonString(new JsonSerializerOptions { WriteIndented = true });
-        }
-
+        // 取快照与写盘同在 writeGate 内:两次刷盘并发时,后取的快照必定后写。
         lock (writeGate)
         {
+            string json;
+            lock (gate)
+            {
+                // 按键排序写出,便于人工查看与编辑;"version" 由写出方自己维护。
+                var root = new JsonObject { ["version"] = 1 };
+                foreach (var pair in values.OrderBy(p => p.Key, StringComparer.Ordinal))
+                {
+                    if (pair.Key != "version")
+                        root[pair.Key] = pair.Value?.DeepClone();
+                }
+
+                json = root.ToJsonString(new JsonSerializerOptions { WriteIndented = true });
+            }
+
             try
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(filePath)!);

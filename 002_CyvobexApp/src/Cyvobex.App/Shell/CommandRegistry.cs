@@ -207,7 +207,7 @@ public sealed class CommandRegistry
         {
             var label = new TextBlock { Text = cmd.PlainLabel, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(cmd.Icon == null ? 0 : 6, 0, 0, 0) };
             content.Children.Add(label);
-            Loc.Changed += () => label.Dispatcher.BeginInvoke(() => label.Text = cmd.PlainLabel);
+            FollowLanguage(label, l => l.Text = cmd.PlainLabel);
         }
         button.Content = content;
         button.ToolTip = cmd.ToolTipText;
@@ -233,13 +233,27 @@ public sealed class CommandRegistry
             CommandManager.RequerySuggested += weak;
         }
 
-        Loc.Changed += () => button.Dispatcher.BeginInvoke(() =>
+        FollowLanguage(button, b =>
         {
-            button.ToolTip = cmd.ToolTipText;
-            AutomationProperties.SetName(button, cmd.ToolTipText);
+            b.ToolTip = cmd.ToolTipText;
+            AutomationProperties.SetName(b, cmd.ToolTipText);
         });
 
         return button;
+    }
+
+    /// <summary>Loc.Changed is static: it holds the element weakly, and lets go once the element is gone,
+    /// so a bar that is rebuilt does not keep its old buttons alive.</summary>
+    private static void FollowLanguage<T>(T element, Action<T> update) where T : FrameworkElement
+    {
+        var weak = new WeakReference<T>(element);
+        Action? handler = null;
+        handler = () =>
+        {
+            if (weak.TryGetTarget(out var e)) e.Dispatcher.BeginInvoke(() => update(e));
+            else Loc.Changed -= handler;
+        };
+        Loc.Changed += handler;
     }
 
     private static EventHandler Weak(Button button, Func<bool> isChecked)

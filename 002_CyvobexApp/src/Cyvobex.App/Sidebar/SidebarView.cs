@@ -142,7 +142,7 @@ public partial class SidebarView : UserControl
             e.Handled = true;
             return;
         }
-        if ((e.Key == Key.Apps || e.Key == Key.F10 && Keyboard.Modifiers == ModifierKeys.Shift) && Tree.SelectedItem is SidebarNode node)
+        if ((e.Key == Key.Apps || e.SystemKey == Key.F10 && Keyboard.Modifiers == ModifierKeys.Shift) && Tree.SelectedItem is SidebarNode node)
         {
             ShowMenu(node, PlacementMode.Bottom);
             e.Handled = true;

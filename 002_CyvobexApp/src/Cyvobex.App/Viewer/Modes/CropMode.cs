@@ -66,7 +66,7 @@ public sealed class CropMode : EditingModeBase
         var c = overlay.Crop;
         size.Text = $"{Math.Round(c.Width):0} × {Math.Round(c.Height):0}";
         apply!.IsEnabled = CanSave && !IsSaving;
-        reset!.IsEnabled = CanSave && !IsSaving;
+        reset!.IsEnabled = View is { } v && (c.Width < v.ImagePixelWidth || c.Height < v.ImagePixelHeight) && !IsSaving;
     }
 
     protected override void OnSavingChanged()

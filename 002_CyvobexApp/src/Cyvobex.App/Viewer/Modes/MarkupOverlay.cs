@@ -56,7 +56,9 @@ public sealed class MarkupOverlay : Canvas
         editor = null;
         editingId = null;
         Children.Remove(box);
-        Update(id, a => a with { Text = box.Text.Trim() });
+        // Text left empty draws nothing: the annotation goes.
+        if (box.Text.Trim() is { Length: > 0 } text) Update(id, a => a with { Text = text });
+        else state.Annotations.RemoveAll(a => a.Id == id);
         state.NotifyChanged();
     }
 

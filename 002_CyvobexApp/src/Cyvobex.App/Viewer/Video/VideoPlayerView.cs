@@ -303,6 +303,12 @@ public sealed class VideoPlayerView : Grid, IViewerContentView
             if (!cts.IsCancellationRequested)
                 AppLog.Warn("video", $"probe {path}: {ex.Message}");
         }
+        finally
+        {
+            // Unhooks it from the exit token.
+            if (probing == cts) probing = null;
+            cts.Dispose();
+        }
     }
 
     private void OnOpened()

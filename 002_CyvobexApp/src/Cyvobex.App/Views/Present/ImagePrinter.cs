@@ -52,15 +52,17 @@ public static class ImagePrinter
         var boxW = (int)Math.Ceiling(area.Width / 96.0 * PrintDpi);
         var boxH = (int)Math.Ceiling(area.Height / 96.0 * PrintDpi);
 
-        var res = await Task.Run(() => WicImageDecoder.Decode(path, DecodeOptions.Fit(Math.Max(1, boxW), Math.Max(1, boxH))));
-        if (res.Image is not { } source)
-            return res.Error?.Describe() ?? Loc.L("无法读取这张图片");
-
         // h.OrientedWidth/Height 已经过 EXIF 旋转。
         var iw = (double)h.OrientedWidth;
         var ih = (double)h.OrientedHeight;
         // 图和纸朝向相反时整体顺时针转 90°，否则长图会被缩得很小。
         var turned = iw != ih && (iw > ih) != (area.Width > area.Height);
+
+        // 转 90° 时按转过来的框解码。
+        var res = await Task.Run(() => WicImageDecoder.Decode(path, DecodeOptions.Fit(Math.Max(1, turned ? boxH : boxW), Math.Max(1, turned ? boxW : boxH))));
+        if (res.Image is not { } source)
+            return res.Error?.Describe() ?? Loc.L("无法读取这张图片");
+
         var fitW = turned ? ih : iw;
         var fitH = turned ? iw : ih;
         // 等比缩放到可打印区，不可打印的边距不画。

@@ -28,6 +28,7 @@ public static class ShareSheet
 
     private static IDataTransferManager? manager;
     private static IntPtr managerHwnd;
+    private static long handlerToken;
     private static DataRequestedHandler? handler;
     private static Pending? pending;
 
@@ -45,6 +46,9 @@ public static class ShareSheet
             var interop = GetInterop();
             if (manager is null || managerHwnd != hwnd)
             {
+                // 换了窗口：先把旧窗口上的登记摘掉；摘不掉（旧窗口已关）不妨碍这次共享。
+                try { manager?.remove_DataRequested(handlerToken); }
+                catch (Exception ex) { AppLog.Warn("share", "remove_DataRequested failed: " + ex.Message); }
                 var iid = typeof(IDataTransferManager).GUID;
                 var raw = interop.GetForWindow(hwnd, ref iid);
                 manager = (IDataTransferManager)Marshal.GetObjectForIUnknown(raw);
@@ -52,7 +56,7 @@ public static class ShareSheet
                 managerHwnd = hwnd;
                 handler = new DataRequestedHandler();
                 var h = Marshal.GetComInterfaceForObject(handler, typeof(IDataRequestedHandler));
-                try { manager.add_DataRequested(h); }
+                try { handlerToken = manager.add_DataRequested(h); }
                 finally { Marshal.Release(h); }
             }
 

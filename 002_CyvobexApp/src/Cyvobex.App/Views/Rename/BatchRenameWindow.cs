@@ -24,6 +24,7 @@ public sealed class BatchRenameWindow : Window
     private RenameRules rules = new();
     private RenamePlan? plan;
     private int generation;
+    private bool renaming;
 
     private readonly TextBox replace = new() { Width = 300, HorizontalAlignment = HorizontalAlignment.Left };
     private readonly ListBox list = new() { Height = 260 };
@@ -133,7 +134,7 @@ public sealed class BatchRenameWindow : Window
         summary.Text = next.RuleError ?? Loc.Lf("将重命名 {0} 项，{1} 项冲突（冲突的不改）", next.RenameCount, next.ConflictCount);
         summary.SetResourceReference(TextBlock.ForegroundProperty,
             next.RuleError is not null || next.ConflictCount > 0 ? "Cyvobex.Warning" : "Cyvobex.TextSecondary");
-        execute.IsEnabled = next.RuleError is null && next.RenameCount > 0;
+        execute.IsEnabled = !renaming && next.RuleError is null && next.RenameCount > 0;
     }
 
     private async Task ExecuteAsync()
@@ -145,6 +146,7 @@ public sealed class BatchRenameWindow : Window
 
         var requests = ready.ToRename.Select(i => new RenameRequest(i.Path, i.NewName)).ToList();
         execute.IsEnabled = false;
+        renaming = true;
         AppLog.Write("rename", $"batch rename {requests.Count} items");
         using var work = BackgroundWork.Begin("batch rename");
         var result = await Task.Run(() => BatchRenamer.Execute(requests));

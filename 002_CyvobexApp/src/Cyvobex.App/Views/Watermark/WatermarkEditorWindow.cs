@@ -562,7 +562,7 @@ public sealed class WatermarkEditorWindow : Window
         if (WatermarkPresets.Store.LastError is { } saveError)
             AppLog.Warn("watermark", "save preset: " + saveError);
         WatermarkPresets.RaiseChanged();
-        status.Text = Loc.Lf("已保存预设“{0}”", name);
+        status.Text = WatermarkPresets.Store.LastError is null ? Loc.Lf("已保存预设“{0}”", name) : Loc.Lf("保存失败：{0}", name);
     }
 
     private enum SaveMode { Copy, Overwrite }
